@@ -1,0 +1,7 @@
+namespace DatabaseUtility
+{
+	public interface ITableObserver
+	{
+		void TableUpdated();
+	}
+}

@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using Android.Content;
+using Android.Views;
+using Android.Widget;
+
+
+namespace DorveMexView
+{
+    /// <summary>
+    /// Plain list of table names using one text view per row.
+    /// </summary>
+    class AdapterTableNames : ArrayAdapter<string>
+    {
+        private List<string> mTableNameList;
+        private Context mContext;
+
+        public AdapterTableNames(Context context) : base(context, Resource.Layout.listitem_tablename,
+            Resource.Id.listitem_tablename)
+        {
+            mTableNameList = new List<string>();
+            mContext = context;
+        }
+
+        public void UpdateData(List<string> tableNameList)
+        {
+            // AddAll appends to what is already shown, so calling this twice lists the names twice
+            // unless the adapter is cleared in between.
+            mTableNameList = tableNameList;
+            AddAll(mTableNameList);
+            NotifyDataSetChanged();
+        }
+
+        public override View GetView(int position, View convertView, ViewGroup parent)
+        {
+            var convertViewHolder = convertView;
+            // Any recycled view is reused, since this adapter only ever inflates the one row
+            // layout.
+            if (convertViewHolder == null)
+            {
+                var inflater = mContext.GetSystemService(Context.LayoutInflaterService) as LayoutInflater;
+                convertViewHolder = inflater.Inflate(Resource.Layout.listitem_tablename, parent, false);
+            }
+
+            var tableName = convertViewHolder.FindViewById(Resource.Id.listitem_tablename) as TextView;
+            var tableNameString = GetItem(position);
+            tableName.Text = tableNameString;
+            return convertViewHolder;
+        }
+    }
+}
