@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
-using XmlHttpCommunicator;
+using static DatabaseUtility.XmlHttpCommunicator;
 using static DatabaseUtility.Constants;
 using SQLite;
 
@@ -156,7 +156,7 @@ namespace DatabaseUtility
         /// </summary>
         public async Task<XmlHttpCommunicatorReturnArgs> DoDataTablesDownload()
         {
-            XmlHttpCommunicator.XmlHttpCommunicator oCommunicator = new XmlHttpCommunicator.XmlHttpCommunicator(m_delMessages, m_sURL, m_iTriesRemaining);
+            XmlHttpCommunicator oCommunicator = new XmlHttpCommunicator(m_delMessages, m_sURL, m_iTriesRemaining);
             if (Timeout > 0)
             {
                 oCommunicator.Timeout = Timeout;
@@ -339,7 +339,7 @@ namespace DatabaseUtility
             if (!m_isRefreshing)
                 delMsgReturn = m_delMessages;
 
-            XmlHttpCommunicator.XmlHttpCommunicator oCommunicator = new XmlHttpCommunicator.XmlHttpCommunicator(delMsgReturn, m_sURL, m_iTriesRemaining);
+            XmlHttpCommunicator oCommunicator = new XmlHttpCommunicator(delMsgReturn, m_sURL, m_iTriesRemaining);
             if (Timeout > 0)
             {
                 oCommunicator.Timeout = Timeout;

@@ -37,18 +37,18 @@ namespace DorveMexController
         {
             switch(task.DownloadState)
             {
-                case (TaskDetails.DownloadStatus.Cancelled):
+                case (TaskDetails.DownloadStatus.UPLOADING):
                     {
                         // Download is not permitted
                         return false;
                     }
-                case (TaskDetails.DownloadStatus.Downloading):
+                case (TaskDetails.DownloadStatus.DOWNLOADING):
                     {
                         task.CancelDownload();
                         return false;
                     }
-                case (TaskDetails.DownloadStatus.NotDownloaded):
-                case (TaskDetails.DownloadStatus.Downloaded):
+                case (TaskDetails.DownloadStatus.NOTDOWNLOADED):
+                case (TaskDetails.DownloadStatus.DOWNLOADED):
                     {
                         // Not awaited: the download runs in the background and the caller gets
                         // true as soon as it starts, so errors surface only through delDataReturn.
@@ -97,7 +97,7 @@ namespace DorveMexController
         /// </summary>
         public async Task DeleteTaskDataAsync(TaskDetails task, Constants.OnDataReturn delMessages, bool bUseDownloadIcon = false)
         {
-            if (task.DownloadState == TaskDetails.DownloadStatus.Downloading)
+            if (task.DownloadState == TaskDetails.DownloadStatus.DOWNLOADING)
                 task.CancelDownload();
 
             await DatabaseInterface.DeleteTaskDataAsync(task, bUseDownloadIcon);
@@ -137,15 +137,15 @@ namespace DorveMexController
         {
             switch(task.DownloadState)
             {
-                case (TaskDetails.DownloadStatus.Cancelled):
-                case (TaskDetails.DownloadStatus.NotDownloaded):
-                case (TaskDetails.DownloadStatus.Downloading):
+                case (TaskDetails.DownloadStatus.UPLOADING):
+                case (TaskDetails.DownloadStatus.NOTDOWNLOADED):
+                case (TaskDetails.DownloadStatus.DOWNLOADING):
                     {
                         // Button Click is not allowed
                         return false;
                     }
-                case (TaskDetails.DownloadStatus.Downloaded):
-                case (TaskDetails.DownloadStatus.UploadFailed):
+                case (TaskDetails.DownloadStatus.DOWNLOADED):
+                case (TaskDetails.DownloadStatus.UPLOADFAILED):
                     {
                         task.Upload(delDataReturn, bVerboseMessages, bUploadComments, bUploadFiles, context);
                         return true;
@@ -170,9 +170,9 @@ namespace DorveMexController
 
         public async Task<List<TaskDetails>> GetAllDownloadTasksAsync()
         {
-            // Everything except NotDownloaded, so Cancelled and Downloading tasks are included
+            // Everything except NOTDOWNLOADED, so Uploading and Downloading tasks are included
             // too.
-            return await DatabaseInterface.Database.Table<TaskDetails>().Where(td => (td.DownloadState != TaskDetails.DownloadStatus.NotDownloaded)).ToListAsync();
+            return await DatabaseInterface.Database.Table<TaskDetails>().Where(td => (td.DownloadState != TaskDetails.DownloadStatus.NOTDOWNLOADED)).ToListAsync();
         }
 
         /// <summary>

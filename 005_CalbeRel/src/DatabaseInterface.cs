@@ -9,7 +9,6 @@ using System.IO;
 using static DatabaseUtility.Constants;
 using System.Net;
 using System.Threading;
-using DatabaseUtility.Bluetooth;
 using System.Runtime.CompilerServices;
 
 namespace CalbeRel
@@ -354,7 +353,7 @@ namespace CalbeRel
 					{
 						// Tasks whose assessment finished downloading are kept so their local work
 						// survives a refresh. Every other task row is replaced by the download.
-						var tasks = dbconn.Table<TaskDetails>().Where(td => (int)td.DownloadState != (int)TaskDetails.DownloadStatus.DOWNLOAD_COMPLETE);
+						var tasks = dbconn.Table<TaskDetails>().Where(td => (int)td.DownloadState != (int)TaskDetails.DownloadStatus.DOWNLOADED);
 						foreach (var task in tasks)
 						{
 							dbconn.Delete(task);
