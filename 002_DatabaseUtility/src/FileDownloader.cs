@@ -27,8 +27,8 @@ namespace DatabaseUtility
 
         /// <summary>
         /// Returns null when there is no cookie, when the filename is empty or escapes the folder,
-        /// or when the body is empty. Otherwise it returns folder plus filename, which is just the
-        /// folder when every attempt failed or no filename was sent.
+        /// when the body is empty, when every attempt failed or when no filename was sent.
+        /// Otherwise it returns folder plus filename.
         /// </summary>
         public async Task<string> StartAsync(string sSessionCookie)
         {
@@ -174,7 +174,7 @@ namespace DatabaseUtility
                 }
 
 
-                return m_sDestinationFolder + sFilename;
+                return sFilename == string.Empty ? null : m_sDestinationFolder + sFilename;
             });
 
             return sFilePath;

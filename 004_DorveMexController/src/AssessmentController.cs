@@ -651,7 +651,7 @@ namespace DorveMexController
             ControlsSearcher searcher = new ControlsSearcher();
             foreach(string tag in lstTagNames)
             {
-                List<ReportControl> lstControls = await searcher.FilterByControlTagAsync(tag);
+                List<ReportControl> lstControls = await searcher.FilterByControlTagAsync(tag, true);
                 // Despite its name, this flag is true only when no control under the tag is
                 // included, which matches the bAllExcluded parameter of the delegate. A tag with
                 // no controls reports true.
@@ -679,7 +679,7 @@ namespace DorveMexController
         public async Task ToggleControlTagInclude(string sControlTag, bool bNewIncludeStatus)
         {
             ControlsSearcher searcher    = new ControlsSearcher();
-            List<ReportControl> lstControls = await searcher.FilterByControlTagAsync(sControlTag);
+            List<ReportControl> lstControls = await searcher.FilterByControlTagAsync(sControlTag, true);
 
             await DatabaseInterface.Database.RunInTransactionAsync((SQLiteConnection dbconn) =>
             {

@@ -1,5 +1,5 @@
 using DorveMexController;
-using DorveMexController.Controllers;
+using static DorveMexController.Controllers;
 using CalbeRel;
 using System;
 using System.Collections.Generic;
@@ -53,7 +53,7 @@ namespace DorveMexController
         {
             CancelPreviousSearch();
 
-            int iAssessmentId = UserAccountController.GetCurrentTask().AssessmentId;
+            int iAssessmentId = Controllers.UserAccountController.GetCurrentTask().AssessmentId;
             // An assessment id of 0 gives null and leaves the remembered search unchanged.
             if (iAssessmentId != 0)
             {
@@ -73,7 +73,7 @@ namespace DorveMexController
             // sTag is still stored for repeats.
             ControlTag controlTag = (tagId == -1) ? await DatabaseInterface.Database.Table<ControlTag>().Where(ct => ct.Name == sTag).FirstOrDefaultAsync()
                                                     : await DatabaseInterface.Database.Table<ControlTag>().Where(ct => ct.Id == tagId).FirstOrDefaultAsync();
-            int iAssessmentId = UserAccountController.GetCurrentTask().AssessmentId;
+            int iAssessmentId = Controllers.UserAccountController.GetCurrentTask().AssessmentId;
             // An unknown tag or no current assessment returns null without updating the last
             // search.
             if (controlTag == null || iAssessmentId == 0) return null;
@@ -89,7 +89,7 @@ namespace DorveMexController
         {
             CancelPreviousSearch();
 
-            int iAssessmentId = UserAccountController.GetCurrentTask().AssessmentId;
+            int iAssessmentId = Controllers.UserAccountController.GetCurrentTask().AssessmentId;
             if (iAssessmentId != 0)
             {
                 m_eLastSearch = LastSearchType.Unverified;
@@ -146,7 +146,7 @@ namespace DorveMexController
         {
             m_sTag = "";
 
-            int iAssessmentId = UserAccountController.GetCurrentTask().AssessmentId;
+            int iAssessmentId = Controllers.UserAccountController.GetCurrentTask().AssessmentId;
             if (iAssessmentId != 0)
             {
                 m_eLastSearch = LastSearchType.All;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using DorveMexController.Controllers;
+using static DorveMexController.Controllers;
 using CustomUIElements;
 
 namespace DorveMexController
@@ -185,7 +185,7 @@ namespace DorveMexController
             user.ActiveAssessmentID = task.AssessmentId;
             user.ActiveTaskDetailsID = task.Id;
 
-            UserAccountController.UpdateUser(user);
+            Controllers.UserAccountController.UpdateUser(user);
         }
 
         #endregion

@@ -107,7 +107,7 @@ namespace DorveMexController
             m_sLogInPassword = sPassword;
 
             // login
-            m_httpLogInCommunicator = new XmlHttpCommunicator(LogInMessage, "https://www.vendor.example/mobile/login/", 5);
+            m_httpLogInCommunicator = new XmlHttpCommunicator(LogInMessage, URLConsts.LOGIN, 5);
             m_httpLogInCommunicator.PostParameters = loginDetails.ToString();
             m_cancelTokenSource = new CancellationTokenSource();
             m_cancelToken = m_cancelTokenSource.Token;
@@ -282,11 +282,11 @@ namespace DorveMexController
                         //Data tables need to be downloaded first - this is a requirement of a number of them 
                         // synchronously pull all the domestic config tables
                         var result = await DatabaseInterface.SyncStaticTablesAsync(DownloadTablesMessageReturn, m_cancelTokenSource, user.Id, false);
-                        // A failed sync reports FAILURE but does not return, so the user is still
-                        // inserted and SUCCESS follows.
+                        // A failed sync reports FAILURE and ends the login; the user is not stored.
                         if (!result)
                         {
                             m_delLogInReturn(Constants.FAILURE, null);
+                            return;
                         }
                         m_cancelToken.ThrowIfCancellationRequested();
                         DatabaseInterface.InsertRecord(user);
@@ -495,7 +495,7 @@ namespace DorveMexController
         {
             m_delLogInReturn = delMessageReturn;
             m_cancelTokenSource = new CancellationTokenSource();
-            XmlHttpCommunicator httpCommunicator = new XmlHttpCommunicator(LogInMessage, "https://www.vendor.example/mobile/version_check/", 3);
+            XmlHttpCommunicator httpCommunicator = new XmlHttpCommunicator(LogInMessage, URLConsts.VERSION_CHECK, 3);
             var args = await httpCommunicator.StartAsync(m_cancelTokenSource);
             // NORESYNC is treated like SUCCESS. Any other code is reported through the delegate
             // and returns true, so a failed check does not block the app.

@@ -264,7 +264,7 @@ namespace CalbeRel
 			s_delMessages = delMessages;
 			// A response served as HTML counts as no connection, which produces the "Network
 			// Login" message below rather than a download attempt.
-			bool bCanDownload = await CheckForWebService("https://assessments.example/mobile/task_types_table/");
+			bool bCanDownload = await CheckForWebService(URLConsts.TASK_TYPES_TABLE);
 			if (bCanDownload)
 			{
 				bCanDownload = await CheckDownloadAsync(iUserId, isRefreshing);
@@ -296,10 +296,11 @@ namespace CalbeRel
 					request.ContentType = "application/x-www-form-urlencoded";
 					request.Method = "POST";
 					var response = request.GetResponse();
+					string sContentType = response.ContentType;
 					response.Close();
 					// The service is expected to answer in a non-HTML content type; an HTML page,
 					// or any exception including the 5 second timeout, makes this return false.
-					if (response.ContentType == "text/html")
+					if (sContentType == "text/html")
 						throw new Exception();
 					else
 						return true;
@@ -325,7 +326,7 @@ namespace CalbeRel
 			
 			try
 			{
-				XmlToDatabaseDownloader tasktypereceiver = new XmlToDatabaseDownloader("https://assessments.example/mobile/task_types_table/", s_delMessages, TaskType.CreateRecord, TaskType.XmlTag(), Database,false,isRefreshing,3);
+				XmlToDatabaseDownloader tasktypereceiver = new XmlToDatabaseDownloader(URLConsts.TASK_TYPES_TABLE, s_delMessages, TaskType.CreateRecord, TaskType.XmlTag(), Database,false,isRefreshing,3);
 				CheckResultSuccess(await tasktypereceiver.StartCheckAsync(s_cancellationSource));
 			}
 			catch (OperationCanceledException)
@@ -417,28 +418,28 @@ namespace CalbeRel
 			{
 				// set up and start all downloads in turn
 				//if there is a failure, this should cancel
-				XmlToDatabaseDownloader tasktypereceiver = new XmlToDatabaseDownloader("https://assessments.example/mobile/task_types_table/", s_delMessages, TaskType.CreateRecord, TaskType.XmlTag(), Database,false,isRefreshing,3);
+				XmlToDatabaseDownloader tasktypereceiver = new XmlToDatabaseDownloader(URLConsts.TASK_TYPES_TABLE, s_delMessages, TaskType.CreateRecord, TaskType.XmlTag(), Database,false,isRefreshing,3);
 				CheckResultSuccess(await tasktypereceiver.StartAsync(s_cancellationSource));
 
-				XmlToDatabaseDownloader taskreceiver = new XmlToDatabaseDownloader("https://assessments.example/mobile/task_details/" + iUserId.ToString(), s_delMessages, TaskDetails.CreateRecord, TaskDetails.XmlTag(), Database, false, isRefreshing, 3);
+				XmlToDatabaseDownloader taskreceiver = new XmlToDatabaseDownloader(URLConsts.TASK_DETAILS + iUserId.ToString(), s_delMessages, TaskDetails.CreateRecord, TaskDetails.XmlTag(), Database, false, isRefreshing, 3);
 				CheckResultSuccess(await taskreceiver.StartAsync(s_cancellationSource));
 				// Validation runs right after the task list is saved, because it reads the
 				// TaskDetails rows that were just downloaded.
 				await SetTaskDetailsDownloadedStateAsync(s_cancellationSource, s_delMessages);
 
-				XmlToDatabaseDownloader relatedAssessmentsReceiver = new XmlToDatabaseDownloader("https://assessments.example/mobile/get_related_reports/", s_delMessages, RelatedAssessment.CreateRecord, RelatedAssessment.XmlTag(), Database, false, isRefreshing, 3);
+				XmlToDatabaseDownloader relatedAssessmentsReceiver = new XmlToDatabaseDownloader(URLConsts.GET_RELATED_REPORTS, s_delMessages, RelatedAssessment.CreateRecord, RelatedAssessment.XmlTag(), Database, false, isRefreshing, 3);
 				CheckResultSuccess(await relatedAssessmentsReceiver.StartAsync(s_cancellationSource));
 				
-				XmlToDatabaseDownloader controlTagReceiver = new XmlToDatabaseDownloader("https://assessments.example/mobile/control_tags_table/", s_delMessages, ControlTag.CreateRecord, ControlTag.XmlTag(), Database, false, isRefreshing, 3);
+				XmlToDatabaseDownloader controlTagReceiver = new XmlToDatabaseDownloader(URLConsts.CONTROLS_TAGS_TABLE, s_delMessages, ControlTag.CreateRecord, ControlTag.XmlTag(), Database, false, isRefreshing, 3);
 				CheckResultSuccess(await controlTagReceiver.StartAsync(s_cancellationSource));
 
-				XmlToDatabaseDownloader stockSentenceReceiver = new XmlToDatabaseDownloader("https://assessments.example/mobile/stock_sentences/" + iUserId.ToString(), s_delMessages, StockSentence.CreateRecord, StockSentence.XmlTag(), Database, false, isRefreshing, 3);
+				XmlToDatabaseDownloader stockSentenceReceiver = new XmlToDatabaseDownloader(URLConsts.STOCK_SENTENCES + iUserId.ToString(), s_delMessages, StockSentence.CreateRecord, StockSentence.XmlTag(), Database, false, isRefreshing, 3);
 				CheckResultSuccess(await stockSentenceReceiver.StartAsync(s_cancellationSource));
-				XmlToDatabaseDownloader siteInfoStockSentenceReceiver = new XmlToDatabaseDownloader("https://assessments.example/mobile/user_site_information_stock_sentences/" + iUserId.ToString(), s_delMessages,
+				XmlToDatabaseDownloader siteInfoStockSentenceReceiver = new XmlToDatabaseDownloader(URLConsts.USER_SITE_INFO_STOCK_SENTENCES + iUserId.ToString(), s_delMessages,
 				   SiteInfoStockSentence.CreateRecord, "SiteInformationStockSentence", Database, false, isRefreshing, 3);
 				CheckResultSuccess(await siteInfoStockSentenceReceiver.StartAsync(s_cancellationSource));
 				
-				XmlToDatabaseDownloader userHoursReceiver = new XmlToDatabaseDownloader("https://assessments.example/mobile/user_hours/" + iUserId.ToString(), s_delMessages, UserHour.CreateRecord, UserHour.XmlTag(), Database,false,isRefreshing,3);
+				XmlToDatabaseDownloader userHoursReceiver = new XmlToDatabaseDownloader(URLConsts.USER_HOURS + iUserId.ToString(), s_delMessages, UserHour.CreateRecord, UserHour.XmlTag(), Database,false,isRefreshing,3);
 				CheckResultSuccess(await userHoursReceiver.StartAsync(s_cancellationSource));
 
 				s_delMessages("Refresh Complete");
@@ -803,7 +804,7 @@ namespace CalbeRel
 			long liTemp = iFileId;
 			liTemp = liTemp * liTemp;
 			string sSaltedToken = "TOKEN_SALT_PREFIX_PLACEHOLDER" + liTemp + "TOKEN_SALT_SUFFIX_PLACEHOLDER";
-			FileDownloader downloader = new FileDownloader("https://assessments.example/mobile/download_file/" + sSaltedToken, sRelDir,delMessageReturn,bVerboseDownload);
+			FileDownloader downloader = new FileDownloader(URLConsts.FILE_FORCE_DOWNLOAD + sSaltedToken, sRelDir,delMessageReturn,bVerboseDownload);
 			User user = GetUser();
 			// Without a stored user there is no session ID, so the download is skipped and null is
 			// returned.

@@ -47,10 +47,10 @@ namespace CalbeRel
                 // comes next.
                 m_cancellationTokenSource = new CancellationTokenSource();
 
-                string s = "https://assessments.example/mobile/assessment_details/" + m_task.AssessmentId.ToString() + "/" + m_relatedAssessmentSelection;
+                string s = URLConsts.ASSESSMENT_DETAILS + m_task.AssessmentId.ToString() + "/" + m_relatedAssessmentSelection;
                 System.Console.WriteLine(s);
                 XmlToDatabaseDownloader downloader = new XmlToDatabaseDownloader(
-                 "https://assessments.example/mobile/assessment_details/" + m_task.AssessmentId.ToString() + "/" + m_relatedAssessmentSelection ,
+                 URLConsts.ASSESSMENT_DETAILS + m_task.AssessmentId.ToString() + "/" + m_relatedAssessmentSelection ,
                     MessageReturn, new Constants.CreateRecord(Assessment.CreateRecord),
                     "details", DatabaseInterface.Database, false, false, 3);
                 downloader.VerboseMessages = m_bVerboseDownload;
@@ -91,10 +91,10 @@ namespace CalbeRel
                 }
 
                 downloader = new XmlToDatabaseDownloader(
-                    "https://assessments.example/mobile/site_information_stock_sentences/" + m_task.AssessmentId.ToString() ,
+                    URLConsts.SITE_INFO_STOCK_SENTENCES + m_task.AssessmentId.ToString() ,
                     MessageReturn, new Constants.CreateAssessmentRecord(SiteInfoStockSentence.CreateRecordWithAssessment),
                     m_task.AssessmentId, "SiteInformationStockSentence", DatabaseInterface.Database, false, 3);
-                System.Console.WriteLine("https://assessments.example/mobile/site_information_stock_sentences/" + m_task.AssessmentId.ToString());
+                System.Console.WriteLine(URLConsts.SITE_INFO_STOCK_SENTENCES + m_task.AssessmentId.ToString());
                 downloader.VerboseMessages = m_bVerboseDownload;
 
                 returnargs = await (downloader.StartAsync(m_cancellationTokenSource));
@@ -106,27 +106,27 @@ namespace CalbeRel
                 if ( !await CheckTaskComplete(returnargs) ) return;
 
                 downloader = new XmlToDatabaseDownloader(
-                    "https://assessments.example/mobile/report_controls/" + m_task.AssessmentId.ToString(),
+                    URLConsts.REPORT_CONTROLS + m_task.AssessmentId.ToString(),
                     MessageReturn, new Constants.CreateRecord(ReportControl.CreateRecord),
                     ReportControl.XmlTag(), DatabaseInterface.Database,false,false, 3);
-                System.Console.WriteLine("https://assessments.example/mobile/report_controls/" + m_task.AssessmentId.ToString());
+                System.Console.WriteLine(URLConsts.REPORT_CONTROLS + m_task.AssessmentId.ToString());
                 downloader.VerboseMessages = m_bVerboseDownload;
 
-                // A success code with zero controls ends the download here without counting a
+                // A success code with zero controls fails the download here without counting a
                 // step.
                 returnargs = await (downloader.StartAsync(m_cancellationTokenSource));
                 if (downloader.NumRecordsDownloaded == 0)
                 {
-                    await CheckReturnArgsSucceededAsync(returnargs);
+                    if (await CheckReturnArgsSucceededAsync(returnargs)) await FailDownloadAsync();
                     return;
                 }
                 if (!await CheckTaskComplete(returnargs)) return;
 
                 downloader = new XmlToDatabaseDownloader(
-                    "https://assessments.example/mobile/get_control_tag_mappings/" + m_task.AssessmentId.ToString(),
+                    URLConsts.CONTROL_MAPPING + m_task.AssessmentId.ToString(),
                     MessageReturn, new Constants.CreateRecord(ControlMapping.CreateRecord),
                     ControlMapping.XmlTag(), DatabaseInterface.Database,false,false, 3);
-                System.Console.WriteLine("https://assessments.example/mobile/get_control_tag_mappings/" + m_task.AssessmentId.ToString());
+                System.Console.WriteLine(URLConsts.CONTROL_MAPPING + m_task.AssessmentId.ToString());
                 downloader.VerboseMessages = m_bVerboseDownload;
                 // This request gets a 20000 timeout, set in place of the downloader's default.
                 downloader.Timeout = 20000;
@@ -134,28 +134,28 @@ namespace CalbeRel
                 returnargs = await (downloader.StartAsync(m_cancellationTokenSource));
                 if (downloader.NumRecordsDownloaded == 0)
                 {
-                    await CheckReturnArgsSucceededAsync(returnargs);
+                    if (await CheckReturnArgsSucceededAsync(returnargs)) await FailDownloadAsync();
                     return;
                 }
                 if (!await CheckTaskComplete(returnargs)) return;
 
                 downloader = new XmlToDatabaseDownloader(
-                    "https://assessments.example/mobile/data_tables/" + m_task.AssessmentId.ToString(),
+                    URLConsts.DATA_TABLES + m_task.AssessmentId.ToString(),
                     MessageReturn, null, m_task.AssessmentId, null, DatabaseInterface.Database,true, 3);
                 downloader.SetupDataTableArgs(new Constants.CreateDataTableNamesRecord(DataTableNames.CreateRecord),
                     new Constants.CreateDataTablesFieldsRecord(DataTablesFields.CreateRecord),
                     new Constants.CreateDataTablesDataRecord(DataTablesData.CreateRecord),
                     DataTableNames.XmlTag(), DataTablesFields.XmlTag(), DataTablesData.XmlTag());
-                System.Console.WriteLine("https://assessments.example/mobile/data_tables/" + m_task.AssessmentId.ToString());
+                System.Console.WriteLine(URLConsts.DATA_TABLES + m_task.AssessmentId.ToString());
                 downloader.VerboseMessages = m_bVerboseDownload;
                 returnargs = await (downloader.StartAsync(m_cancellationTokenSource));
                 if (!await CheckTaskComplete(returnargs)) return;
 
                 downloader = new XmlToDatabaseDownloader(
-                    "https://assessments.example/mobile/report_action_priorities/" + m_task.AssessmentId.ToString(),
+                    URLConsts.REPORT_ACTION_PRIORITY + m_task.AssessmentId.ToString(),
                     MessageReturn, new Constants.CreateAssessmentRecord(ReportActionPriority.CreateRecord),
                     m_task.AssessmentId, ReportActionPriority.XmlTag(), DatabaseInterface.Database, false, 3);
-                System.Console.WriteLine("https://assessments.example/mobile/report_action_priorities/" + m_task.AssessmentId.ToString());
+                System.Console.WriteLine(URLConsts.REPORT_ACTION_PRIORITY + m_task.AssessmentId.ToString());
                 downloader.VerboseMessages = m_bVerboseDownload;
                 returnargs = await (downloader.StartAsync(m_cancellationTokenSource));
 
@@ -163,17 +163,16 @@ namespace CalbeRel
                 // server returned.
                 if (downloader.NumRecordsDownloaded == 0)
                 {
-                    await CheckReturnArgsSucceededAsync(returnargs);
-                    await FailDownloadAsync();
+                    if (await CheckReturnArgsSucceededAsync(returnargs)) await FailDownloadAsync();
                     return;
                 }
                 if (!await CheckTaskComplete(returnargs)) return;
 
                 downloader = new XmlToDatabaseDownloader(
-                    "https://assessments.example/mobile/report_observation/" + m_task.AssessmentId.ToString(),
+                    URLConsts.REPORT_OBSERVATION + m_task.AssessmentId.ToString(),
                     MessageReturn, new Constants.CreateRecord(ReportObservation.CreateRecord),
                     ReportObservation.XmlTag(), DatabaseInterface.Database,false,false, 3);
-                System.Console.WriteLine("https://assessments.example/mobile/report_observation/" + m_task.AssessmentId.ToString());
+                System.Console.WriteLine(URLConsts.REPORT_OBSERVATION + m_task.AssessmentId.ToString());
                 downloader.VerboseMessages = m_bVerboseDownload;
                 ReportObservation.ClearFileLinks();
 
@@ -193,20 +192,20 @@ namespace CalbeRel
                         listOfRelatedAssessments = m_relatedAssessmentSelection;
                     }
                     downloader = new XmlToDatabaseDownloader(
-                        "https://assessments.example/mobile/historic_negative_observations/" + listOfRelatedAssessments,
+                        URLConsts.HISTORIC_NEGATIVE_OBSERVATIONS + listOfRelatedAssessments,
                         MessageReturn, new Constants.CreateAssessmentRecord(PreviousNegativeObservation.CreateRecord),
                         m_task.AssessmentId, "ReportObservationList", DatabaseInterface.Database, false, 3);
-                    System.Console.WriteLine("https://assessments.example/mobile/historic_negative_observations/" + listOfRelatedAssessments);
+                    System.Console.WriteLine(URLConsts.HISTORIC_NEGATIVE_OBSERVATIONS + listOfRelatedAssessments);
                     downloader.VerboseMessages = m_bVerboseDownload;
 
                     returnargs = await (downloader.StartAsync(m_cancellationTokenSource));
                     if (!await CheckTaskComplete(returnargs)) return;
                 }
                 downloader = new XmlToDatabaseDownloader(
-                    "https://assessments.example/mobile/dynamic_observations/" + m_task.AssessmentId.ToString(),
+                    URLConsts.DYNAMIC_OBSERVATIONS + m_task.AssessmentId.ToString(),
                     MessageReturn, new Constants.CreateAssessmentRecord(DynamicObservation.CreateRecord),
                     m_task.AssessmentId, "DynamicObservation", DatabaseInterface.Database, false,3);
-                System.Console.WriteLine("https://assessments.example/mobile/dynamic_observations/" + m_task.AssessmentId.ToString());
+                System.Console.WriteLine(URLConsts.DYNAMIC_OBSERVATIONS + m_task.AssessmentId.ToString());
                 downloader.VerboseMessages = m_bVerboseDownload;
                 returnargs = await (downloader.StartAsync(m_cancellationTokenSource));
                 if (!await CheckTaskComplete(returnargs)) return;
@@ -219,10 +218,10 @@ namespace CalbeRel
                 await UpdateControlObservationCounts(m_task.AssessmentId);
 
                 downloader = new XmlToDatabaseDownloader(
-                    "https://assessments.example/mobile/assessment_files/" + m_task.AssessmentId.ToString(),
+                    URLConsts.ASSESSMENT_FILES + m_task.AssessmentId.ToString(),
                     MessageReturn, new Constants.CreateAssessmentRecord(AssessmentFile.CreateRecord),
                     m_task.AssessmentId, AssessmentFile.XmlTag(), DatabaseInterface.Database, false, 3);
-                System.Console.WriteLine("https://assessments.example/mobile/assessment_files/" + m_task.AssessmentId.ToString());
+                System.Console.WriteLine(URLConsts.ASSESSMENT_FILES + m_task.AssessmentId.ToString());
                 downloader.VerboseMessages = m_bVerboseDownload;
                 returnargs = await (downloader.StartAsync(m_cancellationTokenSource));
                 // The success of the file list is checked without counting a step, because
@@ -252,7 +251,7 @@ namespace CalbeRel
             catch (System.Exception e)
             {
                 Logger.Warning(e);
-                m_delDownloadAssessmentReturn.Invoke((int)SymetroServerInterface.eOperation.DOWNLOAD_FAILED, e.Message);
+                MessageReturn(e.Message);
                 bError = true;
             }
 
@@ -274,15 +273,16 @@ namespace CalbeRel
                 if (!m_relatedAssessmentSelection.Equals("0") && m_bShouldGetNegObservations)
                 {
                     XmlToDatabaseDownloader downloader = new XmlToDatabaseDownloader(
-                        "https://assessments.example/mobile/historic_negative_observations/" + m_relatedAssessmentSelection,
+                        URLConsts.HISTORIC_NEGATIVE_OBSERVATIONS + m_relatedAssessmentSelection,
                         MessageReturn, new Constants.CreateAssessmentRecord(PreviousNegativeObservation.CreateRecord),
                         m_task.AssessmentId, "ReportObservationList", DatabaseInterface.Database, false, 3);
-                    System.Console.WriteLine("https://assessments.example/mobile/historic_negative_observations/" + m_relatedAssessmentSelection);
+                    System.Console.WriteLine(URLConsts.HISTORIC_NEGATIVE_OBSERVATIONS + m_relatedAssessmentSelection);
                     downloader.VerboseMessages = m_bVerboseDownload;
 
                     XmlHttpCommunicatorReturnArgs returnargs = await (downloader.StartAsync(m_cancellationTokenSource));
                     if (!await CheckTaskComplete(returnargs)) return;
                 }
+                m_delDownloadAssessmentReturn.Invoke((int)SymetroServerInterface.eOperation.DOWNLOAD_COMPLETE, null);
             }
             catch (OperationCanceledException)
             {
@@ -292,8 +292,6 @@ namespace CalbeRel
             {
                 m_delDownloadAssessmentReturn.Invoke((int)SymetroServerInterface.eOperation.DOWNLOAD_FAILED, e.Message);
             }
-
-            m_delDownloadAssessmentReturn.Invoke((int)SymetroServerInterface.eOperation.DOWNLOAD_COMPLETE, null);
         }
 
         /// <summary>
@@ -350,11 +348,10 @@ namespace CalbeRel
         /// <summary>
         /// Progress is set to 100 so the progress display ends. An observation-only download
         /// removes just the observations and keeps the rest of the task. A full download is marked
-        /// not downloaded and its task data is deleted.
+        /// not downloaded and its task data is deleted. DOWNLOAD_FAILED is reported last.
         /// </summary>
         private async Task FailDownloadAsync()
         {
-            MessageReturn(AndroidContext.Instance.GetString(Resource.String.model_downloadfailed));
             m_task.ProgressPC = 100;
             if (m_bIsObservationDownloadOnly)
             {
@@ -366,6 +363,7 @@ namespace CalbeRel
                 DatabaseInterface.UpdateRecord(m_task);
                 await DatabaseInterface.DeleteTaskDataAsync(m_task, false);
             }
+            m_delDownloadAssessmentReturn.Invoke((int)SymetroServerInterface.eOperation.DOWNLOAD_FAILED, AndroidContext.Instance.GetString(Resource.String.model_downloadfailed));
         }
 
         /// <summary>
@@ -552,11 +550,11 @@ namespace CalbeRel
 
         private async Task<bool> DownloadSiteInformation()
         {
-                System.Console.WriteLine("https://assessments.example/mobile/get_site_characteristics/" + m_task.AssessmentId.ToString());
+                System.Console.WriteLine(URLConsts.SITE_CHARACTERISTICS + m_task.AssessmentId.ToString());
 
                 // This request uses the shared token, so a cancellation earlier in the run also
                 // affects it.
-                XmlHttpCommunicator xmlhttpcommunicator = new XmlHttpCommunicator(MessageReturn, "https://assessments.example/mobile/get_site_characteristics/" + m_task.AssessmentId.ToString(), 3);
+                XmlHttpCommunicator xmlhttpcommunicator = new XmlHttpCommunicator(MessageReturn, URLConsts.SITE_CHARACTERISTICS + m_task.AssessmentId.ToString(), 3);
                 XmlHttpCommunicatorReturnArgs returnargs = await xmlhttpcommunicator.StartAsync(m_cancellationTokenSource);
 
                 if (!await CheckReturnArgsSucceededAsync(returnargs)) return false;
@@ -570,20 +568,27 @@ namespace CalbeRel
                 List<ReportField> lstReportFields = await AddReportFields(xmlDoc);
                 // A missing fields section or an empty one ends site information without counting
                 // the step.
-                if (lstReportFields == null || lstReportFields.Count == 0) return false;
+                if (lstReportFields == null || lstReportFields.Count == 0) return await FailSiteInformationAsync();
 
                 // sources
-                if (!await AddFieldSources(xmlDoc,lstReportFields) ) return false;
+                if (!await AddFieldSources(xmlDoc,lstReportFields) ) return await FailSiteInformationAsync();
 
                 // source data
                 List<ReportData> lstReportData = await DatabaseInterface.Database.Table<ReportData>().Where(rd => rd.AssessmentId == m_task.AssessmentId).ToListAsync();
 
                 // insert a row of data for each section
-                if (!await AddFieldOptions(xmlDoc)) return false;
+                if (!await AddFieldOptions(xmlDoc)) return await FailSiteInformationAsync();
 
-                if (!await AddReportData(xmlDoc, lstReportFields)) return false;
+                if (!await AddReportData(xmlDoc, lstReportFields)) return await FailSiteInformationAsync();
 
             return await CheckTaskComplete(returnargs);
+        }
+
+        // A reply without one of the four sections fails the download
+        private async Task<bool> FailSiteInformationAsync()
+        {
+            await FailDownloadAsync();
+            return false;
         }
 
         /// <summary>

@@ -13,40 +13,37 @@ namespace Android.Runtime
 	{
 		[ThreadStatic]
 		private static bool t_updating;
-		private static bool s_updated;
+		private static readonly HashSet<Type> s_updated = new HashSet<Type>();
 		private static List<Type> s_designers;
 		private static int s_assemblyCount;
 
 		public static void UpdateIdValues()
 		{
-			if (t_updating || s_updated)
-			{
-				return;
-			}
 			Type app = ApplicationResource();
-			if (app == null)
+			if (t_updating || app == null)
 			{
 				return;
 			}
 			t_updating = true;
 			try
 			{
-				foreach (Type library in DesignerClasses().Where(t => t != app))
+				// A library loaded later is rewritten when its Resource class is first used
+				foreach (Type kind in DesignerClasses().Where(t => t != app).SelectMany(t => t.GetNestedTypes()))
 				{
-					foreach (Type kind in library.GetNestedTypes())
+					Type appKind = app.GetNestedType(kind.Name);
+					if (!s_updated.Add(kind) || appKind == null)
 					{
-						Type appKind = app.GetNestedType(kind.Name);
-						foreach (FieldInfo field in kind.GetFields(BindingFlags.Public | BindingFlags.Static))
+						continue;
+					}
+					foreach (FieldInfo field in kind.GetFields(BindingFlags.Public | BindingFlags.Static))
+					{
+						FieldInfo appField = appKind.GetField(field.Name);
+						if (field.FieldType == typeof(int) && !field.IsLiteral && !field.IsInitOnly && appField != null)
 						{
-							FieldInfo appField = appKind?.GetField(field.Name);
-							if (field.FieldType == typeof(int) && !field.IsLiteral && appField != null)
-							{
-								field.SetValue(null, appField.GetValue(null));
-							}
+							field.SetValue(null, appField.GetValue(null));
 						}
 					}
 				}
-				s_updated = true;
 			}
 			finally
 			{

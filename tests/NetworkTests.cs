@@ -1,0 +1,247 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using CalbeRel;
+using DatabaseUtility;
+using Xunit;
+
+namespace Tests
+{
+	// The data layer's network jobs against the portal's replacement
+	public class NetworkTests
+	{
+		private const int GOOD_ASSESSMENT = 101;
+		private const int UNKNOWN_ASSESSMENT = 105;
+
+		// Collects what a download or upload reports, and waits for its end
+		private class Reports
+		{
+			public readonly List<(int Code, object Data)> All = new List<(int, object)>();
+			private readonly TaskCompletionSource<int> m_end = new TaskCompletionSource<int>();
+
+			public void Return(int iCode, object oData)
+			{
+				lock (All)
+				{
+					All.Add((iCode, oData));
+				}
+				if (iCode != (int)SymetroServerInterface.eOperation.VERBOSE)
+				{
+					m_end.TrySetResult(iCode);
+				}
+			}
+
+			public Task<int> End
+			{
+				get { return m_end.Task.WaitAsync(System.TimeSpan.FromSeconds(60)); }
+			}
+
+			public bool Said(string sText)
+			{
+				lock (All)
+				{
+					return All.Any(r => (r.Data as string)?.Contains(sText) == true);
+				}
+			}
+		}
+
+		private static async Task<User> SyncAsync(List<string> messages = null)
+		{
+			await Phone.StartAsync();
+			User user = await Phone.LoginAsync();
+			messages = messages ?? new List<string>();
+			Assert.True(await DatabaseInterface.SyncStaticTablesAsync(messages.Add, new CancellationTokenSource(), user.Id, false), string.Join("\n", messages));
+			return user;
+		}
+
+		private static async Task<(TaskDetails Task, Reports Reports)> DownloadAsync(int iAssessmentId, string sSelections = "-1")
+		{
+			TaskDetails task = DatabaseInterface.GetTaskByAssessmentId(iAssessmentId);
+			var reports = new Reports();
+			// The task list clears a task's local data before each download
+			await DatabaseInterface.DeleteTaskDataAsync(task, true);
+			await task.DownloadAsync(reports.Return, true, sSelections, true);
+			return (task, reports);
+		}
+
+		private static Task<int> CountAsync<T>() where T : new()
+		{
+			return DatabaseInterface.Database.Table<T>().CountAsync();
+		}
+
+		[Fact]
+		public async Task LoginSyncFillsTheSharedTables()
+		{
+			var messages = new List<string>();
+			await SyncAsync(messages);
+
+			Assert.Contains("Refresh Complete", messages);
+			Assert.True(await CountAsync<TaskType>() > 0);
+			Assert.Contains(await DatabaseInterface.GetTasksOnDateAsync(System.DateTime.Today), t => t.AssessmentId == GOOD_ASSESSMENT);
+			Assert.True(await CountAsync<RelatedAssessment>() > 0);
+			Assert.True(await CountAsync<ControlTag>() > 0);
+			Assert.True(await CountAsync<ControlTagGroup>() > 0);
+			Assert.True(await CountAsync<StockSentence>() > 0);
+			Assert.True(await CountAsync<SiteInfoStockSentence>() > 0);
+			Assert.True(await CountAsync<UserHour>() > 0);
+		}
+
+		[Fact]
+		public async Task AnAssessmentDownloadsWholeOrFails()
+		{
+			await SyncAsync();
+			var (task, reports) = await DownloadAsync(GOOD_ASSESSMENT);
+
+			Assert.Equal((int)SymetroServerInterface.eOperation.DOWNLOAD_COMPLETE, await reports.End);
+			Assert.Equal(TaskDetails.DownloadStatus.DOWNLOADED, task.DownloadState);
+			Assert.Equal(100, task.ProgressPC);
+			Assessment assessment = DatabaseInterface.GetAssessmentById(GOOD_ASSESSMENT);
+			Assert.True(File.Exists(assessment.PropertyPhotoFilePath));
+			Assert.True(File.Exists(assessment.CompanyLogoFilePath));
+			var db = DatabaseInterface.Database;
+			Assert.True(await db.Table<ReportControl>().Where(rc => rc.AssessmentId == GOOD_ASSESSMENT).CountAsync() > 0);
+			Assert.True(await db.Table<ControlMapping>().CountAsync() > 0);
+			Assert.True(await db.Table<ReportActionPriority>().Where(p => p.AssessmentId == GOOD_ASSESSMENT).CountAsync() > 0);
+			Assert.True(await db.Table<ReportObservation>().Where(o => o.AssessmentId == GOOD_ASSESSMENT).CountAsync() > 0);
+			Assert.True(await db.Table<PreviousNegativeObservation>().CountAsync() > 0);
+			Assert.True(await db.Table<DataTablesData>().Where(d => d.AssessmentId == GOOD_ASSESSMENT).CountAsync() > 0);
+			Assert.True(await db.Table<ReportField>().Where(f => f.AssessmentId == GOOD_ASSESSMENT).CountAsync() > 0);
+			Assert.True(await db.Table<SiteInfoOption>().Where(o => o.AssessmentId == GOOD_ASSESSMENT).CountAsync() > 0);
+			// The comments page becomes comments, and every other file is on disk
+			Assert.True(await db.Table<Comment>().Where(c => c.AssessmentId == GOOD_ASSESSMENT).CountAsync() > 0);
+			var files = await db.Table<AssessmentFile>().Where(f => f.AssessmentId == GOOD_ASSESSMENT).ToListAsync();
+			Assert.NotEmpty(files);
+			Assert.All(files, f => Assert.True(f.VerifyDownloaded()));
+
+			var (badTask, badReports) = await DownloadAsync(UNKNOWN_ASSESSMENT);
+			Assert.Equal((int)SymetroServerInterface.eOperation.DOWNLOAD_FAILED, await badReports.End);
+			Assert.Equal(TaskDetails.DownloadStatus.NOTDOWNLOADED, badTask.DownloadState);
+			Assert.DoesNotContain(badReports.All, r => r.Code == (int)SymetroServerInterface.eOperation.DOWNLOAD_COMPLETE);
+		}
+
+		[Fact]
+		public async Task ARunningDownloadCanBeCancelled()
+		{
+			await SyncAsync();
+			TaskDetails task = DatabaseInterface.GetTaskByAssessmentId(GOOD_ASSESSMENT);
+			var reports = new Reports();
+			// Cancelled as soon as it reports its first step
+			await task.DownloadAsync((iCode, oData) => { reports.Return(iCode, oData); task.CancelDownload(); }, true, "-1", true);
+
+			Assert.Equal((int)SymetroServerInterface.eOperation.DOWNLOAD_CANCELLED, await reports.End);
+			Assert.Equal(TaskDetails.DownloadStatus.NOTDOWNLOADED, DatabaseInterface.GetTaskById(task.Id).DownloadState);
+		}
+
+		[Fact]
+		public async Task HistoricObservationsDownloadAlone()
+		{
+			await SyncAsync();
+			var (task, _) = await DownloadAsync(GOOD_ASSESSMENT, "0");
+			Assert.Equal(0, await CountAsync<PreviousNegativeObservation>());
+
+			var reports = new Reports();
+			await task.DownloadObservationsAsync(reports.Return, "91,92");
+			Assert.Equal((int)SymetroServerInterface.eOperation.DOWNLOAD_COMPLETE, await reports.End);
+			Assert.True(await CountAsync<PreviousNegativeObservation>() > 0);
+
+			// An assessment with no negative observations is no failure
+			var empty = new Reports();
+			await task.DownloadObservationsAsync(empty.Return, "999");
+			Assert.Equal((int)SymetroServerInterface.eOperation.DOWNLOAD_COMPLETE, await empty.End);
+			Assert.Contains(empty.All, r => r.Code == (int)SymetroServerInterface.eOperation.VERBOSE);
+		}
+
+		[Fact]
+		public async Task OneFileDownloadsOrGivesNoPath()
+		{
+			await SyncAsync();
+			await DownloadAsync(GOOD_ASSESSMENT);
+			AssessmentFile file = (await DatabaseInterface.Database.Table<AssessmentFile>().ToListAsync()).First();
+			File.Delete(file.FilePath);
+
+			Assert.True(await file.DownloadFileAsync(s => { }, false));
+			Assert.True(File.Exists(file.FilePath));
+			Assert.StartsWith(DatabaseInterface.GetFileRoot(GOOD_ASSESSMENT), file.FilePath);
+			Assert.Null(await DatabaseInterface.DownloadFileAsync(GOOD_ASSESSMENT, 987654, s => { }, false));
+		}
+
+		[Fact]
+		public async Task AnUploadReachesThePortalAndTakesItsIds()
+		{
+			await SyncAsync();
+			var (task, _) = await DownloadAsync(GOOD_ASSESSMENT);
+			var db = DatabaseInterface.Database;
+
+			ReportControl control = ReportControl.CreateNewRecord();
+			control.AssessmentId = GOOD_ASSESSMENT;
+			control.Custom = true;
+			control.Included = true;
+			control.DetailHtml = "Fire doors wedged open";
+			DatabaseInterface.InsertRecord(control);
+			ControlTag tag = (await DatabaseInterface.GetControlTags()).First();
+			DatabaseInterface.InsertRecord(new ControlMapping { ReportControlId = control.Id, ControlTagId = tag.Id });
+			string sPicture = Path.Combine(DatabaseInterface.GetFileRoot(GOOD_ASSESSMENT), "door.png");
+			File.Copy((await db.Table<AssessmentFile>().FirstAsync()).FilePath, sPicture);
+			AssessmentFile picture = AssessmentFile.CreateNew(GOOD_ASSESSMENT);
+			picture.FilePath = sPicture;
+			DatabaseInterface.InsertRecord(picture);
+			ReportObservation observation = ReportObservation.CreateNewRecord();
+			observation.AssessmentId = GOOD_ASSESSMENT;
+			observation.ReportControlId = control.Id;
+			observation.Type = "Negative";
+			observation.Problem = "Door held open";
+			observation.ProblemFile = picture.Id.ToString();
+			DatabaseInterface.InsertRecord(observation);
+			StockSentence sentence = StockSentence.CreateNewRecord();
+			sentence.ControlCode = "All";
+			sentence.DetailHtml = "Keep fire doors shut";
+			DatabaseInterface.InsertRecord(sentence);
+			ReportData answer = await db.Table<ReportData>().Where(rd => rd.AssessmentId == GOOD_ASSESSMENT).FirstAsync();
+			answer.Value = "Changed on site";
+			DatabaseInterface.UpdateRecord(answer);
+
+			var reports = new Reports();
+			task.Upload(reports.Return, true, true, true, new Android.App.Application());
+			Assert.Equal((int)SymetroServerInterface.eOperation.UPLOAD_COMPLETE, await reports.End);
+			Assert.Equal(TaskDetails.DownloadStatus.DOWNLOADED, DatabaseInterface.GetTaskById(task.Id).DownloadState);
+
+			// Every local id is replaced by the portal's, wherever it was used
+			Assert.Empty(await db.Table<ReportControl>().Where(rc => rc.Id < 0).ToListAsync());
+			Assert.Empty(await db.Table<ReportObservation>().Where(o => o.Id < 0).ToListAsync());
+			Assert.Empty(await db.Table<AssessmentFile>().Where(f => f.Id < 0).ToListAsync());
+			Assert.Empty(await db.Table<StockSentence>().Where(s => s.Id < 0).ToListAsync());
+			ReportObservation uploaded = await db.Table<ReportObservation>().Where(o => o.Problem == "Door held open").FirstAsync();
+			ReportControl uploadedControl = await db.Table<ReportControl>().Where(rc => rc.DetailHtml == "Fire doors wedged open").FirstAsync();
+			Assert.Equal(uploadedControl.Id, uploaded.ReportControlId);
+			Assert.NotNull(await db.FindAsync<AssessmentFile>(int.Parse(uploaded.ProblemFile)));
+			Assert.Equal(1, await db.Table<ControlMapping>().Where(cm => cm.ReportControlId == uploadedControl.Id).CountAsync());
+
+			// A new download shows what was uploaded, under the same ids
+			var (_, again) = await DownloadAsync(GOOD_ASSESSMENT);
+			Assert.True((int)SymetroServerInterface.eOperation.DOWNLOAD_COMPLETE == await again.End, string.Join("\n", again.All.Select(r => r.Data)));
+			Assert.Equal("Door held open", (await db.FindAsync<ReportObservation>(uploaded.Id)).Problem);
+			Assert.Equal("Fire doors wedged open", (await db.FindAsync<ReportControl>(uploadedControl.Id)).DetailHtml);
+			Assert.Equal("Changed on site", (await db.Table<ReportData>().Where(rd => rd.AssessmentId == GOOD_ASSESSMENT && rd.Field == answer.Field).FirstAsync()).Value);
+			Assert.Contains(await db.Table<Comment>().Where(c => c.AssessmentId == GOOD_ASSESSMENT).ToListAsync(), c => c.CommentHtml != null);
+		}
+
+		[Fact]
+		public async Task AnExpiredSessionIsReportedNotACrash()
+		{
+			await SyncAsync();
+			Phone.Portal.ExpireSessions();
+			var (task, reports) = await DownloadAsync(GOOD_ASSESSMENT);
+
+			Assert.Equal((int)SymetroServerInterface.eOperation.DOWNLOAD_FAILED, await reports.End);
+			Assert.True(reports.Said(CalbeRel.AndroidContext.Instance.GetString(CalbeRel.Resource.String.model_sessionexpired)));
+			Assert.Equal(TaskDetails.DownloadStatus.NOTDOWNLOADED, task.DownloadState);
+
+			var uploads = new Reports();
+			DatabaseInterface.GetTaskById(task.Id).Upload(uploads.Return, false, false, false, null);
+			Assert.Equal((int)SymetroServerInterface.eOperation.UPLOAD_FAILED, await uploads.End);
+			Assert.True(uploads.Said(CalbeRel.AndroidContext.Instance.GetString(CalbeRel.Resource.String.model_sessionexpired)));
+		}
+	}
+}
