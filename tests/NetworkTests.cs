@@ -15,38 +15,6 @@ namespace Tests
 		private const int GOOD_ASSESSMENT = 101;
 		private const int UNKNOWN_ASSESSMENT = 105;
 
-		// Collects what a download or upload reports, and waits for its end
-		private class Reports
-		{
-			public readonly List<(int Code, object Data)> All = new List<(int, object)>();
-			private readonly TaskCompletionSource<int> m_end = new TaskCompletionSource<int>();
-
-			public void Return(int iCode, object oData)
-			{
-				lock (All)
-				{
-					All.Add((iCode, oData));
-				}
-				if (iCode != (int)SymetroServerInterface.eOperation.VERBOSE)
-				{
-					m_end.TrySetResult(iCode);
-				}
-			}
-
-			public Task<int> End
-			{
-				get { return m_end.Task.WaitAsync(System.TimeSpan.FromSeconds(60)); }
-			}
-
-			public bool Said(string sText)
-			{
-				lock (All)
-				{
-					return All.Any(r => (r.Data as string)?.Contains(sText) == true);
-				}
-			}
-		}
-
 		private static async Task<User> SyncAsync(List<string> messages = null)
 		{
 			await Phone.StartAsync();

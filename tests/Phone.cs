@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,7 +16,7 @@ namespace Tests
 	// replacement runs in-process for the whole run, and the app is pointed at it by SYMETRO_ROOT.
 	public static class Phone
 	{
-		public static readonly Portal.PortalServer Portal;
+		public static Portal.PortalServer Portal;
 
 		static Phone()
 		{
@@ -25,16 +26,23 @@ namespace Tests
 
 		public static async Task<string> StartAsync()
 		{
-			string home = Path.Combine(Path.GetTempPath(), "dorvemex-test-" + Guid.NewGuid().ToString("N"));
+			string home = HomeFolder = Path.Combine(Path.GetTempPath(), "dorvemex-test-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Path.Combine(home, "Documents"));
 			Directory.CreateDirectory(Path.Combine(home, "Pictures"));
 			Environment.SetEnvironmentVariable("HOME", home);
-			var context = new Android.App.Application();
-			DatabaseUtility.AndroidContext.Instance.SetContext(context);
-			CalbeRel.AndroidContext.Instance.SetContext(context);
-			await DatabaseInterface.InitialiseDatabaseAsync();
+			// As the app's first start sets up its parts
+			Context = new Android.App.Application();
+			DorveMexController.Controllers.CreateControllers(Context);
+			DatabaseUtility.AndroidContext.Instance.SetContext(Context);
+			DorveMexController.AndroidContext.Instance.SetContext(Context);
+			CalbeRel.AndroidContext.Instance.SetContext(Context);
+			await DorveMexController.Controllers.UserAccountController.InitialiseDatabase();
 			return home;
 		}
+
+		public static Android.Content.Context Context { get; private set; }
+
+		public static string HomeFolder { get; private set; }
 
 		// Logs in as the login screen does, keeping the session, and stores the user
 		public static async Task<User> LoginAsync(string username = "assessor", string password = "site-visit-1")
@@ -45,6 +53,38 @@ namespace Tests
 			var user = (User)User.CreateRecord(args.XmlDocumentRead);
 			DatabaseInterface.InsertRecord(user);
 			return user;
+		}
+	}
+
+	// Collects what a download, upload or login reports, and waits for its end
+	public class Reports
+	{
+		public readonly List<(int Code, object Data)> All = new List<(int, object)>();
+		private readonly TaskCompletionSource<int> m_end = new TaskCompletionSource<int>();
+
+		public void Return(int iCode, object oData)
+		{
+			lock (All)
+			{
+				All.Add((iCode, oData));
+			}
+			if (iCode != (int)SymetroServerInterface.eOperation.VERBOSE)
+			{
+				m_end.TrySetResult(iCode);
+			}
+		}
+
+		public Task<int> End
+		{
+			get { return m_end.Task.WaitAsync(TimeSpan.FromSeconds(60)); }
+		}
+
+		public bool Said(string sText)
+		{
+			lock (All)
+			{
+				return All.Exists(r => (r.Data as string)?.Contains(sText) == true);
+			}
 		}
 	}
 }

@@ -61,7 +61,10 @@ namespace CustomUIElements
             // A missing size or 0 means the default of 800 is used when the photo returns.
             m_iSize = Intent.GetIntExtra(EXTRA_SIZE, 0);
 
-            m_storageDir = Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryPictures);
+            // Photos go to the caller's folder (EXTRA_PATH) when given, else to the public pictures.
+            string sPath = Intent.GetStringExtra(EXTRA_PATH);
+            m_storageDir = sPath != null ? new Java.IO.File(sPath) : Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryPictures);
+            Directory.CreateDirectory(m_storageDir.Path);
 
             // On recreation only the path is restored. The camera is not launched again, and its
             // result is handled with this path.

@@ -41,7 +41,7 @@ namespace CustomUIElements
         public override void OnDismiss(IDialogInterface dialog)
         {
             // Kept so a reopened dialog shows what was typed.
-            Text = m_editTextHtml.Text;
+            Text = m_editTextHtml.GetHtml();
             IsGone = true;
 
             base.OnDismiss(dialog);

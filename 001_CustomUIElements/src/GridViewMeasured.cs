@@ -28,7 +28,7 @@ namespace CustomUIElements
 				{
 					// One slot is allocated per item, though only Count / NumColumns rows are
 					// indexed. Heights reset on every changed layout.
-					MaxRowHeight = new int[adapter.Count];
+					MaxRowHeight = new int[adapter.GetCount()];
 
 					if (NumColumns > 1)
 					{

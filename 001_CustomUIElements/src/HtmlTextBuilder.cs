@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 
 using Android.Content.Res;
 using Android.Text;
@@ -46,8 +47,9 @@ namespace CustomUIElements
 
             // Each character is processed in three steps: open the tags whose spans cover it,
             // close the tags that no longer cover it, then emit the character. The loop index may
-            // jump forward over list markers.
-            for (int i = 0; i < str.Length(); i++)
+            // jump forward over list markers. A last pass past the end closes the styles that
+            // ended before the last character.
+            for (int i = 0; i <= str.Length(); i++)
             {
                 // A zero-length range returns the spans touching position i, including spans that
                 // end exactly at i.
@@ -103,6 +105,10 @@ namespace CustomUIElements
                 if (!bTagNowSubscript && bTagOpenSubscript)
                 {
                     EndTag(ref bTagOpenSubscript, ref html, "</sub>");
+                }
+                if (i == str.Length())
+                {
+                    break;
                 }
 
 
@@ -276,30 +282,16 @@ namespace CustomUIElements
         }
 
         /// <summary>
-        /// Inserts the closing tag before the last character emitted. That character ended the
-        /// styled run, because the style was found absent only after it was appended.
+        /// Inserts the closing tag before the last character emitted: before the whole entity
+        /// (&amp;amp;) or line break (&lt;br /&gt; and newline) that wrote it, and before any tag
+        /// opened at the current character. That character ended the styled run, because the style
+        /// was found absent only after it was appended.
         /// </summary>
         private static void EndTag(ref bool bTag, ref string sHtml, string sTag)
         {
             bTag = false;
-            char charBeforeCarrot = sHtml[sHtml.Length - 1];
-            // When the last emitted thing is a tag, the closing tag goes before that tag's '<' so
-            // the previous element stays outside it.
-            if (charBeforeCarrot == '>') // Must be converted from the last </A>, to the previous span element <A>
-            {
-                int i = sHtml.Length - 1;
-                for (; i > 0 && sHtml[i] != '<'; i--)
-                {
-                }
-                if (sHtml[i] == '<')
-                {
-                    sHtml = sHtml.Insert(i, sTag);
-                }
-            }
-            else
-            {
-                sHtml = sHtml.Insert(sHtml.Length - 1, sTag);
-            }
+            Match lastEmitted = Regex.Match(sHtml, "(&[a-z]+;|(<br />)?\n|[^>])(<[^>]*>)*\\z");
+            sHtml = sHtml.Insert(lastEmitted.Index, sTag);
         }
 
         /// <summary>

@@ -27,7 +27,9 @@ namespace CustomUIElements
             PICTURE,
             VIDEO,
             TEXT,
-            HTML
+            HTML,
+            NONE = UNKNOWN,
+            MOVIE = VIDEO
         }
         private Context m_context;
         private string m_sPath;
@@ -233,11 +235,11 @@ namespace CustomUIElements
                     break;
             }
 
-            // An identity matrix means scale 1 and no rotation, so the file is decoded again at
-            // full size rather than copied.
+            // An identity matrix means scale 1 and no rotation. A copy is returned, as the caller
+            // disposes the bitmap given here, which may be a sampled decode smaller than the file.
             if (matrix.IsIdentity)
             {
-                return BitmapFactory.DecodeFile(m_sPath);
+                return bmpToScale.Copy(Bitmap.Config.Argb8888, false);
             }
             return Bitmap.CreateBitmap(bmpToScale, 0, 0, bmpToScale.Width, bmpToScale.Height, matrix, true);
 

@@ -1,7 +1,6 @@
 using System;
 using Android.Content;
 using Android.Util;
-using Android.Graphics.Drawables.Shapes;
 using Android.Widget;
 using Android.Graphics;
 

@@ -49,6 +49,9 @@ namespace CustomUIElements
 		public const int ANIM_GROW_FROM_CENTER = 3;
 		public const int ANIM_AUTO = 4;
 
+		// Ids of the actions callers put in the popup
+		public enum Action { AddPositiveObservation, AddNegativeObservation, Edit, Filter }
+
 		public string Title{ get; set; }
 
         public int CustomInt { get; set; }

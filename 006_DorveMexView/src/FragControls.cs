@@ -170,7 +170,7 @@ namespace DorveMexView
             // action, not the row.
             m_rcLastClicked = m_adapter.GetItem(e.Position);
 
-            QuickAction qa = new QuickAction(Activity, bubbleReal: false, bFillScreenWidth: false);
+            QuickAction qa = new QuickAction(Activity, isImageViewer: false, isTileView: false);
 
             ActionItem[] aryActions = new ActionItem[]
             {

@@ -252,7 +252,7 @@ namespace DorveMexView
             if (m_obsClicked is null || reportControl is null) return;
             // Create a new quick action
             QuickAction qaClick = new(Activity, 
-                preventDismissOnScroll: false, centerRight: false);
+                isImageViewer: false, isTileView: false);
             // Add edit and delete action items
             qaClick.AddActionItem(new ActionItem((int)OnSite.AssessObservationOption.Edit,
                 Resources.GetString(Resource.String.of_edit),

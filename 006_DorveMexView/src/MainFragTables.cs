@@ -7,7 +7,6 @@ using DatabaseUtility;
 using CalbeRel;
 using System.Collections.Generic;
 
-using CSQL = DorveMexController.CSQL;
 
 namespace DorveMexView
 {

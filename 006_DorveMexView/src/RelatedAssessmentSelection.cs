@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System;
 
-using CSQL = DorveMexController.CSQL;
 using System.Threading.Tasks;
 using Android.Content.PM;
 using Android.Runtime;
