@@ -103,7 +103,7 @@ namespace CalbeRel
         /// to the next comma. It returns null when the list is null or the prefix is absent. For
         /// example, with "include|a,exclude|b", excluded tags give "b" and included tags give "a".
         /// </summary>
-        public string GetTagList(bool answer, bool isIncluded)
+        public string GetTagList(bool answer, bool useIncludeHook)
         {
             string ret = null;
             string list;
@@ -117,7 +117,7 @@ namespace CalbeRel
             }
 
             string incExc;
-            if (isIncluded)
+            if (useIncludeHook)
             {
                 incExc = "include|";
             }

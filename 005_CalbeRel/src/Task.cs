@@ -18,7 +18,7 @@ namespace CalbeRel
         /// SQLite-net stores this enum as its integer value by default, so reordering or inserting
         /// members changes the meaning of rows already saved.
         /// </summary>
-        public enum DownloadStatus { NOTDOWNLOADED, DOWNLOADED, DOWNLOADING, DELETING, VALIDATING,UPLOADING, UPLOADFAILED }
+        public enum DownloadStatus { NOTDOWNLOADED, DOWNLOADED, DOWNLOADING, DELETING, VALIDATING,UPLOADING, UPLOADFAILED, OUTOFDATE, ONSITE }
 
         #region Download
 

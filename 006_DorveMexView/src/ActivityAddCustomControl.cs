@@ -15,8 +15,7 @@ using Android.Views;
 using Android.Webkit;
 using Android.Widget;
 using CalbeRel;
-using DorveMexController;
-using DorveMexController.Controllers;
+using static DorveMexController.Controllers;
 using Java.Security;
 
 namespace DorveMexView

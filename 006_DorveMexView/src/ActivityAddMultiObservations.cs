@@ -6,7 +6,7 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using Newtonsoft.Json;
-using DorveMexController.Controllers;
+using static DorveMexController.Controllers;
 using CalbeRel;
 using Console = System.Console;
 

@@ -7,7 +7,7 @@ using Android.Views;
 using Android.Graphics;
 using Android.Graphics.Drawables;
 using CalbeRel;
-using DorveMexController.Controllers;
+using static DorveMexController.Controllers;
 using System.Collections.Generic;
 using Android.Content.PM;
 using CustomUIElements;

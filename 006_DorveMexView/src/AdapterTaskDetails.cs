@@ -97,8 +97,8 @@ namespace DorveMexView
             }
 
             // Set the left item
-            if (taskItem.DownloadState == TaskDetails.DownloadStatus.eOutOfDate ||
-                taskItem.DownloadState == TaskDetails.DownloadStatus.eOnSite)
+            if (taskItem.DownloadState == TaskDetails.DownloadStatus.OUTOFDATE ||
+                taskItem.DownloadState == TaskDetails.DownloadStatus.ONSITE)
             {
                 // Out-of-date and on-site rows take the background colour of the status view,
                 // which must be a ColorDrawable in the layout.
@@ -112,8 +112,8 @@ namespace DorveMexView
             }
 
             // Set the download progress
-            if (taskItem.DownloadState == TaskDetails.DownloadStatus.eDownloading ||
-                taskItem.DownloadState == TaskDetails.DownloadStatus.eOnSite)
+            if (taskItem.DownloadState == TaskDetails.DownloadStatus.DOWNLOADING ||
+                taskItem.DownloadState == TaskDetails.DownloadStatus.ONSITE)
             {
                 // The bar shows only for progress from 0 to 99; 100 or a negative value hides it.
                 if (taskItem.ProgressPC >= 0 && taskItem.ProgressPC < 100)

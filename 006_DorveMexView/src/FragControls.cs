@@ -7,7 +7,7 @@ using Android.Views;
 using Android.Widget;
 using CustomUIElements;
 using CalbeRel;
-using DorveMexController.Controllers;
+using static DorveMexController.Controllers;
 using AndroidX.Core.Content;
 using System;
 using System.Threading.Tasks;

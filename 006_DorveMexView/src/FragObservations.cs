@@ -10,7 +10,7 @@ using AndroidX.Fragment.App;
 using CustomUIElements;
 using DatabaseUtility;
 using Java.Lang;
-using DorveMexController.Controllers;
+using static DorveMexController.Controllers;
 using CalbeRel;
 using DorveMexView.Enumerations;
 using System;

@@ -5,7 +5,7 @@ using Android.Views;
 using Android.Widget;
 using Android.App;
 using CustomUIElements;
-using DorveMexController.Controllers;
+using static DorveMexController.Controllers;
 using CalbeRel;
 using AndroidX.Fragment.App;
 

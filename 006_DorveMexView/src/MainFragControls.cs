@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Android.App;
 using Android.Content;
 using Android.Graphics.Drawables;
-using Android.Graphics.Drawables.Shapes;
 using Android.OS;
 using Android.Text;
 using Android.Text.Style;
@@ -12,7 +11,7 @@ using Android.Views.InputMethods;
 using Android.Widget;
 using AndroidX.Fragment.App;
 using DatabaseUtility;
-using DorveMexController.Controllers;
+using static DorveMexController.Controllers;
 using CalbeRel;
 
 namespace DorveMexView

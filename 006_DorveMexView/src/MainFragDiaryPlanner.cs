@@ -13,7 +13,7 @@ using Android.Views.Animations;
 using Android.Widget;
 using CustomUIElements;
 using DatabaseUtility;
-using DorveMexController.Controllers;
+using static DorveMexController.Controllers;
 using CalbeRel;
 
 namespace DorveMexView
@@ -65,8 +65,16 @@ namespace DorveMexView
 
             // Async void: the fill runs on its own and its errors are not observed here.
             FillDiaryAsync();
+            // Rebuilt when tasks change; balanced by the unregister in OnDestroyView
+            ObservableTable<TaskDetails>.RegisterObserver(this);
 
             return rootView;
+        }
+
+        public override void OnDestroyView()
+        {
+            ObservableTable<TaskDetails>.UnregisterObserver(this);
+            base.OnDestroyView();
         }
 
         private async void FillDiaryAsync()
@@ -217,7 +225,8 @@ namespace DorveMexView
         /// </summary>
         public void TableUpdated()
         {
-            FillDiaryAsync();
+            // Tasks change on the threads that download them
+            Activity?.RunOnUiThread(FillDiaryAsync);
         }
     }
 

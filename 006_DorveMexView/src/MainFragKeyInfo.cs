@@ -12,7 +12,7 @@ using Android.Widget;
 using AndroidX.Core.Content.Resources;
 using CustomUIElements;
 using DatabaseUtility;
-using DorveMexController.Controllers;
+using static DorveMexController.Controllers;
 using CalbeRel;
 using Fragment = AndroidX.Fragment.App.Fragment;
 

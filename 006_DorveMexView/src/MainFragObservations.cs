@@ -6,7 +6,7 @@ using AndroidX.Fragment.App;
 using CustomUIElements;
 using DatabaseUtility;
 using Newtonsoft.Json;
-using DorveMexController.Controllers;
+using static DorveMexController.Controllers;
 using CalbeRel;
 using System;
 using System.Collections.Generic;

@@ -16,7 +16,7 @@ using AndroidX.Fragment.App;
 using CustomUIElements;
 using DatabaseUtility;
 using Fragment = AndroidX.Fragment.App.Fragment;
-using DorveMexController.Controllers;
+using static DorveMexController.Controllers;
 using CalbeRel;
 using static CalbeRel.DatabaseInterface;
 using Console = System.Console;
@@ -654,7 +654,7 @@ namespace DorveMexView
                     int.TryParse(stringChecked, out checkAnswer);
                     if (stringChecked == null)
                     {
-                        stringAnswer = "0";
+                        stringChecked = "0";
                     }
                     mDictionaryAnswers.Add(field.Id, stringChecked);
                     if (checkAnswer == 0)
@@ -1210,13 +1210,14 @@ namespace DorveMexView
         {
             // Where the detail has the date tag, the tag is replaced by the field's answer,
             // converted to display form if it parses. If it doesn't parse, the raw stored string
-            // goes in.
+            // goes in. A missing answer is parsed as empty text, which fails like any unreadable
+            // date.
             if (dynamicObservation.Detail.Contains(GetString(Resource.String.insert_tag_date)))
             {
                 mDictionaryAnswers.TryGetValue(fieldId, out string dateString);
                 try
                 {
-                    DateTime date = DynamicDataTable.ConvertDateFromDatabase(dateString);
+                    DateTime date = DynamicDataTable.ConvertDateFromDatabase(dateString ?? string.Empty);
                     dateString = DynamicDataTable.ConvertDateToDisplayString(date);
                 }
                 catch (FormatException e)

@@ -9,7 +9,7 @@ using Android.Views.InputMethods;
 using Android.Widget;
 using CustomUIElements;
 using DatabaseUtility;
-using DorveMexController.Controllers;
+using static DorveMexController.Controllers;
 using CalbeRel;
 using Fragment = AndroidX.Fragment.App.Fragment;
 using FragmentManager = AndroidX.Fragment.App.FragmentManager;

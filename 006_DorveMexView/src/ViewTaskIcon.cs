@@ -88,23 +88,23 @@ namespace DorveMexView
             switch (m_taskDetails.DownloadState)
             {
                 // Out of date
-                case TaskDetails.DownloadStatus.eOutOfDate:
+                case TaskDetails.DownloadStatus.OUTOFDATE:
                     m_ivTaskStatus.SetImageResource(Resource.Drawable.downloadpin);
                     break;
                 // Downloading
-                case TaskDetails.DownloadStatus.eDownloading:
+                case TaskDetails.DownloadStatus.DOWNLOADING:
                     m_ivTaskStatus.SetImageResource(Resource.Drawable.downloadingpin);
                     break;
                 // Error
-                case TaskDetails.DownloadStatus.eError:
+                case TaskDetails.DownloadStatus.UPLOADFAILED:
                     m_ivTaskStatus.SetImageResource(Resource.Drawable.downloaderrorpin);
                     break;
                 // Completed
-                case TaskDetails.DownloadStatus.eCompleted:
+                case TaskDetails.DownloadStatus.DOWNLOADED:
                     m_ivTaskStatus.SetImageResource(Resource.Drawable.completedpin);
                     break;
                 // Currently on site
-                case TaskDetails.DownloadStatus.eOnSite:
+                case TaskDetails.DownloadStatus.ONSITE:
                     m_ivTaskStatus.SetImageResource(Resource.Drawable.onsitepin);
                     break;
                 default:
@@ -115,14 +115,14 @@ namespace DorveMexView
             }
 
             // Show/Hide pin depending on download status
-            if (m_taskDetails.DownloadState != TaskDetails.DownloadStatus.eNotDownloaded)
+            if (m_taskDetails.DownloadState != TaskDetails.DownloadStatus.NOTDOWNLOADED)
                 m_ivTaskStatus.Visibility = ViewStates.Visible;
 
             // Show/Hide the processing bar depending on download status
-            if (m_taskDetails.DownloadState == TaskDetails.DownloadStatus.eNotDownloaded 
-                || m_taskDetails.DownloadState == TaskDetails.DownloadStatus.eOutOfDate 
-                || m_taskDetails.DownloadState == TaskDetails.DownloadStatus.eDownloading
-                || m_taskDetails.DownloadState == TaskDetails.DownloadStatus.eError)
+            if (m_taskDetails.DownloadState == TaskDetails.DownloadStatus.NOTDOWNLOADED 
+                || m_taskDetails.DownloadState == TaskDetails.DownloadStatus.OUTOFDATE 
+                || m_taskDetails.DownloadState == TaskDetails.DownloadStatus.DOWNLOADING
+                || m_taskDetails.DownloadState == TaskDetails.DownloadStatus.UPLOADFAILED)
             {
                 // The processing bar is shown only for completed and on-site tasks and any other
                 // state not listed here.

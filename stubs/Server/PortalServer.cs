@@ -387,18 +387,21 @@ namespace Portal
 			}
 		}
 
-		// The finished assessments that share a parent job with one of the user's tasks.
+		// The finished assessments that share a parent job with one of the user's tasks, each listed
+		// under the task it relates to (the app asks for them by task id)
 		private void RelatedReports(Reply reply, int iUserId)
 		{
-			HashSet<string> parents = new HashSet<string>(m_store.Where("tasks", "user_id", iUserId).Select(t => t.Get("parent_id")).Where(p => p != "0" && p.Length > 0));
-			foreach (Row assessment in m_store.Table("assessments").Where(a => a.Is("status", "Complete") && parents.Contains(a.Get("parent_id"))))
+			foreach (Row task in m_store.Where("tasks", "user_id", iUserId).Where(t => t.Get("parent_id") != "0" && t.Get("parent_id").Length > 0))
 			{
-				Row consultant = m_store.Find("users", assessment.Get("consultant_id")) ?? new Row();
-				Row type = m_store.Find("task_types", assessment.Get("type_id")) ?? new Row();
-				reply.Open("RelatedReportList").Element("id", assessment.Get("id")).Element("assessment_id", assessment.Get("id"))
-					.Fields(assessment, "parent_id", "consultant_id").Element("report_reference", "#R-" + assessment.Get("id"))
-					.Element("main_consultant_name", consultant.Get("name")).Element("task_type", type.Get("name"))
-					.Element("site_visit_date", assessment.Get("visit_date")).Close("RelatedReportList");
+				foreach (Row assessment in m_store.Table("assessments").Where(a => a.Is("status", "Complete") && a.Get("parent_id") == task.Get("parent_id")))
+				{
+					Row consultant = m_store.Find("users", assessment.Get("consultant_id")) ?? new Row();
+					Row type = m_store.Find("task_types", assessment.Get("type_id")) ?? new Row();
+					reply.Open("RelatedReportList").Element("id", assessment.Get("id")).Element("assessment_id", assessment.Get("id"))
+						.Element("parent_id", task.Get("id")).Fields(assessment, "consultant_id").Element("report_reference", "#R-" + assessment.Get("id"))
+						.Element("main_consultant_name", consultant.Get("name")).Element("task_type", type.Get("name"))
+						.Element("site_visit_date", assessment.Get("visit_date")).Close("RelatedReportList");
+				}
 			}
 		}
 

@@ -1,11 +1,15 @@
-// Stand-in for Android.App.Dialog and AlertDialog of Mono.Android. The dialogs showing are
-// recorded for the device program to print and answer:
-//   Dialog.Showing              the dialogs showing now, oldest first
-//   AlertDialog.Title, Message, View, Adapter  what one shows; the adapter gives its items' views
+// Stand-in for Android.App.Dialog, AlertDialog and DatePickerDialog of Mono.Android. The dialogs
+// showing are recorded for the device program to print and answer:
+//   Dialog.Showing              the dialogs showing now, oldest first (a hidden one stays, IsHidden)
+//   AlertDialog.Title, Message, View, Adapter, Items, CheckedItems  what one shows; the adapter
+//                               gives its items' views
 //   AlertDialog.GetButton((int)DialogButtonType.Positive).PerformClick()  presses a button
-//   AlertDialog.PickItem(position)  picks an item of the adapter
-//   Dialog.Cancel()             the back key
-// A press or a pick runs the handler the code gave, then dismisses the dialog, as on Android.
+//   AlertDialog.PickItem(position)  taps an item: a multi-choice item toggles its check, a
+//                               single-choice item is checked, a plain item is chosen
+//   DatePickerDialog.SetDate(date)  turns its picker to a date, for the positive button to set
+//   Dialog.Cancel()             the back key, when the dialog is cancelable
+// A button press or a plain item's pick runs the handler the code gave, then dismisses the dialog,
+// as on Android; checking items leaves it showing.
 using System;
 using System.Collections.Generic;
 using Android.Content;
@@ -30,23 +34,50 @@ namespace Android.App
 			get { return Showing.Contains(this); }
 		}
 
+		// Hidden by Hide: still showing, but out of sight
+		public bool IsHidden { get; private set; }
+
+		public bool Cancelable { get; private set; } = true;
+
 		public event EventHandler DismissEvent;
+
+		public event EventHandler CancelEvent;
 
 		// The view the dialog holds, attached to the window while it shows
 		internal View ContentView { get; set; }
 
+		public void SetCancelable(bool flag)
+		{
+			Cancelable = flag;
+		}
+
 		public void Show()
 		{
-			if (!IsShowing)
+			IsHidden = false;
+			lock (Showing)
 			{
+				if (Showing.Contains(this))
+				{
+					return;
+				}
 				Showing.Add(this);
-				ContentView?.DispatchAttached(true);
 			}
+			ContentView?.DispatchAttached(true);
+		}
+
+		public void Hide()
+		{
+			IsHidden = true;
 		}
 
 		public void Dismiss()
 		{
-			if (Showing.Remove(this))
+			bool removed;
+			lock (Showing)
+			{
+				removed = Showing.Remove(this);
+			}
+			if (removed)
 			{
 				ContentView?.DispatchAttached(false);
 				DismissEvent?.Invoke(this, EventArgs.Empty);
@@ -55,6 +86,7 @@ namespace Android.App
 
 		public void Cancel()
 		{
+			CancelEvent?.Invoke(this, EventArgs.Empty);
 			Dismiss();
 		}
 	}
@@ -63,8 +95,9 @@ namespace Android.App
 	{
 		private readonly Dictionary<int, Button> m_buttons = new Dictionary<int, Button>();
 		private EventHandler<DialogClickEventArgs> m_onItemClick;
+		private EventHandler<DialogMultiChoiceClickEventArgs> m_onMultiChoice;
 
-		private AlertDialog(Context context) : base(context)
+		protected AlertDialog(Context context) : base(context)
 		{
 		}
 
@@ -79,6 +112,17 @@ namespace Android.App
 
 		public IListAdapter Adapter { get; private set; }
 
+		// The items of a plain, single- or multi-choice list, or null
+		public string[] Items { get; private set; }
+
+		// Which items are checked, for a single- or multi-choice list; null for others
+		public bool[] CheckedItems { get; private set; }
+
+		public bool IsMultiChoice
+		{
+			get { return m_onMultiChoice != null; }
+		}
+
 		// A button by DialogButtonType, or null when the dialog has none of that kind
 		public Button GetButton(int whichButton)
 		{
@@ -88,8 +132,33 @@ namespace Android.App
 		// As a tap on an item of the dialog's list
 		public void PickItem(int position)
 		{
+			if (m_onMultiChoice != null)
+			{
+				CheckedItems[position] = !CheckedItems[position];
+				m_onMultiChoice(this, new DialogMultiChoiceClickEventArgs(position, CheckedItems[position]));
+				return;
+			}
+			if (CheckedItems != null)
+			{
+				Array.Clear(CheckedItems, 0, CheckedItems.Length);
+				CheckedItems[position] = true;
+				m_onItemClick?.Invoke(this, new DialogClickEventArgs(position));
+				return;
+			}
 			m_onItemClick?.Invoke(this, new DialogClickEventArgs(position));
 			Dismiss();
+		}
+
+		// A button that runs its handler, then dismisses the dialog
+		internal void AddButton(int which, string text, EventHandler<DialogClickEventArgs> handler)
+		{
+			var view = new Button(Context) { Text = text };
+			view.Click += (sender, e) =>
+			{
+				handler?.Invoke(this, new DialogClickEventArgs(which));
+				Dismiss();
+			};
+			m_buttons[which] = view;
 		}
 
 		public class Builder : Java.Lang.Object
@@ -100,11 +169,20 @@ namespace Android.App
 			private string m_message;
 			private View m_view;
 			private IListAdapter m_adapter;
+			private string[] m_items;
+			private bool[] m_checked;
+			private bool m_cancelable = true;
 			private EventHandler<DialogClickEventArgs> m_onItemClick;
+			private EventHandler<DialogMultiChoiceClickEventArgs> m_onMultiChoice;
 
 			public Builder(Context context)
 			{
 				m_context = context;
+			}
+
+			public Context Context
+			{
+				get { return m_context; }
 			}
 
 			public Builder SetTitle(string title)
@@ -124,9 +202,25 @@ namespace Android.App
 				return this;
 			}
 
+			public Builder SetMessage(int messageId)
+			{
+				return SetMessage(m_context.Resources.GetString(messageId));
+			}
+
+			public Builder SetMessage(Java.Lang.ICharSequence message)
+			{
+				return SetMessage(message?.ToString());
+			}
+
 			public Builder SetView(View view)
 			{
 				m_view = view;
+				return this;
+			}
+
+			public Builder SetCancelable(bool cancelable)
+			{
+				m_cancelable = cancelable;
 				return this;
 			}
 
@@ -134,6 +228,39 @@ namespace Android.App
 			{
 				m_adapter = adapter;
 				m_onItemClick = handler;
+				return this;
+			}
+
+			public Builder SetItems(string[] items, EventHandler<DialogClickEventArgs> handler)
+			{
+				m_items = items;
+				m_onItemClick = handler;
+				return this;
+			}
+
+			public Builder SetItems(int itemsId, EventHandler<DialogClickEventArgs> handler)
+			{
+				return SetItems(m_context.Resources.GetStringArray(itemsId), handler);
+			}
+
+			public Builder SetSingleChoiceItems(string[] items, int checkedItem, EventHandler<DialogClickEventArgs> handler)
+			{
+				m_items = items;
+				m_checked = new bool[items.Length];
+				if (checkedItem >= 0 && checkedItem < items.Length)
+				{
+					m_checked[checkedItem] = true;
+				}
+				m_onItemClick = handler;
+				return this;
+			}
+
+			// The dialog keeps its own checks; the array given is not changed, as in Xamarin
+			public Builder SetMultiChoiceItems(string[] items, bool[] checkedItems, EventHandler<DialogMultiChoiceClickEventArgs> handler)
+			{
+				m_items = items;
+				m_checked = checkedItems == null ? new bool[items.Length] : (bool[])checkedItems.Clone();
+				m_onMultiChoice = handler;
 				return this;
 			}
 
@@ -159,18 +286,28 @@ namespace Android.App
 				return this;
 			}
 
+			public Builder SetNeutralButton(int textId, EventHandler<DialogClickEventArgs> handler)
+			{
+				return SetNeutralButton(m_context.Resources.GetString(textId), handler);
+			}
+
+			public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler)
+			{
+				m_buttons.Add(Tuple.Create((int)DialogButtonType.Neutral, text, handler));
+				return this;
+			}
+
 			public AlertDialog Create()
 			{
-				var dialog = new AlertDialog(m_context) { Title = m_title, Message = m_message, ContentView = m_view, Adapter = m_adapter, m_onItemClick = m_onItemClick };
+				var dialog = new AlertDialog(m_context)
+				{
+					Title = m_title, Message = m_message, ContentView = m_view, Adapter = m_adapter, Items = m_items, CheckedItems = m_checked,
+					m_onItemClick = m_onItemClick, m_onMultiChoice = m_onMultiChoice
+				};
+				dialog.SetCancelable(m_cancelable);
 				foreach (Tuple<int, string, EventHandler<DialogClickEventArgs>> button in m_buttons)
 				{
-					var view = new Button(m_context) { Text = button.Item2 };
-					view.Click += (sender, e) =>
-					{
-						button.Item3?.Invoke(dialog, new DialogClickEventArgs(button.Item1));
-						dialog.Dismiss();
-					};
-					dialog.m_buttons[button.Item1] = view;
+					dialog.AddButton(button.Item1, button.Item2, button.Item3);
 				}
 				return dialog;
 			}
@@ -180,6 +317,63 @@ namespace Android.App
 				AlertDialog dialog = Create();
 				dialog.Show();
 				return dialog;
+			}
+		}
+	}
+
+	// A date to pick, month counted from 0; OK sets it, Cancel leaves it
+	public class DatePickerDialog : AlertDialog
+	{
+		public DatePickerDialog(Context context, EventHandler<DateSetEventArgs> callBack, int year, int monthOfYear, int dayOfMonth) : this(context, 0, callBack, year, monthOfYear, dayOfMonth)
+		{
+		}
+
+		public DatePickerDialog(Context context, int theme, EventHandler<DateSetEventArgs> callBack, int year, int monthOfYear, int dayOfMonth) : base(context)
+		{
+			DatePicker = new DatePicker(context);
+			DatePicker.UpdateDate(year, monthOfYear, dayOfMonth);
+			ContentView = DatePicker;
+			DateSet += callBack;
+			AddButton((int)DialogButtonType.Positive, "OK", (sender, e) => DateSet?.Invoke(this, new DateSetEventArgs(DatePicker, DatePicker.Year, DatePicker.Month, DatePicker.DayOfMonth)));
+			AddButton((int)DialogButtonType.Negative, "Cancel", null);
+		}
+
+		public event EventHandler<DateSetEventArgs> DateSet;
+
+		public DatePicker DatePicker { get; }
+
+		public void UpdateDate(int year, int month, int dayOfMonth)
+		{
+			DatePicker.UpdateDate(year, month, dayOfMonth);
+		}
+
+		// As a person turning the picker
+		public void SetDate(DateTime date)
+		{
+			DatePicker.DateTime = date.Date;
+		}
+
+		public class DateSetEventArgs : EventArgs
+		{
+			public DateSetEventArgs(DatePicker view, int year, int monthOfYear, int dayOfMonth)
+			{
+				View = view;
+				Year = year;
+				MonthOfYear = monthOfYear;
+				DayOfMonth = dayOfMonth;
+			}
+
+			public DatePicker View { get; }
+
+			public int Year { get; }
+
+			public int MonthOfYear { get; }
+
+			public int DayOfMonth { get; }
+
+			public DateTime Date
+			{
+				get { return new DateTime(Year, MonthOfYear + 1, DayOfMonth); }
 			}
 		}
 	}

@@ -1,5 +1,9 @@
-// Stand-in for Android.Content.Context of Mono.Android: the host's context, here holding the
-// merged resources of every part.
+// Stand-in for Android.Content.Context and ContentResolver of Mono.Android: the host's context,
+// here holding the merged resources of every part, its theme, its system services (layout
+// inflater, window manager, keyboard) and its storage: the app's external files are under
+// $HOME/Android/data/<package>/files, its shared preferences under $HOME/.dorvemex-prefs.
+using System;
+using System.IO;
 using System.Reflection;
 using Android.Content.Res;
 using Android.Util;
@@ -11,6 +15,7 @@ namespace Android.Content
 	{
 		public const string LayoutInflaterService = "layout_inflater";
 		public const string WindowService = "window";
+		public const string InputMethodService = "input_method";
 
 		protected Context()
 		{
@@ -18,19 +23,61 @@ namespace Android.Content
 
 		public virtual Resources Resources { get; } = new Resources();
 
-		// The application's package is named after the program that runs it
+		private static string s_package;
+
+		// The package its manifest (Properties/AndroidManifest.xml beside the program) names, else
+		// the program's name
 		public virtual string PackageName
 		{
-			get { return Assembly.GetEntryAssembly()?.GetName().Name.ToLowerInvariant(); }
+			get
+			{
+				if (s_package == null)
+				{
+					string manifest = Path.Combine(AppContext.BaseDirectory, "Properties", "AndroidManifest.xml");
+					string package = null;
+					if (File.Exists(manifest))
+					{
+						var document = new System.Xml.XmlDocument();
+						document.Load(manifest);
+						package = document.DocumentElement.GetAttribute("package");
+					}
+					s_package = string.IsNullOrEmpty(package) ? Assembly.GetEntryAssembly()?.GetName().Name.ToLowerInvariant() ?? "app" : package;
+				}
+				return s_package;
+			}
+		}
+
+		// The application's own context
+		public virtual Context ApplicationContext
+		{
+			get { return Android.App.Application.Context; }
 		}
 
 		// No content provider is installed here, so every query answers null as Android does for
 		// an unknown authority
 		public ContentResolver ContentResolver { get; } = new ContentResolver();
 
+		// The style set by SetTheme, 0 for the default
+		internal int ThemeResId { get; private set; }
+
+		public Resources.Theme Theme
+		{
+			get { return new Resources.Theme(ThemeResId); }
+		}
+
+		public virtual void SetTheme(int resid)
+		{
+			ThemeResId = resid;
+		}
+
 		public string GetString(int resId)
 		{
 			return Resources.GetString(resId);
+		}
+
+		public string GetString(int resId, params Java.Lang.Object[] formatArgs)
+		{
+			return Resources.GetString(resId, formatArgs);
 		}
 
 		public virtual Java.Lang.Object GetSystemService(string name)
@@ -41,9 +88,29 @@ namespace Android.Content
 					return new LayoutInflater(this);
 				case WindowService:
 					return new WindowManager();
+				case InputMethodService:
+					return Android.Views.InputMethods.InputMethodManager.Instance;
 				default:
 					return null;
 			}
+		}
+
+		// The app's folder of that type on the external storage, made when missing
+		public Java.IO.File GetExternalFilesDir(string type)
+		{
+			string folder = Path.Combine(Android.OS.Environment.ExternalStorageDirectory.Path, "Android", "data", PackageName ?? "app", "files", type ?? "");
+			Directory.CreateDirectory(folder);
+			return new Java.IO.File(folder);
+		}
+
+		public ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode)
+		{
+			return SharedPreferences.Get(name);
+		}
+
+		public virtual void StartActivity(Intent intent)
+		{
+			Android.App.Instrumentation.Instance.Launch(intent, null, -1);
 		}
 
 		// The values of the framework attributes asked for, read from the attribute set
@@ -62,6 +129,11 @@ namespace Android.Content
 			}
 			return new TypedArray(values);
 		}
+	}
+
+	public enum FileCreationMode
+	{
+		Private = 0
 	}
 
 	public class ContentResolver

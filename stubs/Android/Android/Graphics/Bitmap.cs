@@ -45,6 +45,14 @@ namespace Android.Graphics
 			}
 		}
 
+		// A new bitmap of that size, all transparent black
+		public static Bitmap CreateBitmap(int width, int height, Config config)
+		{
+			var pixels = new SKBitmap(width, height);
+			pixels.Erase(SKColors.Transparent);
+			return new Bitmap(pixels);
+		}
+
 		// The part x,y,width,height of source, transformed by m; the new bitmap holds the whole
 		// transformed part, as on Android
 		public static Bitmap CreateBitmap(Bitmap source, int x, int y, int width, int height, Matrix m, bool filter)
@@ -74,6 +82,7 @@ namespace Android.Graphics
 		public sealed class Config
 		{
 			public static readonly Config Argb8888 = new Config();
+			public static readonly Config Rgb565 = new Config();
 
 			private Config()
 			{

@@ -64,6 +64,11 @@ namespace Android.Text
 			Replace(0, 0, text);
 		}
 
+		public SpannableStringBuilder(string text)
+		{
+			Replace(0, 0, text);
+		}
+
 		// The text view that watches this text for changes
 		internal TextView Watcher { get; set; }
 
@@ -260,6 +265,33 @@ namespace Android.Text
 			public int Start;
 			public int End;
 			public int Flags;
+		}
+	}
+
+	// Changes what an edit puts into a text view: returns the text to use, or null to keep it
+	public interface IInputFilter
+	{
+		ICharSequence FilterFormatted(ICharSequence source, int start, int end, ISpanned dest, int dstart, int dend);
+	}
+
+	// Keeps a text to at most Max characters
+	public class InputFilterLengthFilter : Java.Lang.Object, IInputFilter
+	{
+		public InputFilterLengthFilter(int max)
+		{
+			Max = max;
+		}
+
+		public int Max { get; }
+
+		public ICharSequence FilterFormatted(ICharSequence source, int start, int end, ISpanned dest, int dstart, int dend)
+		{
+			int keep = Max - (dest.Length() - (dend - dstart));
+			if (keep >= end - start)
+			{
+				return null;
+			}
+			return new SpannableStringBuilder(source.ToString().Substring(start, Math.Max(0, keep)));
 		}
 	}
 

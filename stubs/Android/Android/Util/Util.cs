@@ -1,4 +1,5 @@
-// Stand-in for Android.Util.IAttributeSet, DisplayMetrics and ComplexUnitType of Mono.Android.
+// Stand-in for Android.Util.IAttributeSet, DisplayMetrics, TypedValue and ComplexUnitType of
+// Mono.Android.
 using System.Xml;
 
 namespace Android.Util
@@ -28,11 +29,46 @@ namespace Android.Util
 	{
 		public float Density { get; set; }
 
+		public float ScaledDensity
+		{
+			get { return Density; }
+		}
+
+		public DisplayMetricsDensity DensityDpi
+		{
+			get { return (DisplayMetricsDensity)(int)(Density * 160); }
+		}
+
 		public int WidthPixels { get; set; }
+
+		public int HeightPixels { get; set; }
+	}
+
+	public enum DisplayMetricsDensity
+	{
+		Medium = 160,
+		High = 240,
+		Xhigh = 320,
+		Xxhigh = 480
 	}
 
 	public enum ComplexUnitType
 	{
+		Px = 0,
+		Dip = 1,
 		Sp = 2
+	}
+
+	// A resolved resource value: Data holds a colour as ARGB
+	public class TypedValue : Java.Lang.Object
+	{
+		public int Data { get; set; }
+
+		public int ResourceId { get; set; }
+
+		public static float ApplyDimension(ComplexUnitType unit, float value, DisplayMetrics metrics)
+		{
+			return unit == ComplexUnitType.Px ? value : value * metrics.Density;
+		}
 	}
 }

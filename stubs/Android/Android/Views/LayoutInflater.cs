@@ -38,9 +38,13 @@ namespace Android.Views
 		// The layout's root view, or root itself when the layout was added to it
 		public View Inflate(int resource, ViewGroup root, bool attachToRoot)
 		{
-			var document = new XmlDocument();
-			document.Load(Resources.FindFile("layout", resource));
-			View view = CreateViewTree(document.DocumentElement, root);
+			View view = FrameworkLayout(resource, root);
+			if (view == null)
+			{
+				var document = new XmlDocument();
+				document.Load(Resources.FindFile("layout", resource));
+				view = CreateViewTree(document.DocumentElement, root);
+			}
 			if (root != null && attachToRoot)
 			{
 				root.AddView(view);
@@ -83,6 +87,41 @@ namespace Android.Views
 			return view;
 		}
 
+		// The framework's list-item layouts: one TextView, or two in a vertical layout
+		private View FrameworkLayout(int resource, ViewGroup parent)
+		{
+			View view;
+			switch (resource)
+			{
+				case Android.Resource.Layout.SimpleListItem2:
+				case Android.Resource.Layout.SimpleExpandableListItem2:
+					var layout = new Android.Widget.LinearLayout(m_context) { Orientation = Android.Widget.Orientation.Vertical };
+					layout.AddView(new Android.Widget.TextView(m_context) { Id = Android.Resource.Id.Text1 });
+					layout.AddView(new Android.Widget.TextView(m_context) { Id = Android.Resource.Id.Text2 });
+					view = layout;
+					break;
+				case Android.Resource.Layout.SimpleListItem1:
+				case Android.Resource.Layout.SimpleExpandableListItem1:
+				case Android.Resource.Layout.SimpleSpinnerItem:
+				case Android.Resource.Layout.SimpleSpinnerDropDownItem:
+				case Android.Resource.Layout.SimpleDropDownItem1Line:
+				case Android.Resource.Layout.SimpleDropDownHighlightItem:
+					view = new Android.Widget.TextView(m_context) { Id = Android.Resource.Id.Text1 };
+					break;
+				case Android.Resource.Layout.SimpleListItemSingleChoice:
+				case Android.Resource.Layout.SimpleListItemMultipleChoice:
+					view = new Android.Widget.CheckBox(m_context) { Id = Android.Resource.Id.Text1 };
+					break;
+				default:
+					return null;
+			}
+			if (parent != null)
+			{
+				view.LayoutParameters = parent.NewLayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
+			}
+			return view;
+		}
+
 		// match_parent, wrap_content, or a size in px, dp or sp
 		private int Dimension(XmlElement element, string name)
 		{
@@ -106,13 +145,27 @@ namespace Android.Views
 			{
 				string[] names = name.Contains('.') ? new[] { name } : new[] { "Android.Widget." + name, "Android.Views." + name };
 				Type type = names.Select(n => typeof(View).Assembly.GetType(n)).FirstOrDefault(t => t != null)
-					?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
+					?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null)
+					?? PartAssembly(name)?.GetType(name);
 				if (type == null || !typeof(View).IsAssignableFrom(type))
 				{
 					throw new InvalidOperationException("Error inflating class " + name + ": no such view class");
 				}
 				return type;
 			});
+		}
+
+		// A part not loaded yet, named as its namespace (CustomUIElements.StorageIndicator)
+		private static System.Reflection.Assembly PartAssembly(string name)
+		{
+			try
+			{
+				return name.Contains('.') ? System.Reflection.Assembly.Load(name.Substring(0, name.LastIndexOf('.'))) : null;
+			}
+			catch (System.IO.IOException)
+			{
+				return null;
+			}
 		}
 
 		public interface IFactory

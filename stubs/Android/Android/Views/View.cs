@@ -1,11 +1,14 @@
 // Stand-in for Android.Views.View and ViewGroup of Mono.Android: views keep their state (id, tag,
-// visibility, enabled, layout params, children), raise their events, and are measured and
-// attached as on the device. Drawing is a renderer's job: nothing is drawn here.
+// visibility, enabled, background, focus, scroll, layout params, children), raise their events,
+// and are measured and attached as on the device. Drawing is a renderer's job: nothing is drawn
+// here. Focus is the window's: a view that takes it is its window's CurrentFocus.
 using System;
 using System.Collections.Generic;
 using Android.Content;
 using Android.Content.Res;
 using Android.Graphics;
+using Android.Graphics.Drawables;
+using Android.OS;
 using Android.Runtime;
 using Android.Util;
 using Android.Views.Animations;
@@ -17,8 +20,11 @@ namespace Android.Views
 		public const int NoId = -1;
 
 		private IOnClickListener m_clickListener;
+		private IOnLongClickListener m_longClickListener;
 		private EventHandler m_click;
 		private bool m_attached;
+		private int m_scrollX;
+		private int m_scrollY;
 
 		public View(Context context)
 		{
@@ -34,6 +40,25 @@ namespace Android.Views
 			string visibility = attrs?.GetAttributeValue(LayoutInflater.AndroidNamespace, "visibility");
 			Visibility = visibility == "gone" ? ViewStates.Gone : visibility == "invisible" ? ViewStates.Invisible : ViewStates.Visible;
 			Enabled = attrs?.GetAttributeValue(LayoutInflater.AndroidNamespace, "enabled") != "false";
+			Clickable = attrs?.GetAttributeValue(LayoutInflater.AndroidNamespace, "clickable") == "true";
+			Focusable = attrs?.GetAttributeValue(LayoutInflater.AndroidNamespace, "focusable") == "true";
+			Background = DrawableAttribute(attrs, "background");
+		}
+
+		// A colour (#RRGGBB, @color/name) or a drawable (@drawable/name) named by an attribute
+		internal Drawable DrawableAttribute(IAttributeSet attrs, string name)
+		{
+			string value = attrs?.GetAttributeValue(LayoutInflater.AndroidNamespace, name);
+			if (value == null)
+			{
+				return null;
+			}
+			if (value.StartsWith("@drawable/") || value.StartsWith("@mipmap/"))
+			{
+				return Drawable.FromResource(Resources, ResourceIdManager.GetId(value.StartsWith("@drawable/") ? "drawable" : "mipmap", value.Substring(value.IndexOf('/') + 1)));
+			}
+			Color? color = Resources.ParseColorValue(value);
+			return color == null ? null : new ColorDrawable(color.Value);
 		}
 
 		// A peer of a Java view that does not exist here: it starts with no context
@@ -60,9 +85,95 @@ namespace Android.Views
 
 		public bool Focusable { get; set; }
 
+		public bool FocusableInTouchMode { get; set; }
+
+		public bool LongClickable { get; set; }
+
+		public bool Selected { get; set; }
+
+		public Drawable Background { get; set; }
+
 		public ViewGroup.LayoutParams LayoutParameters { get; set; }
 
-		internal ViewGroup Parent { get; set; }
+		internal ViewGroup ParentView { get; set; }
+
+		// The group that holds it, or null
+		public IViewParent Parent
+		{
+			get { return ParentView; }
+		}
+
+		// The top of the tree this view is in
+		public View RootView
+		{
+			get
+			{
+				View view = this;
+				while (view.ParentView != null)
+				{
+					view = view.ParentView;
+				}
+				return view;
+			}
+		}
+
+		// The window of the tree this view is in, null while it is in none
+		internal Window Window
+		{
+			get { return (RootView as Window.Decor)?.Window; }
+		}
+
+		public IBinder WindowToken
+		{
+			get { return m_attached ? Window : null; }
+		}
+
+		// Visible, as every view above it, in a window
+		public bool IsShown
+		{
+			get
+			{
+				for (View view = this; view != null; view = view.ParentView)
+				{
+					if (view.Visibility != ViewStates.Visible)
+					{
+						return false;
+					}
+				}
+				return m_attached;
+			}
+		}
+
+		public bool IsFocused
+		{
+			get { return Window != null && Window.CurrentFocus == this; }
+		}
+
+		public bool HasFocus
+		{
+			get
+			{
+				View focus = Window?.CurrentFocus;
+				for (View view = focus; view != null; view = view.ParentView)
+				{
+					if (view == this)
+					{
+						return true;
+					}
+				}
+				return false;
+			}
+		}
+
+		public int ScrollX
+		{
+			get { return m_scrollX; }
+		}
+
+		public int ScrollY
+		{
+			get { return m_scrollY; }
+		}
 
 		// No layout pass runs here, so every view stays at 0,0 with no size
 		public int Left { get; }
@@ -107,6 +218,18 @@ namespace Android.Views
 			remove { m_click -= value; }
 		}
 
+		public event EventHandler<LongClickEventArgs> LongClick
+		{
+			add
+			{
+				m_longClick += value;
+				LongClickable = true;
+			}
+			remove { m_longClick -= value; }
+		}
+
+		private EventHandler<LongClickEventArgs> m_longClick;
+
 		public event EventHandler<TouchEventArgs> Touch;
 
 		public event EventHandler<KeyEventArgs> KeyPress;
@@ -126,6 +249,103 @@ namespace Android.Views
 			m_clickListener?.OnClick(this);
 			m_click?.Invoke(this, EventArgs.Empty);
 			return handled;
+		}
+
+		public void SetOnLongClickListener(IOnLongClickListener listener)
+		{
+			m_longClickListener = listener;
+			LongClickable = true;
+		}
+
+		// The listener first, then the LongClick handlers while none has handled it
+		public bool PerformLongClick()
+		{
+			bool handled = m_longClickListener != null && m_longClickListener.OnLongClick(this);
+			if (!handled && m_longClick != null)
+			{
+				var args = new LongClickEventArgs(true);
+				m_longClick(this, args);
+				handled = args.Handled;
+			}
+			return handled;
+		}
+
+		public void SetBackgroundColor(Color color)
+		{
+			Background = new ColorDrawable(color);
+		}
+
+		public void SetBackgroundResource(int resid)
+		{
+			Background = resid == 0 ? null : Drawable.FromResource(Resources, resid);
+		}
+
+		// Takes the window's focus when it can be focused and is in a window
+		public bool RequestFocus()
+		{
+			Window window = Window;
+			if (!(Focusable || FocusableInTouchMode) || !IsShown || !Enabled || window == null)
+			{
+				return false;
+			}
+			window.SetFocus(this);
+			return true;
+		}
+
+		public void ClearFocus()
+		{
+			if (HasFocus)
+			{
+				Window.SetFocus(null);
+			}
+		}
+
+		internal void DispatchFocusChanged(bool hasFocus)
+		{
+			OnFocusChanged(hasFocus);
+			FocusChange?.Invoke(this, new FocusChangeEventArgs(hasFocus));
+		}
+
+		protected virtual void OnFocusChanged(bool gainFocus)
+		{
+		}
+
+		public void ScrollTo(int x, int y)
+		{
+			if (x != m_scrollX || y != m_scrollY)
+			{
+				int oldX = m_scrollX;
+				int oldY = m_scrollY;
+				m_scrollX = x;
+				m_scrollY = y;
+				OnScrollChanged(x, y, oldX, oldY);
+			}
+		}
+
+		public void ScrollBy(int x, int y)
+		{
+			ScrollTo(m_scrollX + x, m_scrollY + y);
+		}
+
+		protected virtual void OnScrollChanged(int l, int t, int oldl, int oldt)
+		{
+		}
+
+		// Runs on the UI thread later
+		public bool Post(Action action)
+		{
+			return PostDelayed(action, 0);
+		}
+
+		public bool PostDelayed(Action action, long delayMillis)
+		{
+			Looper.MainLooper.Post(action, delayMillis, this);
+			return true;
+		}
+
+		public T FindViewById<T>(int id) where T : View
+		{
+			return FindViewById(id).JavaCast<T>();
 		}
 
 		// A touch as the window delivers it: the Touch handlers first, then OnTouchEvent
@@ -240,7 +460,7 @@ namespace Android.Views
 		{
 			location[0] = 0;
 			location[1] = 0;
-			for (View view = this; view != null; view = view.Parent)
+			for (View view = this; view != null; view = view.ParentView)
 			{
 				location[0] += view.Left;
 				location[1] += view.Top;
@@ -285,6 +505,21 @@ namespace Android.Views
 		public interface IOnClickListener
 		{
 			void OnClick(View v);
+		}
+
+		public interface IOnLongClickListener
+		{
+			bool OnLongClick(View v);
+		}
+
+		public class LongClickEventArgs : EventArgs
+		{
+			public LongClickEventArgs(bool handled)
+			{
+				Handled = handled;
+			}
+
+			public bool Handled { get; set; }
 		}
 
 		public static class MeasureSpec
@@ -347,7 +582,11 @@ namespace Android.Views
 		}
 	}
 
-	public abstract class ViewGroup : View
+	public interface IViewParent
+	{
+	}
+
+	public abstract class ViewGroup : View, IViewParent
 	{
 		private readonly List<View> m_children = new List<View>();
 
@@ -385,7 +624,7 @@ namespace Android.Views
 		// At an index from 0 to ChildCount, or -1 for the end
 		public void AddView(View child, int index)
 		{
-			if (child.Parent != null)
+			if (child.ParentView != null)
 			{
 				throw new InvalidOperationException("The specified child already has a parent. You must call removeView() on the child's parent first.");
 			}
@@ -395,18 +634,61 @@ namespace Android.Views
 			}
 			child.LayoutParameters ??= NewLayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
 			m_children.Insert(index < 0 ? m_children.Count : index, child);
-			child.Parent = this;
+			child.ParentView = this;
 			child.DispatchAttached(IsAttached);
+			OnChildAdded(child);
+		}
+
+		internal virtual void OnChildAdded(View child)
+		{
+		}
+
+		public void AddView(View child, ViewGroup.LayoutParams @params)
+		{
+			AddView(child, -1, @params);
+		}
+
+		public void AddView(View child, int index, ViewGroup.LayoutParams @params)
+		{
+			child.LayoutParameters = @params;
+			AddView(child, index);
+		}
+
+		public int IndexOfChild(View child)
+		{
+			return m_children.IndexOf(child);
+		}
+
+		public void RemoveView(View view)
+		{
+			int index = m_children.IndexOf(view);
+			if (index >= 0)
+			{
+				RemoveViewAt(index);
+			}
+		}
+
+		public void RemoveViewAt(int index)
+		{
+			View child = m_children[index];
+			child.ClearFocus();
+			m_children.RemoveAt(index);
+			child.ParentView = null;
+			child.DispatchAttached(false);
 		}
 
 		public void RemoveAllViews()
 		{
-			foreach (View child in m_children)
+			while (m_children.Count > 0)
 			{
-				child.Parent = null;
-				child.DispatchAttached(false);
+				RemoveViewAt(m_children.Count - 1);
 			}
-			m_children.Clear();
+		}
+
+		// Without a new layout pass, which changes nothing here
+		public void RemoveAllViewsInLayout()
+		{
+			RemoveAllViews();
 		}
 
 		public override View FindViewById(int id)
@@ -437,6 +719,7 @@ namespace Android.Views
 		public class LayoutParams : Java.Lang.Object
 		{
 			public const int MatchParent = -1;
+			public const int FillParent = -1;
 			public const int WrapContent = -2;
 
 			public LayoutParams(int width, int height)
@@ -457,6 +740,20 @@ namespace Android.Views
 			}
 
 			public int LeftMargin { get; set; }
+
+			public int TopMargin { get; set; }
+
+			public int RightMargin { get; set; }
+
+			public int BottomMargin { get; set; }
+
+			public void SetMargins(int left, int top, int right, int bottom)
+			{
+				LeftMargin = left;
+				TopMargin = top;
+				RightMargin = right;
+				BottomMargin = bottom;
+			}
 		}
 	}
 

@@ -54,7 +54,10 @@ namespace Android.Widget
 
 		public PopupWindow(Context context)
 		{
+			Context = context;
 		}
+
+		internal Context Context { get; }
 
 		public View ContentView { get; set; }
 

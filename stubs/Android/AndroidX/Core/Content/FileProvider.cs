@@ -26,7 +26,7 @@ namespace AndroidX.Core.Content.Resources
 		public static Drawable GetDrawable(Res res, int id, Res.Theme theme)
 		{
 			Res.FindFile("drawable", id);
-			return new Drawable(-1, -1);
+			return Drawable.FromResource(res, id);
 		}
 	}
 }
