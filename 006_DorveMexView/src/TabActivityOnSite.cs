@@ -280,8 +280,8 @@ namespace DorveMexView
 		}
 
 		/// <summary>
-		/// The tab order must match the slots that HandleTabSelected expects: slot 0 is the site
-		/// characteristics title and slot 6 is key info.
+		/// The tab order must match the slots that HandleTabSelected expects: slot 0 is the key
+		/// info title and slot 6 is comments.
 		/// </summary>
 		private void InitialiseTabs()
 		{
@@ -301,13 +301,13 @@ namespace DorveMexView
 			View viewContainer = FindViewById(Resource.Id.tabContainer);
 			m_viewpager = viewContainer.JavaCast<ViewPager>();
 
+			InitTab(Resource.String.tab_keyinfo);
 			InitTab(Resource.String.tab_sitecharacteristics);
 			InitTab(Resource.String.tab_tables);
 			InitTab(Resource.String.tab_controls);
 			InitTab(Resource.String.tab_observations);
 			InitTab(Resource.String.tab_images);
 			InitTab(Resource.String.tab_comments);
-			InitTab(Resource.String.tab_keyinfo);
 
 			// These indices must follow the adapter layout at 3 + n and 4 + n. The observations
 			// fragment is registered as a filter observer of the controls fragment, and so is this
@@ -389,7 +389,11 @@ namespace DorveMexView
 			// Since we have defined a unique number of elements (atm) unlike previously.
 			// Assign to currentItem position appropriately given what was selected in the NavTab.
 			// Any index >=3 would now have the dataTable displacement applied to it
-			if (ActionBar.SelectedNavigationIndex < 3)
+			if (ActionBar.SelectedNavigationIndex == 2 && m_viewpager.CurrentItem > 2 && m_viewpager.CurrentItem <= 2 + mNumberOfDataTables)
+			{
+				// A swipe back onto a data table page selects the tables tab, which stays on that page
+			}
+			else if (ActionBar.SelectedNavigationIndex < 3)
 			{
 				m_viewpager.CurrentItem = ActionBar.SelectedNavigationIndex;
 			}
