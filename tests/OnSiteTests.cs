@@ -314,7 +314,10 @@ namespace Tests
 			Press((int)DialogButtonType.Positive);
 			Tap(added.GetChildAt(4));
 
-			// The first row deleted
+			// The first row deleted; a tick given up by leaving delete mode deletes nothing
+			Tap(tenants.View.FindViewById(Resource.Id.button_deleteMode));
+			Tap(((ViewGroup)table.GetChildAt(3)).GetChildAt(5));
+			Tap(tenants.View.FindViewById(Resource.Id.button_deleteMode));
 			Tap(tenants.View.FindViewById(Resource.Id.button_deleteMode));
 			Tap(((ViewGroup)table.GetChildAt(1)).GetChildAt(5));
 			Tap(tenants.View.FindViewById(Resource.Id.datatables_submitDelete));

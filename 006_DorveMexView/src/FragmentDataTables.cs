@@ -117,6 +117,9 @@ namespace DorveMexView
         public async Task<bool> SetDeleteMode(bool inDeleteMode)
         {
             mDeleteMode = inDeleteMode;
+            // The redrawn rows have no ticks, so no row stays picked
+            mWebRowsToDelete.Clear();
+            mNewRowsToDelete.Clear();
 
             mDeleteModeButton.Clickable = false;
             mAddRowButton.Clickable = false;

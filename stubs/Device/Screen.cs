@@ -261,6 +261,8 @@ namespace Device
 			{
 				EditText inner = Visible(html).OfType<EditText>().FirstOrDefault();
 				Line(text, depth, view, name, "EditTextHtml " + Quote(inner?.Text) + (inner != null && inner.Text.Length == 0 && inner.Hint != null ? " (hint: " + inner.Hint + ")" : "") + Disabled(inner ?? view));
+				// Its sentence buttons, such as saving the text as a stock sentence
+				Visible(html).OfType<Button>().Where(b => !(b is CompoundButton) && b.Text.Length > 0).ToList().ForEach(b => Line(text, depth + 1, b, NameOf(b), "Button " + Quote(b.Text) + Disabled(b)));
 				return;
 			}
 			if (name == null && view.Clickable && view is ViewGroup tile && !(view.Parent is AdapterView))
@@ -294,7 +296,7 @@ namespace Device
 				case Button button:
 					return type + " " + Quote(button.Text) + Disabled(view);
 				case TextView label:
-					return name != null || label.Text.Length > 0 ? type + " " + Quote(label.Text) + (view.Clickable ? " (tap)" : "") + Disabled(view) : null;
+					return name != null || label.Text.Length > 0 || view.Clickable ? type + " " + Quote(label.Text) + (label.Text.Length == 0 && label.Hint != null ? " (hint: " + label.Hint + ")" : "") + (view.Clickable ? " (tap)" : "") + Disabled(view) : null;
 				case ImageView image:
 					return name != null || view.Clickable ? type + " [" + (image.Drawable?.ToString() ?? "no picture") + "]" + (view.Clickable ? " (tap)" : "") + Disabled(view) : null;
 				case ProgressBar progress:
