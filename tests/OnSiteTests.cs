@@ -24,7 +24,7 @@ namespace Tests
 	public class OnSiteTests
 	{
 		// Report fields of assessment 101 (stubs/Server/Data/site.xml)
-		const int STOREYS = 901, CONSTRUCTION = 902, DESCRIPTION = 903, HAS_LIFT = 904, LIFT_INSPECTION = 905, SLEEPING = 906;
+		const int STOREYS = 901, CONSTRUCTION = 902, DESCRIPTION = 903, HAS_LIFT = 904, LIFT_INSPECTION = 905, SLEEPING = 906, FIRE_SYSTEMS = 907;
 
 		static string Str(int id)
 		{
@@ -145,11 +145,15 @@ namespace Tests
 			Assert.Equal("Harbour View Offices", page.FindViewById<TextView>(Resource.Id.tvKeyInfoPropertyName).Text);
 			Assert.StartsWith("12 Quay Street\nCastlefield\nManchester", page.FindViewById<TextView>(Resource.Id.tvKeyInfoAddress).Text);
 			Assert.Contains("Northgate Estates", page.FindViewById<TextView>(Resource.Id.tvKeyInfoClient).Text);
-			Assert.Matches(@"^\(\d+/\d+\)$", page.FindViewById<TextView>(Resource.Id.tvKeyInfoControlProgress).Text);
+			Assert.Contains("sam.hughes@northgate.example", page.FindViewById<TextView>(Resource.Id.tvKeyInfoEmployees).Text);
+			// One of the three controls included is verified
+			Assert.Equal("(1/3)", page.FindViewById<TextView>(Resource.Id.tvKeyInfoControlProgress).Text);
+			// The client's logo, made from its downloaded picture
+			Assert.Equal(300, page.FindViewById<ImageView>(Resource.Id.ivKeyInfoLogo).Drawable.IntrinsicWidth);
 
 			Tap(page.FindViewById(Resource.Id.ivPropertyPhotoCamera));
 			App.Host.AnswerCamera(Picture("front.jpg", SKColors.SteelBlue));
-			App.Host.WaitForIdleSync();
+			App.Until(() => DatabaseInterface.GetAssessmentById(101).PropertyPhotoFilePath?.EndsWith(".jpg") == true);
 			Assessment assessment = DatabaseInterface.GetAssessmentById(101);
 			Assert.StartsWith(DatabaseInterface.GetFileRoot(101), assessment.PropertyPhotoFilePath);
 			Assert.True(File.Exists(assessment.PropertyPhotoFilePath));
@@ -157,13 +161,14 @@ namespace Tests
 
 			Tap(page.FindViewById(Resource.Id.ivPropertyPhotoGallery));
 			App.Host.AnswerGallery(Picture("side.png", SKColors.OliveDrab));
-			App.Host.WaitForIdleSync();
+			App.Until(() => DatabaseInterface.GetAssessmentById(101).PropertyPhotoFilePath.EndsWith("side.png"));
 			assessment = DatabaseInterface.GetAssessmentById(101);
-			Assert.EndsWith("side.png", assessment.PropertyPhotoFilePath);
+			Assert.StartsWith(DatabaseInterface.GetFileRoot(101), assessment.PropertyPhotoFilePath);
 			Assert.True(File.Exists(assessment.PropertyPhotoFilePath));
 			Assert.Equal(assessment.PropertyPhotoId, (await DatabaseInterface.Database.Table<AssessmentFile>().ToListAsync()).Single(f => f.FilePath == assessment.PropertyPhotoFilePath).Id);
 		}
-			[Fact]
+
+		[Fact]
 		public async Task SiteAnswersOfEachTypeShowTheirChildrenAndAreKept()
 		{
 			Activity onSite = await App.OpenOnSiteAsync();
@@ -190,6 +195,11 @@ namespace Tests
 			Do(() => ((DatePickerDialog)TopDialog()).SetDate(new DateTime(2026, 2, 3)));
 			Press((int)DialogButtonType.Positive);
 			Tap(page.FindViewById(SLEEPING));
+			// Options follow "-" by name: Emergency lighting (3), Smoke ventilation (2), Sprinklers (1)
+			Tap(page.FindViewById(FIRE_SYSTEMS));
+			Do(() => TopDialog().PickItem(1));
+			Do(() => TopDialog().PickItem(3));
+			Press((int)DialogButtonType.Positive);
 
 			page = SiteCharacteristics(Reopen());
 			Assert.Equal("6", page.FindViewById<EditText>(STOREYS).Text);
@@ -199,8 +209,9 @@ namespace Tests
 			Assert.Equal("03/02/2026", page.FindViewById<TextView>(LIFT_INSPECTION).Text);
 			Assert.Equal(ViewStates.Visible, ((View)page.FindViewById(LIFT_INSPECTION).Parent).Visibility);
 			Assert.True(page.FindViewById<CheckBox>(SLEEPING).Checked);
+			Assert.Equal("Emergency lighting; Sprinklers", page.FindViewById<Button>(FIRE_SYSTEMS).Text);
 			var data = (await DatabaseInterface.Database.Table<ReportData>().ToListAsync()).Where(d => d.AssessmentId == 101).ToDictionary(d => d.Field, d => d.Value);
-			Assert.Equal(("6", "2", "2026-02-03 00:00:00", "1"), (data["storeys"], data["construction"], data["lift_inspection_date"], data["sleeping"]));
+			Assert.Equal(("6", "2", "2026-02-03 00:00:00", "1", "3,1"), (data["storeys"], data["construction"], data["lift_inspection_date"], data["sleeping"], data["fire_systems"]));
 		}
 
 		// Presses Update and confirms it; returns the result dialog's message
@@ -249,8 +260,10 @@ namespace Tests
 			Do(() => description.FindViewById<EditText>(CustomUIElements.Resource.Id.etText).Text = "The roof is reached by a locked hatch.");
 
 			Tap(description.FindViewById(CustomUIElements.Resource.Id.btnAddStockSentence));
+			App.Until(() => App.Toasted(Resource.String.stock_sentence_save));
 			Assert.True(App.Toasted(Resource.String.stock_sentence_save));
 			Tap(description.FindViewById(CustomUIElements.Resource.Id.btnAddStockSentence));
+			App.Until(() => App.Toasted(Resource.String.duplicate_stock_sentence));
 			Assert.True(App.Toasted(Resource.String.duplicate_stock_sentence));
 			var saved = (await DatabaseInterface.Database.Table<SiteInfoStockSentence>().ToListAsync()).Where(s => s.DetailHtml.Contains("locked hatch"));
 			Assert.Equal(DESCRIPTION, Assert.Single(saved).ReportFieldId);
