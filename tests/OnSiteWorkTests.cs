@@ -223,6 +223,8 @@ namespace Tests
 			Assert.Same(onSite, App.Host.CurrentActivity);
 			var list = Find<ListView>(Resource.Id.lstControls);
 			Until(() => list.Adapter.Count == 4);
+			// Each row shows its own text, parsed one at a time
+			Until(() => App.Texts(list).Count(t => t == "Roof access hatches are kept locked." || t == "The fire alarm is tested weekly and each test is recorded.") == 2);
 			ReportControl custom = DatabaseInterface.Database.Table<ReportControl>().Where(c => c.Custom && c.AssessmentId == 101).FirstAsync().Result;
 			Assert.Equal("<p>Roof access hatches are kept locked.</p>", custom.DetailHtml);
 			Assert.Equal(1, DatabaseInterface.Database.Table<ControlMapping>().Where(m => m.ReportControlId == custom.Id).CountAsync().Result);

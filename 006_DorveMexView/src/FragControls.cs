@@ -375,11 +375,12 @@ namespace DorveMexView
             OnIconClickListener verifylistener = null;
             OnIconClickListener goToObservations = null;
 
-            // The HTML is parsed and the listeners are built off the UI thread. The lambda has no
-            // await, so all four locals are assigned before the continuation runs.
+            // HtmlText keeps static parse state, so the HTML is parsed here on the UI thread; the
+            // listeners are built off it. The lambda has no await, so all three locals are
+            // assigned before the continuation runs.
+            sd = HtmlText.FromHtml(control.DetailHtml);
             Task.Factory.StartNew(async () =>
             {
-                sd = HtmlText.FromHtml(control.DetailHtml);
                 includelistener = new OnIconClickListener(this, ivIncludeInReport, ivVerified, tvObservationsCount, control, true);
                 verifylistener = new OnIconClickListener(this, ivIncludeInReport, ivVerified, tvObservationsCount, control, false);
                 // Built with the include flag off, but OnClick checks the clicked view first, so
