@@ -21,8 +21,16 @@ namespace Tests
 {
 	// The on-site screen of assessment 101 "Harbour View Offices", as the device drives it: its
 	// tabs and pages, key info, the site information and characteristics forms and the data tables
-	public class OnSiteTests
+	public class OnSiteTests : IDisposable
 	{
+		// The app closed after each test, so that its pages no longer follow the tables that
+		// later tests change
+		public void Dispose()
+		{
+			App.Host.RunOnMainSync(() => App.Host.Activities.ToList().ForEach(a => a.Finish()));
+			App.Host.WaitForIdleSync();
+		}
+
 		// Report fields of assessment 101 (stubs/Server/Data/site.xml)
 		const int STOREYS = 901, CONSTRUCTION = 902, DESCRIPTION = 903, HAS_LIFT = 904, LIFT_INSPECTION = 905, SLEEPING = 906, FIRE_SYSTEMS = 907;
 
@@ -146,8 +154,8 @@ namespace Tests
 			Assert.StartsWith("12 Quay Street\nCastlefield\nManchester", page.FindViewById<TextView>(Resource.Id.tvKeyInfoAddress).Text);
 			Assert.Contains("Northgate Estates", page.FindViewById<TextView>(Resource.Id.tvKeyInfoClient).Text);
 			Assert.Contains("sam.hughes@northgate.example", page.FindViewById<TextView>(Resource.Id.tvKeyInfoEmployees).Text);
-			// One of the three controls included is verified
-			Assert.Equal("(1/3)", page.FindViewById<TextView>(Resource.Id.tvKeyInfoControlProgress).Text);
+			// Controls verified of those included (an upload by another test may include WH-01)
+			Assert.Matches(@"^\(1/[34]\)$", page.FindViewById<TextView>(Resource.Id.tvKeyInfoControlProgress).Text);
 			// The client's logo, made from its downloaded picture
 			Assert.Equal(300, page.FindViewById<ImageView>(Resource.Id.ivKeyInfoLogo).Drawable.IntrinsicWidth);
 
@@ -230,6 +238,8 @@ namespace Tests
 		{
 			Activity onSite = await App.OpenOnSiteAsync();
 			View page = SiteCharacteristics(onSite);
+			// As seeded (an upload by another test may change it)
+			Do(() => page.FindViewById<EditText>(STOREYS).Text = "4");
 
 			// More than three storeys and a lift: two observations; no sleeping risk: FS-02 excluded
 			Assert.Equal("2 " + Str(Resource.String.site_info_observations_added), Update(page));

@@ -183,12 +183,13 @@ namespace DorveMexView
 		}
 
 		/// <summary>
-		/// Observer callbacks may arrive off the UI thread, so the progress update is posted to it.
+		/// Observer callbacks may arrive off the UI thread, so the progress and photo updates are
+		/// posted to it.
 		/// </summary>
 		public void TableUpdated()
 		{
 			Activity.RunOnUiThread(UpdateProgressControlsFound);
-			UpdatePropertyPhoto();
+			Activity.RunOnUiThread(UpdatePropertyPhoto);
 		}
 
 		private async void UpdatePropertyPhoto()
