@@ -497,7 +497,11 @@ namespace Tests
 			App.TaskAction(jobs, 0, Resource.String.job_delete);
 			Answer();
 			Assert.Empty(Observations());
+			while (Toast.Shown.TryDequeue(out _))
+			{
+			}
 			App.Download(jobs, 0, Resource.String.job_download);
+			Until(() => App.Toasted(Resource.String.job_downloaded));
 			Assert.Contains(Observations(), o => o.Problem == "<p>The lift lobby door does not close.</p>" && o.ActionPeriod == 25 && o.ActionPriorityId == 702);
 			Assert.Contains(DatabaseInterface.Database.Table<Comment>().ToListAsync().Result, c => c.CommentHtml == "<p>Lift lobby checked</p>");
 			Assert.Empty(Instrumentation.Crashes);

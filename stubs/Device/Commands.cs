@@ -20,6 +20,7 @@ namespace Device
   tap <view>                 tap a view (a list item's view taps the item)
   longtap <view>             long-press a view
   type <view> <text>         replace the text of a field
+  keys <view> <text>         type at the field's cursor, key by key (\n is the Enter key)
   check <view> / uncheck <view>   tick or untick a check box, radio or toggle button
   pick <view> <n>            choose item n of a spinner, list or grid (g or g.c in an expandable list)
   menu <item>                choose an options-menu item by id name, or up
@@ -200,6 +201,34 @@ namespace Device
 					}
 					edit.RequestFocus();
 					edit.Text = args.Length > 1 ? args[1] : "";
+					return null;
+				}
+				case "keys":
+				{
+					View view = args.Length < 2 ? null : Find(args[0], out _);
+					EditText edit = view as EditText ?? (view == null ? null : m_screen.Visible(view).OfType<EditText>().FirstOrDefault());
+					if (edit == null || !edit.Enabled)
+					{
+						return args.Length < 2 ? "keys needs a view and a text." : args[0] + " is not a field to type in.";
+					}
+					edit.RequestFocus();
+					if (edit.SelectionStart < 0)
+					{
+						edit.SetSelection(edit.Text.Length, edit.Text.Length);
+					}
+					string[] lines = args[1].Split("\\n");
+					for (int i = 0; i < lines.Length; i++)
+					{
+						if (i > 0)
+						{
+							edit.DispatchKeyEvent(new KeyEvent(KeyEventActions.Down, Keycode.Enter));
+							edit.DispatchKeyEvent(new KeyEvent(KeyEventActions.Up, Keycode.Enter));
+						}
+						foreach (char key in lines[i])
+						{
+							edit.EditableText.Replace(edit.SelectionStart, edit.SelectionEnd, key.ToString());
+						}
+					}
 					return null;
 				}
 				case "check":
