@@ -18,13 +18,19 @@ namespace Tests
 	// The on-site pages for controls, observations, files and comments, driven as the device does
 	public class OnSiteWorkTests
 	{
+		// Does a touch on the UI thread and lets it settle
+		private static void Ui(Action action)
+		{
+			App.Host.RunOnMainSync(action);
+			App.Host.WaitForIdleSync();
+		}
+
 		// Pages after the data tables: controls, observations, files, comments
 		private static int Page(Activity onSite, int iAfterTables)
 		{
 			var pager = onSite.FindViewById<ViewPager>(Resource.Id.tabContainer);
 			int iPage = pager.Adapter.Count - 4 + iAfterTables;
-			App.Host.RunOnMainSync(() => pager.SetCurrentItem(iPage, false));
-			App.Host.WaitForIdleSync();
+			Ui(() => pager.SetCurrentItem(iPage, false));
 			return iPage;
 		}
 
@@ -35,29 +41,17 @@ namespace Tests
 				App.Views(App.Host.CurrentActivity.Window.DecorView).OfType<ListView>().Select(l => string.Join(",", Codes(l))))));
 		}
 
-		private static void Tap(View view)
-		{
-			App.Host.RunOnMainSync(() => view.PerformClick());
-			App.Host.WaitForIdleSync();
-		}
+		private static void Tap(View view) => Ui(() => view.PerformClick());
 
-		private static T Find<T>(int iId) where T : View
-		{
-			return App.Host.RunOnMainSync(() => App.Host.CurrentActivity.FindViewById<T>(iId));
-		}
+		private static T Find<T>(int iId) where T : View => App.Host.RunOnMainSync(() => App.Host.CurrentActivity.FindViewById<T>(iId));
 
-		private static void PickItem(AdapterView list, int iPosition)
-		{
-			App.Host.RunOnMainSync(() => list.PerformItemClick(list.GetChildAt(iPosition), iPosition, list.GetItemIdAtPosition(iPosition)));
-			App.Host.WaitForIdleSync();
-		}
+		private static void PickItem(AdapterView list, int i) => Ui(() => list.PerformItemClick(list.GetChildAt(i), i, list.GetItemIdAtPosition(i)));
 
 		// Taps item n of the popup or quick action on top
 		private static void Popup(int iItem)
 		{
-			PopupWindow popup = PopupWindow.Showing.Last();
 			var items = new List<View>();
-			foreach (View view in App.Views(popup.ContentView).Where(v => v.Clickable && v.Visibility == ViewStates.Visible))
+			foreach (View view in App.Views(PopupWindow.Showing.Last().ContentView).Where(v => v.Clickable && v.Visibility == ViewStates.Visible))
 			{
 				if (!items.Any(i => App.Views(i).Contains(view)))
 					items.Add(view);
@@ -65,40 +59,26 @@ namespace Tests
 			Tap(items[iItem]);
 		}
 
-		private static void Menu(int iItem)
-		{
-			Activity activity = App.Host.CurrentActivity;
-			App.Host.RunOnMainSync(() => activity.PerformOptionsItemSelected(activity.OptionsMenu.FindItem(iItem)));
-			App.Host.WaitForIdleSync();
-		}
+		private static void Menu(int iItem) => Ui(() => App.Host.CurrentActivity.PerformOptionsItemSelected(App.Host.CurrentActivity.OptionsMenu.FindItem(iItem)));
 
-		private static void Answer(DialogButtonType button = DialogButtonType.Positive)
-		{
-			var dialog = (AlertDialog)Dialog.Showing.Last(d => !d.IsHidden);
-			App.Host.RunOnMainSync(() => dialog.GetButton((int)button).PerformClick());
-			App.Host.WaitForIdleSync();
-		}
+		private static void Answer() => Ui(() => ((AlertDialog)Dialog.Showing.Last(d => !d.IsHidden)).GetButton((int)DialogButtonType.Positive).PerformClick());
 
-		private static List<string> Codes(ListView list)
-		{
-			return App.Host.RunOnMainSync(() => Enumerable.Range(0, list.ChildCount).Select(i => App.Texts(list.GetChildAt(i)).FirstOrDefault(t => t.Length > 0)).ToList());
-		}
+		// The first text of each row
+		private static List<string> Codes(ListView list) =>
+			App.Host.RunOnMainSync(() => Enumerable.Range(0, list.ChildCount).Select(i => App.Texts(list.GetChildAt(i)).FirstOrDefault(t => t.Length > 0)).ToList());
 
 		private static void Type(View field, string sText)
 		{
 			EditText edit = field as EditText ?? App.Views(field).OfType<EditText>().First();
-			App.Host.RunOnMainSync(() => { edit.RequestFocus(); edit.Text = sText; });
-			App.Host.WaitForIdleSync();
+			Ui(() => { edit.RequestFocus(); edit.Text = sText; });
 		}
 
-		private static ReportControl Control(string sCode)
-		{
-			return DatabaseInterface.Database.Table<ReportControl>().Where(c => c.Code == sCode).FirstAsync().Result;
-		}
+		private static ReportControl Control(string sCode) => DatabaseInterface.Database.Table<ReportControl>().Where(c => c.Code == sCode).FirstAsync().Result;
 
 		private static async Task<Activity> OpenAsync()
 		{
 			Activity onSite = await App.OpenOnSiteAsync();
+			// The jobs page's diary may crash as the last phone's activities finish: not these pages
 			Instrumentation.Crashes.Clear();
 			return onSite;
 		}
@@ -169,13 +149,8 @@ namespace Tests
 		// Picks child c of group g in an expandable list, as the device does
 		private static void PickChild(ExpandableListView list, int iGroup, int iChild)
 		{
-			App.Host.RunOnMainSync(() =>
-			{
-				list.ExpandGroup(iGroup);
-				int flat = list.GetFlatListPosition(ExpandableListView.GetPackedPositionForChild(iGroup, iChild));
-				list.PerformItemClick(list.GetChildAt(flat), flat, 0);
-			});
-			App.Host.WaitForIdleSync();
+			Ui(() => list.ExpandGroup(iGroup));
+			PickItem(list, list.GetFlatListPosition(ExpandableListView.GetPackedPositionForChild(iGroup, iChild)));
 		}
 
 		// The quick action of a row of the controls list
@@ -189,13 +164,10 @@ namespace Tests
 		// Fills in and saves the observation screen on top
 		private static void SaveObservation(int iPriority, string sPeriod, string sProblem)
 		{
-			Activity add = App.Host.CurrentActivity;
-			Assert.IsType<ActivityAddObservation>(add);
+			Assert.IsType<ActivityAddObservation>(App.Host.CurrentActivity);
 			if (sPeriod != null)
 			{
-				var spinner = Find<Spinner>(Resource.Id.spinnerReportActionPeriod);
-				App.Host.RunOnMainSync(() => spinner.SetSelection(iPriority));
-				App.Host.WaitForIdleSync();
+				Ui(() => Find<Spinner>(Resource.Id.spinnerReportActionPeriod).SetSelection(iPriority));
 				Type(Find<EditText>(Resource.Id.editTextActionPeriod), sPeriod);
 			}
 			if (sProblem != null)
@@ -203,10 +175,7 @@ namespace Tests
 			Menu(Resource.Id.ButtonOKAddObservation);
 		}
 
-		private static List<ReportObservation> Observations()
-		{
-			return DatabaseInterface.Database.Table<ReportObservation>().Where(o => o.AssessmentId == 101).ToListAsync().Result;
-		}
+		private static List<ReportObservation> Observations() => DatabaseInterface.Database.Table<ReportObservation>().Where(o => o.AssessmentId == 101).ToListAsync().Result;
 
 		[Fact]
 		public async Task ACustomControlIsAddedWithTagsAndItsTagsEdited()
@@ -338,13 +307,9 @@ namespace Tests
 			Assert.Same(onSite, App.Host.CurrentActivity);
 			Assert.Equal(iBefore + 1, Observations().Count);
 
-			// Import both, then save them all
+			// Import both (the ticks were cleared), then save them all
 			foreach (int i in new[] { 0, 1 })
-			{
-				CheckBox tick = App.Views(historic.GetChildAt(i)).OfType<CheckBox>().First(v => v.Id == Resource.Id.tickBox);
-				if (!tick.Checked)
-					Tap(tick);
-			}
+				Tap(App.Views(historic.GetChildAt(i)).First(v => v.Id == Resource.Id.tickBox));
 			Tap(onSite.FindViewById(Resource.Id.importButton));
 			Assert.IsType<ActivityAddMultiObservations>(App.Host.CurrentActivity);
 			var added = Find<ListView>(Resource.Id.list_multihistoric_added);
@@ -355,10 +320,7 @@ namespace Tests
 			Assert.Empty(Instrumentation.Crashes);
 		}
 
-		private static IEnumerable<AndroidX.Fragment.App.Fragment> FragmentsOf(Activity activity)
-		{
-			return ((AndroidX.Fragment.App.FragmentActivity)activity).SupportFragmentManager.Fragments;
-		}
+		private static IEnumerable<AndroidX.Fragment.App.Fragment> FragmentsOf(Activity activity) => ((AndroidX.Fragment.App.FragmentActivity)activity).SupportFragmentManager.Fragments;
 
 		// A real picture, as a camera or gallery gives
 		private static string Picture(string sName)
@@ -445,8 +407,7 @@ namespace Tests
 			Tap(editor.FindViewById(CustomUIElements.Resource.Id.btnBold));
 			App.Host.RunOnMainSync(() => field.EditableText.Insert(field.Text.Length, "\n"));
 			Tap(editor.FindViewById(CustomUIElements.Resource.Id.btnBulletList));
-			App.Host.RunOnMainSync(() => field.EditableText.Insert(field.Text.Length, "Hatch locked"));
-			App.Host.WaitForIdleSync();
+			Ui(() => field.EditableText.Insert(field.Text.Length, "Hatch locked"));
 			Answer();
 			Until(() => list.Adapter.Count == iBefore + 1);
 			Comment added = DatabaseInterface.Database.Table<Comment>().ToListAsync().Result.Last();
@@ -459,8 +420,7 @@ namespace Tests
 			Popup(0);
 			field = CommentField();
 			Assert.Contains("\t•\tHatch locked", field.Text);
-			App.Host.RunOnMainSync(() => field.EditableText.Insert(field.Text.Length, " and alarmed"));
-			App.Host.WaitForIdleSync();
+			Ui(() => field.EditableText.Insert(field.Text.Length, " and alarmed"));
 			Answer();
 			Until(() => DatabaseInterface.Database.Table<Comment>().Where(c => c.Id == added.Id).FirstAsync().Result.CommentHtml.Contains("Hatch locked and alarmed"));
 			Assert.Contains("<strong>Roof access</strong>", DatabaseInterface.Database.Table<Comment>().Where(c => c.Id == added.Id).FirstAsync().Result.CommentHtml);
