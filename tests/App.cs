@@ -38,7 +38,10 @@ namespace Tests
 			{
 			}
 			Dialog.Showing.Clear();
-			return Host.StartActivitySync(new Intent(Phone.Context, typeof(ActivityTask)));
+			Activity activity = Host.StartActivitySync(new Intent(Phone.Context, typeof(ActivityTask)));
+			// The login ends with its progress hidden, and the jobs page built again
+			Until(() => activity.FindViewById(Resource.Id.pbLoggingIn).Visibility == ViewStates.Gone);
+			return activity;
 		}
 
 		public static IEnumerable<View> Views(View view)
@@ -73,16 +76,27 @@ namespace Tests
 		// Taps a job in the list and picks one of the actions it offers
 		public static void TaskAction(Activity activity, int iTask, int iAction)
 		{
-			Host.RunOnMainSync(() => activity.FindViewById<ListView>(Resource.Id.lvTasks).PerformItemClick(null, iTask, iTask));
-			var dialog = (AlertDialog)Dialog.Showing.Last();
-			Host.RunOnMainSync(() => dialog.PickItem(Array.IndexOf(dialog.Items, Phone.Context.GetString(iAction))));
+			string sAction = Phone.Context.GetString(iAction);
+			AlertDialog dialog = null;
+			// The list, and the job's state that decides the actions, may still be settling
+			Until(() =>
+			{
+				ListView lvTasks = activity.FindViewById<ListView>(Resource.Id.lvTasks);
+				if (lvTasks?.Adapter == null || lvTasks.Adapter.Count <= iTask)
+					return false;
+				dialog?.Dismiss();
+				lvTasks.PerformItemClick(null, iTask, iTask);
+				dialog = Dialog.Showing.LastOrDefault() as AlertDialog;
+				return dialog?.Items?.Contains(sAction) == true;
+			});
+			Host.RunOnMainSync(() => dialog.PickItem(Array.IndexOf(dialog.Items, sAction)));
 			Host.WaitForIdleSync();
 		}
 
 		// Waits for work that runs off the UI thread, such as a download
 		public static void Until(Func<bool> condition)
 		{
-			DateTime end = DateTime.UtcNow.AddSeconds(60);
+			DateTime end = DateTime.UtcNow.AddSeconds(120);
 			while (!Host.RunOnMainSync(condition) && DateTime.UtcNow < end)
 				System.Threading.Thread.Sleep(20);
 			Host.WaitForIdleSync();

@@ -161,6 +161,9 @@ namespace DorveMexView
             // has a screen position to scroll to.
             m_gvDiary.UpdateDataSet();
             await Task.Run(() => { Java.Lang.Thread.Sleep(1000); });
+            // The page may have closed meanwhile, leaving no screen to scroll
+            if (Activity == null)
+                return;
             ScrollToToday();
         }
 
