@@ -26,7 +26,6 @@ namespace Tests
 		public static async Task NewPhoneAsync(string sUsername, string sPassword)
 		{
 			Host.RunOnMainSync(() => Host.Activities.ToList().ForEach(a => a.Finish()));
-			Host.WaitForIdleSync();
 			await Phone.StartAsync();
 			ViewUtility.SetUserPreference(ViewUtility.PREF_USERNAME, Phone.Context, sUsername);
 			ViewUtility.SetUserPreference(ViewUtility.PREF_PASSWORD, Phone.Context, sPassword);
@@ -111,6 +110,7 @@ namespace Tests
 			Host.RunOnMainSync(() => ((ViewGroup)picker.FindViewById<ListView>(Resource.Id.relatedAssessmentItem).GetChildAt(0)).FindViewById(Resource.Id.adapterCheckBox).PerformClick());
 			Host.RunOnMainSync(() => picker.PerformOptionsItemSelected(picker.OptionsMenu.FindItem(Resource.Id.action_add_related)));
 			Until(() => ListedTasks(activity)[iTask].DownloadState == TaskDetails.DownloadStatus.DOWNLOADED);
+			Assert.Equal(TaskDetails.DownloadStatus.DOWNLOADED, Host.RunOnMainSync(() => ListedTasks(activity)[iTask].DownloadState));
 		}
 
 		// A new phone with the first job downloaded and opened on site

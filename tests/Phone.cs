@@ -13,7 +13,8 @@ namespace Tests
 {
 	// A fresh phone for each test: its own home folder with Documents/ and Pictures/, the parts
 	// given the application context as the app gives it, and a new local database. The portal's
-	// replacement runs in-process for the whole run, and the app is pointed at it by SYMETRO_ROOT.
+	// replacement runs in-process for the whole run, and the app is pointed at it by SYMETRO_ROOT;
+	// its store is seeded afresh for each test, so one test's uploads never reach another.
 	public static class Phone
 	{
 		public static Portal.PortalServer Portal;
@@ -26,6 +27,17 @@ namespace Tests
 
 		public static async Task<string> StartAsync()
 		{
+			// What the last phone's pages still have in flight ends before its database is replaced:
+			// the pool runs no more than the test host's own few items a while
+			Android.App.Instrumentation.Instance.WaitForIdleSync();
+			long lDone = ThreadPool.CompletedWorkItemCount;
+			for (int i = 0, iQuiet = 0; i < 50 && iQuiet < 3; i++)
+			{
+				Thread.Sleep(200);
+				iQuiet = ThreadPool.CompletedWorkItemCount - lDone <= 3 && ThreadPool.PendingWorkItemCount == 0 ? iQuiet + 1 : 0;
+				lDone = ThreadPool.CompletedWorkItemCount;
+			}
+			Portal.Reset();
 			string home = HomeFolder = Path.Combine(Path.GetTempPath(), "dorvemex-test-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Path.Combine(home, "Documents"));
 			Directory.CreateDirectory(Path.Combine(home, "Pictures"));

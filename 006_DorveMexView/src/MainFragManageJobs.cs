@@ -23,6 +23,10 @@ namespace DorveMexView
         /// </summary>
         private TaskDetails m_taskToDownload;
         private readonly System.Collections.Generic.Dictionary<int, TaskDetails> m_dictTasks = new System.Collections.Generic.Dictionary<int, TaskDetails>();
+        /// <summary>
+        /// Fills begun so far: only the last one begun applies what it read.
+        /// </summary>
+        private int m_iFills;
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
@@ -59,11 +63,16 @@ namespace DorveMexView
 
         /// <summary>
         /// A task already listed keeps its object, which holds its running download or upload, and
-        /// takes the state stored for it.
+        /// takes the state stored for it. A fill overtaken by a later one drops its older reading.
         /// </summary>
         private async void FillTasksAsync()
         {
+            int iFill = ++m_iFills;
             var lstTasks = (await SymetroTasksController.GetAllRecordsFromTableAsync<TaskDetails>()).Where(td => td.IsAssessmentTask).ToList();
+            if (iFill != m_iFills)
+            {
+                return;
+            }
             for (int i = 0; i < lstTasks.Count; i++)
             {
                 if (m_dictTasks.TryGetValue(lstTasks[i].Id, out TaskDetails listed))

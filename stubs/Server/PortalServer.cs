@@ -38,7 +38,8 @@ namespace Portal
 
 		private readonly HttpListener m_listener;
 		private readonly Thread m_thread;
-		private readonly Store m_store;
+		private readonly string m_dataFolder;
+		private Store m_store;
 		private readonly Dictionary<string, int> m_sessions = new Dictionary<string, int>();
 
 		public string Root { get; }
@@ -59,6 +60,7 @@ namespace Portal
 
 		public PortalServer(int iPort, string sDataFolder)
 		{
+			m_dataFolder = sDataFolder;
 			m_store = new Store(sDataFolder);
 			Root = "http://127.0.0.1:" + iPort.ToString(CultureInfo.InvariantCulture) + "/";
 			m_listener = new HttpListener();
@@ -93,6 +95,14 @@ namespace Portal
 			{
 				m_sessions.Clear();
 			}
+		}
+
+		// Puts the store back as its data folder seeds it, dropping what uploads changed.
+		public void Reset()
+		{
+			Store old = m_store;
+			m_store = new Store(m_dataFolder);
+			old.Dispose();
 		}
 
 		public void Dispose()
