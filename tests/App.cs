@@ -25,7 +25,6 @@ namespace Tests
 		// A new phone whose settings hold these credentials
 		public static async Task NewPhoneAsync(string sUsername, string sPassword)
 		{
-			Host.RunOnMainSync(() => Host.Activities.ToList().ForEach(a => a.Finish()));
 			await Phone.StartAsync();
 			ViewUtility.SetUserPreference(ViewUtility.PREF_USERNAME, Phone.Context, sUsername);
 			ViewUtility.SetUserPreference(ViewUtility.PREF_PASSWORD, Phone.Context, sPassword);

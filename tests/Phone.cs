@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using CalbeRel;
@@ -27,9 +28,11 @@ namespace Tests
 
 		public static async Task<string> StartAsync()
 		{
-			// What the last phone's pages still have in flight ends before its database is replaced:
-			// the pool runs no more than the test host's own few items a while
-			Android.App.Instrumentation.Instance.WaitForIdleSync();
+			// The last phone's app is closed, and what its pages still have in flight ends before its
+			// database is replaced: the pool runs no more than the test host's own few items a while
+			var host = Android.App.Instrumentation.Instance;
+			host.RunOnMainSync(() => host.Activities.ToList().ForEach(a => a.Finish()));
+			host.WaitForIdleSync();
 			long lDone = ThreadPool.CompletedWorkItemCount;
 			for (int i = 0, iQuiet = 0; i < 50 && iQuiet < 3; i++)
 			{
