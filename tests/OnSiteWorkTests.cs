@@ -75,18 +75,10 @@ namespace Tests
 
 		private static ReportControl Control(string sCode) => DatabaseInterface.Database.Table<ReportControl>().Where(c => c.Code == sCode).FirstAsync().Result;
 
-		private static async Task<Activity> OpenAsync()
-		{
-			Activity onSite = await App.OpenOnSiteAsync();
-			// The jobs page's diary may crash as the last phone's activities finish: not these pages
-			Instrumentation.Crashes.Clear();
-			return onSite;
-		}
-
 		[Fact]
 		public async Task ControlsAreListedSearchedBrowsedVerifiedAndIncluded()
 		{
-			Activity onSite = await OpenAsync();
+			Activity onSite = await App.OpenOnSiteAsync();
 			Page(onSite, 0);
 			var list = Find<ListView>(Resource.Id.lstControls);
 			Assert.Equal(new[] { "FS-01", "FS-02", "FS-03" }, Codes(list));
@@ -180,7 +172,7 @@ namespace Tests
 		[Fact]
 		public async Task ACustomControlIsAddedWithTagsAndItsTagsEdited()
 		{
-			Activity onSite = await OpenAsync();
+			Activity onSite = await App.OpenOnSiteAsync();
 			Page(onSite, 0);
 			Tap(Find<View>(Resource.Id.ivAdd));
 			Assert.IsType<ActivityAddCustomControl>(App.Host.CurrentActivity);
@@ -214,7 +206,7 @@ namespace Tests
 		[Fact]
 		public async Task ObservationsAreAddedEditedAndDeleted()
 		{
-			Activity onSite = await OpenAsync();
+			Activity onSite = await App.OpenOnSiteAsync();
 			Page(onSite, 0);
 			int iBefore = Observations().Count;
 
@@ -263,7 +255,7 @@ namespace Tests
 		[Fact]
 		public async Task ObservationsAreFilteredByAControlAndNoLonger()
 		{
-			Activity onSite = await OpenAsync();
+			Activity onSite = await App.OpenOnSiteAsync();
 			int iControls = Page(onSite, 0);
 			ControlAction("FS-02", 3);
 			var pager = onSite.FindViewById<ViewPager>(Resource.Id.tabContainer);
@@ -284,7 +276,7 @@ namespace Tests
 		[Fact]
 		public async Task HistoricObservationsAreDownloadedAndImported()
 		{
-			Activity onSite = await OpenAsync();
+			Activity onSite = await App.OpenOnSiteAsync();
 			Page(onSite, 1);
 			Tap(onSite.FindViewById(Resource.Id.historicToggleButton));
 			Tap(onSite.FindViewById(Resource.Id.downloadHistoricButton));
@@ -337,7 +329,7 @@ namespace Tests
 		[Fact]
 		public async Task FilesAreAddedOpenedAndDeletedUnlessInUse()
 		{
-			Activity onSite = await OpenAsync();
+			Activity onSite = await App.OpenOnSiteAsync();
 			Page(onSite, 2);
 			var grid = Find<GridView>(Resource.Id.FilesView);
 			Assert.Equal(1, grid.Adapter.Count);
@@ -390,7 +382,7 @@ namespace Tests
 		[Fact]
 		public async Task CommentsAreAddedWithFormattingEditedAndDeleted()
 		{
-			Activity onSite = await OpenAsync();
+			Activity onSite = await App.OpenOnSiteAsync();
 			Page(onSite, 3);
 			var list = Find<ListView>(Resource.Id.lvComments);
 			int iBefore = list.Adapter.Count;
@@ -436,7 +428,7 @@ namespace Tests
 		[Fact]
 		public async Task TheWorkIsUploadedAndComesBack()
 		{
-			Activity onSite = await OpenAsync();
+			Activity onSite = await App.OpenOnSiteAsync();
 			Page(onSite, 0);
 			ControlAction("FS-03", 1);
 			SaveObservation(1, "25", "The lift lobby door does not close.");

@@ -40,6 +40,8 @@ namespace Tests
 				iQuiet = ThreadPool.CompletedWorkItemCount - lDone <= 3 && ThreadPool.PendingWorkItemCount == 0 ? iQuiet + 1 : 0;
 				lDone = ThreadPool.CompletedWorkItemCount;
 			}
+			// What crashed in the last phone's app is not this phone's
+			Android.App.Instrumentation.Crashes.Clear();
 			Portal.Reset();
 			string home = HomeFolder = Path.Combine(Path.GetTempPath(), "dorvemex-test-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Path.Combine(home, "Documents"));
