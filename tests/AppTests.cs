@@ -34,6 +34,14 @@ namespace Tests
 				activity = App.StartApp();
 				Assert.True(App.Toasted(Resource.String.offline_mode));
 				Assert.Equal(2, App.ListedTasks(activity).Count);
+
+				// A wrong password, or no user stored on the phone, logs nobody in
+				ViewUtility.SetUserPreference(ViewUtility.PREF_PASSWORD, Phone.Context, "wrong");
+				App.StartApp();
+				Assert.True(App.Toasted(Resource.String.login_refused));
+				DatabaseInterface.Database.DeleteAllAsync<User>().Wait();
+				App.StartApp();
+				Assert.True(App.Toasted(Resource.String.error_network_connection_down));
 			}
 			finally
 			{

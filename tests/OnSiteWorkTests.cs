@@ -434,9 +434,11 @@ namespace Tests
 			SaveObservation(1, "25", "The lift lobby door does not close.");
 			Page(onSite, 3);
 			Tap(onSite.FindViewById(Resource.Id.imageViewCommentAdd));
-			Type(CommentField(), "Lift lobby checked");
+			Type(CommentField(), "Lift lobby checked\n\t•\tDoor 2F-03\n\t•\tDoor 2F-07");
 			Answer();
-			Until(() => DatabaseInterface.Database.Table<Comment>().Where(c => c.CommentHtml == "<p>Lift lobby checked</p>").CountAsync().Result == 1);
+			Until(() => DatabaseInterface.Database.Table<Comment>().ToListAsync().Result.Any(c => c.CommentHtml.Contains("<li>Door 2F-07")));
+			List<Comment> lstComments = DatabaseInterface.Database.Table<Comment>().ToListAsync().Result;
+			string sShown = CustomUIElements.HtmlText.FromHtml(lstComments.Single(c => c.CommentHtml.Contains("<li>Door 2F-07")).CommentHtml).ToString();
 
 			// Back to the jobs page, upload, then download again
 			App.Host.SendBackKey();
@@ -455,7 +457,9 @@ namespace Tests
 			App.Download(jobs, 0, Resource.String.job_download);
 			Until(() => App.Toasted(Resource.String.job_downloaded));
 			Assert.Contains(Observations(), o => o.Problem == "<p>The lift lobby door does not close.</p>" && o.ActionPeriod == 25 && o.ActionPriorityId == 702);
-			Assert.Contains(DatabaseInterface.Database.Table<Comment>().ToListAsync().Result, c => c.CommentHtml == "<p>Lift lobby checked</p>");
+			// The comment with a list comes back as one, and shows as it did
+			Assert.Equal(lstComments.Count, DatabaseInterface.Database.Table<Comment>().CountAsync().Result);
+			Assert.Contains(DatabaseInterface.Database.Table<Comment>().ToListAsync().Result, c => CustomUIElements.HtmlText.FromHtml(c.CommentHtml).ToString() == sShown);
 			Assert.Empty(Instrumentation.Crashes);
 		}
 	}

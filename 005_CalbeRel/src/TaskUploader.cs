@@ -182,7 +182,8 @@ namespace CalbeRel
             string sPath = Path.Combine(sFolder, COMMENTS_FILE_NAME);
             try
             {
-                File.WriteAllLines(sPath, new[] { "<html>", "<body>" }.Concat(lstComments.Select(c => c.CommentHtml)).Concat(new[] { "</body>", "</html>" }));
+                // The download reads a comment a line; the line breaks of a comment's HTML show nothing
+                File.WriteAllLines(sPath, new[] { "<html>", "<body>" }.Concat(lstComments.Select(c => c.CommentHtml.Replace("\r", "").Replace("\n", ""))).Concat(new[] { "</body>", "</html>" }));
                 Upload(new FileUploader(URLConsts.ASSESSMENT_FILE_UP + iAssessmentId, sPath), COMMENTS_FILE_NAME, Resource.String.model_uploadfilesunsuccessful);
             }
             finally

@@ -134,7 +134,8 @@ namespace DorveMexView
             else
             {
                 ShowProgress(null);
-                Toast.MakeText(this, oData as string, ToastLength.Long).Show();
+                // With no user stored, nothing on the phone can log in while the portal is down
+                Toast.MakeText(this, oData as string == DorveMexController.UserAccountController.USERNOTRECOGNISED ? Resource.String.login_refused : Resource.String.error_network_connection_down, ToastLength.Long).Show();
             }
         }
 

@@ -475,8 +475,14 @@ namespace Portal
 				case "report_observation":
 					foreach (Row observation in m_store.Where("observations", "assessment_id", sId))
 					{
-						reply.Record("ReportObservation", observation, "id", "assessment_id", "control_id", "report_control_id", "type", "problem", "problem_file",
-							"solution", "solution_file", "action_priority_id", "action_period", "comments", "comments_file", "publish", "resolved", "resolution", "opportunity");
+						reply.Open("ReportObservation").Fields(observation, "id", "assessment_id", "control_id", "report_control_id", "type", "problem", "problem_file",
+							"solution", "solution_file", "action_priority_id", "action_period", "comments", "comments_file", "publish", "resolved", "resolution");
+						// An observation with no commercial opportunity has no opportunity element
+						if (observation.ContainsKey("opportunity"))
+						{
+							reply.Element("opportunity", observation.Get("opportunity"));
+						}
+						reply.Close("ReportObservation");
 					}
 					break;
 				case "dynamic_observations":

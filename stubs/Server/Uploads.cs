@@ -285,6 +285,10 @@ namespace Portal
 				observation["resolved"] = Number(values, "resolved");
 				observation["resolution"] = Text(values, "resolution");
 				observation["opportunity"] = Text(values, "commercialopportunity");
+				if (observation["opportunity"].Length == 0)
+				{
+					observation.Remove("opportunity");
+				}
 				kept.Add(observation.Get("id"));
 			}
 			m_store.Table("observations").RemoveAll(o => o.Is("assessment_id", sAssessmentId) && !kept.Contains(o.Get("id")));

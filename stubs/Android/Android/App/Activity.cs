@@ -87,6 +87,9 @@ namespace Android.App
 
 		internal int RequestCode { get; set; } = -1;
 
+		// Results handed to it while it was hidden, taken when it shows again
+		internal List<Action> PendingResults { get; } = new List<Action>();
+
 		// The result taken when it finished
 		internal Result FinishedResultCode { get; private set; } = Result.Canceled;
 

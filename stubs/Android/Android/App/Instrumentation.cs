@@ -354,20 +354,10 @@ namespace Android.App
 			{
 				m_stack.Remove(activity);
 			}
-			Activity caller = activity.Caller;
-			Activity shown = CurrentActivity;
-			if (wasTop && shown != null && shown.State != ActivityState.Resumed)
+			HandResult(activity.Caller, activity.RequestCode, activity.FinishedResultCode, activity.FinishedResultData);
+			if (wasTop)
 			{
-				shown.PerformRestart();
-				shown.PerformStart();
-			}
-			if (caller != null && !caller.IsDestroyed)
-			{
-				caller.PerformActivityResult(activity.RequestCode, activity.FinishedResultCode, activity.FinishedResultData);
-			}
-			if (wasTop && shown != null && shown.State != ActivityState.Resumed && !shown.IsFinishing)
-			{
-				shown.PerformResume();
+				Looper.MainLooper.Post(ShowTop, 0, this);
 			}
 			if (activity.State != ActivityState.Stopped)
 			{
@@ -386,17 +376,41 @@ namespace Android.App
 		{
 			DeviceRequest request = PendingRequest;
 			PendingRequest = null;
+			if (request.RequestCode >= 0)
+			{
+				HandResult(request.Caller, request.RequestCode, resultCode, data);
+			}
+			ShowTop();
+		}
+
+		// As on Android, a result waits with its caller until the caller shows again
+		private static void HandResult(Activity caller, int requestCode, Result resultCode, Intent data)
+		{
+			if (caller != null && !caller.IsDestroyed)
+			{
+				caller.PendingResults.Add(() => caller.PerformActivityResult(requestCode, resultCode, data));
+			}
+		}
+
+		// The activity on top shows again, if it is hidden, taking the results that wait for it
+		// just before it resumes
+		private void ShowTop()
+		{
 			Activity shown = CurrentActivity;
-			if (shown != null && shown.State != ActivityState.Resumed)
+			if (shown == null || shown.IsFinishing)
+			{
+				return;
+			}
+			bool hidden = shown.State != ActivityState.Resumed;
+			if (hidden)
 			{
 				shown.PerformRestart();
 				shown.PerformStart();
 			}
-			if (request.Caller != null && request.RequestCode >= 0 && !request.Caller.IsDestroyed)
-			{
-				request.Caller.PerformActivityResult(request.RequestCode, resultCode, data);
-			}
-			if (shown != null && shown.State != ActivityState.Resumed)
+			List<Action> results = shown.PendingResults.ToList();
+			shown.PendingResults.Clear();
+			results.ForEach(result => result());
+			if (hidden && !shown.IsFinishing)
 			{
 				shown.PerformResume();
 			}

@@ -384,6 +384,9 @@ namespace Android.Widget
 	// Keeps at most one of its radio buttons checked
 	public class RadioGroup : LinearLayout
 	{
+		// The last id given to a radio button added with none, counted up as View.generateViewId does
+		private static int s_lastGeneratedId;
+
 		private bool m_changing;
 
 		public RadioGroup(Context context) : base(context)
@@ -425,6 +428,11 @@ namespace Android.Widget
 		{
 			if (child is RadioButton button)
 			{
+				// As on Android, so that the group can find it to uncheck it
+				if (button.Id == NoId)
+				{
+					button.Id = System.Threading.Interlocked.Increment(ref s_lastGeneratedId);
+				}
 				if (button.Checked)
 				{
 					(FindViewById(CheckedRadioButtonId) as RadioButton)?.SetCheckedQuietly(false);
