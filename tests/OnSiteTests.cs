@@ -21,16 +21,8 @@ namespace Tests
 {
 	// The on-site screen of assessment 101 "Harbour View Offices", as the device drives it: its
 	// tabs and pages, key info, the site information and characteristics forms and the data tables
-	public class OnSiteTests : IDisposable
+	public class OnSiteTests
 	{
-		// The app closed after each test, so that its pages no longer follow the tables that
-		// later tests change
-		public void Dispose()
-		{
-			App.Host.RunOnMainSync(() => App.Host.Activities.ToList().ForEach(a => a.Finish()));
-			App.Host.WaitForIdleSync();
-		}
-
 		// Report fields of assessment 101 (stubs/Server/Data/site.xml)
 		const int STOREYS = 901, CONSTRUCTION = 902, DESCRIPTION = 903, HAS_LIFT = 904, LIFT_INSPECTION = 905, SLEEPING = 906, FIRE_SYSTEMS = 907;
 
