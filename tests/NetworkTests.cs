@@ -34,6 +34,36 @@ namespace Tests
 			return (task, reports);
 		}
 
+		// The data tables download as the task download sets it up, into the database given
+		private static Task<XmlHttpCommunicator.XmlHttpCommunicatorReturnArgs> DownloadDataTablesAsync(DatabaseUtility.SQLiteAsyncConnection db)
+		{
+			var downloader = new XmlToDatabaseDownloader(URLConsts.DATA_TABLES + GOOD_ASSESSMENT, s => { }, null, GOOD_ASSESSMENT, null, db, true, 1);
+			downloader.SetupDataTableArgs(DataTableNames.CreateRecord, DataTablesFields.CreateRecord, DataTablesData.CreateRecord, DataTableNames.XmlTag(), DataTablesFields.XmlTag(), DataTablesData.XmlTag());
+			return downloader.StartAsync(new CancellationTokenSource());
+		}
+
+		// A web server that answers every request with an HTML page, as a web server's error page
+		private static string StartHtmlServer()
+		{
+			string sRoot = "http://127.0.0.1:" + Portal.PortalServer.FreePort() + "/";
+			var listener = new System.Net.HttpListener();
+			listener.Prefixes.Add(sRoot);
+			listener.Start();
+			Task.Run(async () =>
+			{
+				while (true)
+				{
+					var context = await listener.GetContextAsync();
+					context.Request.InputStream.CopyTo(Stream.Null);
+					context.Response.ContentType = "text/html; charset=UTF-8";
+					byte[] abPage = System.Text.Encoding.UTF8.GetBytes("<html><body>Not here</body></html>");
+					context.Response.OutputStream.Write(abPage, 0, abPage.Length);
+					context.Response.Close();
+				}
+			});
+			return sRoot;
+		}
+
 		private static Task<int> CountAsync<T>() where T : new()
 		{
 			return DatabaseInterface.Database.Table<T>().CountAsync();
@@ -87,6 +117,13 @@ namespace Tests
 			Assert.Equal((int)SymetroServerInterface.eOperation.DOWNLOAD_FAILED, await badReports.End);
 			Assert.Equal(TaskDetails.DownloadStatus.NOTDOWNLOADED, badTask.DownloadState);
 			Assert.DoesNotContain(badReports.All, r => r.Code == (int)SymetroServerInterface.eOperation.DOWNLOAD_COMPLETE);
+
+			// Data tables whose names, or whose rows, can't be stored are no download
+			var bare = new DatabaseUtility.SQLiteAsyncConnection(Path.Combine(Phone.HomeFolder, "bare.db3"), true);
+			Assert.Equal(1, (await DownloadDataTablesAsync(bare)).Code);
+			await bare.CreateTablesAsync(typeof(DataTableNames), typeof(DataTablesFields));
+			Assert.Equal(1, (await DownloadDataTablesAsync(bare)).Code);
+			await bare.CloseAsync();
 		}
 
 		[Fact]
@@ -193,6 +230,21 @@ namespace Tests
 			Assert.Equal("Fire doors wedged open", (await db.FindAsync<ReportControl>(uploadedControl.Id)).DetailHtml);
 			Assert.Equal("Changed on site", (await db.Table<ReportData>().Where(rd => rd.AssessmentId == GOOD_ASSESSMENT && rd.Field == answer.Field).FirstAsync()).Value);
 			Assert.Contains(await db.Table<Comment>().Where(c => c.AssessmentId == GOOD_ASSESSMENT).ToListAsync(), c => c.CommentHtml != null);
+		}
+
+		[Fact]
+		public async Task AnHtmlPageIsNoAnswer()
+		{
+			await Phone.StartAsync();
+			string sRoot = StartHtmlServer();
+			var messages = new List<string>();
+			string sFile = Path.Combine(Phone.HomeFolder, "Documents", "note.txt");
+			File.WriteAllText(sFile, "note");
+
+			Assert.False(new FileUploader(sRoot + "mobile_upload/assessment_file/" + GOOD_ASSESSMENT, sFile).UploadFile(messages.Add, 1));
+			Assert.Contains(messages, m => m.StartsWith("URL not found"));
+			var args = await new XmlHttpCommunicator(null, sRoot + "mobile/task_types_table/", 1).StartAsync(new CancellationTokenSource());
+			Assert.StartsWith("URL not found", args.Message);
 		}
 
 		[Fact]

@@ -87,7 +87,7 @@ namespace DatabaseUtility
 			{
 				try
 				{
-					DerivedWebClient client = new DerivedWebClient();
+					using DerivedWebClient client = new DerivedWebClient();
 					client.Headers.Add( "Content-Type", "binary/octet-stream" );
 					client.Headers.Add( HttpRequestHeader.Cookie, XmlHttpCommunicator.GetCookie() );
 
@@ -99,7 +99,7 @@ namespace DatabaseUtility
 						File.Delete( m_sFilePath );
 					}
 
-					if( client.ResponseHeaders[ "Content-Type" ] == "text/html" )
+					if( client.ResponseHeaders[ "Content-Type" ]?.StartsWith( "text/html" ) == true )
 					{
 						delMessageReturn( AndroidContext.Instance.GetString( Resource.String.dbu_urlnotfound ) + " - " + m_sUrl );
 						return false;
@@ -122,6 +122,10 @@ namespace DatabaseUtility
 					return false;
 				}
 				return true;
+			}
+			if( m_bDeleteTempFile )
+			{
+				File.Delete( m_sFilePath );
 			}
 			return false;
 		}

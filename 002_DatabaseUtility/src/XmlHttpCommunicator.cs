@@ -147,6 +147,7 @@ namespace DatabaseUtility
 		{
 			// Create non xml Info
 			string sPost = null;
+			XmlErrorMessage = null;
 			StreamReader sr = null;
 			WebResponse resp = null;
 			try
@@ -182,15 +183,15 @@ namespace DatabaseUtility
 					httpWebReqest.ContentLength = btPost.Length;
 				}
 
-				// Accept all certificates - needed for the selfcert cert used for SSL
-				ServicePointManager.ServerCertificateValidationCallback = ( p1, p2, p3, p4 ) => { return true; };
+				// Only a server certificate that checks out is accepted, and only for this request
+				httpWebReqest.ServerCertificateValidationCallback = ( p1, p2, p3, p4 ) => { return p4 == SslPolicyErrors.None; };
 
 				// Lock is needed here - for some reason gets stack overflow if this is called too much
 				// Most likely in GetResponse - only happened when our ion sql queries occupied too many threads
 				// Blocks any other calls from issuing a web request - which are otherwise thread safe
 				lock(THREADLOCK_WEBREQUEST)
 				{
-					Stream postDataStream = httpWebReqest.GetRequestStream();
+					using Stream postDataStream = httpWebReqest.GetRequestStream();
 					if( btPost != null )
 					{
 						postDataStream.Write( btPost, 0, btPost.Length );
@@ -206,7 +207,7 @@ namespace DatabaseUtility
 					}
 				}
 
-				if( resp.ContentType == "text/html" )
+				if( resp.ContentType.StartsWith( "text/html" ) )
 				{
 					resp.Close();
 					XmlErrorMessage = AndroidContext.Instance.GetString( Resource.String.dbu_urlnotfound ) + " - " + m_sURL;

@@ -151,8 +151,8 @@ namespace DatabaseUtility
 
         /// <summary>
         /// Inserts table names once, then each data_table's fields and then each of its rows,
-        /// giving every step its own retry budget. NumRecordsDownloaded holds only the count of the
-        /// last insert, not a running total.
+        /// giving every step its own retry budget. NumRecordsDownloaded holds the running total of
+        /// the inserts. A step that fails every try ends the download with code 1.
         /// </summary>
         public async Task<XmlHttpCommunicatorReturnArgs> DoDataTablesDownload()
         {
@@ -204,11 +204,9 @@ namespace DatabaseUtility
 
                         if (taskDownload != null)
                         {
-                            NumRecordsDownloaded = await taskDownload;
+                            NumRecordsDownloaded += await taskDownload;
                         }
 
-                        // Exhausted retries only end the loop; the method still goes on and
-                        // returns code 0.
                         break;
                     }
                     catch (Exception)
@@ -228,6 +226,10 @@ namespace DatabaseUtility
                     break;
                 }
 
+            }
+            if (numberOfTries == 0)
+            {
+                return GiveUpInserting(m_dataTableNamesTag);
             }
 
 
@@ -263,7 +265,7 @@ namespace DatabaseUtility
 
                             if (taskDownload != null)
                             {
-                                NumRecordsDownloaded = await taskDownload;
+                                NumRecordsDownloaded += await taskDownload;
                             }
 
                             break;
@@ -283,6 +285,10 @@ namespace DatabaseUtility
                         break;
                     }
                 }
+                if (numberOfTries == 0)
+                {
+                    return GiveUpInserting(tableName + " DataTablesFields");
+                }
 
                 XmlNodeList dataTablesDataList = dataTable.GetElementsByTagName("row");
                 if (dataTablesDataList != null && dataTablesDataList.Count > 0)
@@ -301,7 +307,7 @@ namespace DatabaseUtility
 
                                 if (taskDownload != null)
                                 {
-                                    NumRecordsDownloaded = await taskDownload;
+                                    NumRecordsDownloaded += await taskDownload;
                                 }
 
                                 break;
@@ -316,6 +322,10 @@ namespace DatabaseUtility
                                 Thread.Sleep(2000);
                             }
                         }
+                        if (numberOfTries == 0)
+                        {
+                            return GiveUpInserting(tableName + " DataTablesData");
+                        }
 
                     }
                     
@@ -326,6 +336,13 @@ namespace DatabaseUtility
 
 
             return new XmlHttpCommunicatorReturnArgs(0, null, result.XmlDocumentRead);
+        }
+
+        // Tells that sWhat could not be inserted, giving up, and returns the failure
+        private XmlHttpCommunicatorReturnArgs GiveUpInserting(string sWhat)
+        {
+            m_delMessages(AndroidContext.Instance.GetString(Resource.String.dbu_couldntinsertrecords) + " " + sWhat + ", " + AndroidContext.Instance.GetString(Resource.String.dbu_givingup) + ".");
+            return new XmlHttpCommunicatorReturnArgs(1, AndroidContext.Instance.GetString(Resource.String.dbu_couldntinsertrecords) + " " + sWhat, null);
         }
 
        /// <summary>
