@@ -419,8 +419,7 @@ namespace DatabaseUtility
             // Reaching 0 means every attempt threw; a successful break leaves the count above 0.
             if (m_iTriesRemaining == 0)
             {
-                m_delMessages(AndroidContext.Instance.GetString(Resource.String.dbu_couldntinsertrecords) + " " + m_sTag + ", " + AndroidContext.Instance.GetString(Resource.String.dbu_givingup) + ".");
-                return new XmlHttpCommunicatorReturnArgs(1, AndroidContext.Instance.GetString(Resource.String.dbu_couldntinsertrecords) + " " + m_sTag, null);
+                return GiveUpInserting(m_sTag);
             }
 
             if (VerboseMessages)
