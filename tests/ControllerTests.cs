@@ -230,6 +230,9 @@ namespace Tests
 			using (var resized = SKBitmap.Decode(media.GetFilePath()))
 				Assert.Equal(800, Math.Max(resized.Width, resized.Height));
 			AssessmentFile file = assessment.CreateAssessmentFile(media.GetFilePath());
+			var copy = new MediaAdapter(new Activity(), media.GetFilePath());
+			Assert.True(await copy.ResizeFileAsync(Path.Combine(Phone.HomeFolder, "Pictures", "wall-small.jpg"), 400));
+			Assert.True(File.Exists(copy.GetFilePath()));
 			var messages = new List<string>();
 			Assert.False(await assessment.CanAddAssessmentFileAsync(media, messages.Add));
 			Assert.NotEmpty(messages);
@@ -244,6 +247,10 @@ namespace Tests
 			string sOut = HtmlTextBuilder.GetHtml(new SpannableStringBuilder(HtmlText.FromHtml(sHtml)));
 			Assert.Equal(sHtml, sOut);
 			Assert.Equal(sOut, HtmlTextBuilder.GetHtml(new SpannableStringBuilder(HtmlText.FromHtml(sOut))));
+
+			// A closing tag with no opener styles from the start, whatever the last call left
+			Assert.Equal("<p>and <strong>bold</strong></p>", HtmlTextBuilder.GetHtml(new SpannableStringBuilder(HtmlText.FromHtml("and <b>bold</b>"))));
+			Assert.Equal("<p><strong>a</strong>b</p>", HtmlTextBuilder.GetHtml(new SpannableStringBuilder(HtmlText.FromHtml("a</b>b"))));
 		}
 	}
 }

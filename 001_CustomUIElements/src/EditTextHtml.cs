@@ -522,7 +522,7 @@ namespace CustomUIElements
             m_bDoingListOperation = false;
             // A cursor advanced by exactly one means ordinary typing, so the toggle buttons keep
             // the state the user chose instead of being reset from the spans under the cursor.
-            if (iAfterChangeCursorPos != m_iBeforeChangeCursorPos + 1)
+            if (iAfterChangeCursorPos != iBeforeChangeCursorPos + 1)
             {
                 UpdateButtonsByCursorPos();
             }

@@ -38,8 +38,8 @@ namespace CustomUIElements
 		{
 			int[] attrsArray = { Android.Resource.Attribute.NumColumns };
 			Android.Content.Res.TypedArray ta = context.ObtainStyledAttributes(attrs, attrsArray);
-			// Columns default to 3 only in this constructor; the others leave zero, which never
-			// ends a row.
+			// Columns default to 3 in the constructors that take attributes; the first leaves zero,
+			// which never ends a row.
 			NumColumns = ta.GetInt (0, 3);
 			ta.Recycle ();
 			InitialiseCommon (context);
@@ -47,6 +47,10 @@ namespace CustomUIElements
 
 		public GridViewLinearLayout (Context context, IAttributeSet attrs, int defStyle) : base (context, attrs, defStyle)
 		{
+			int[] attrsArray = { Android.Resource.Attribute.NumColumns };
+			Android.Content.Res.TypedArray ta = context.ObtainStyledAttributes(attrs, attrsArray);
+			NumColumns = ta.GetInt (0, 3);
+			ta.Recycle ();
 			InitialiseCommon (context);
 		}
 

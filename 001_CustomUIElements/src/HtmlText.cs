@@ -67,6 +67,7 @@ namespace CustomUIElements
 			}
 
 			int i = 0;
+			s_iStrongStart = s_iEmStart = s_iSubStart = s_iSupStart = 0;
 
 			// Stops early at an unterminated tag or entity, dropping the rest of the input.
 			while (GetNextElement(sSource, ref i))
@@ -92,8 +93,7 @@ namespace CustomUIElements
 							break;
 						case "/b":
 						case "/strong":
-							// A closing tag with no opener uses whatever start the previous call
-							// left, which may be zero or stale.
+							// A closing tag with no opener in this call styles from the start.
 							sb.SetSpan(new StyleSpan(TypefaceStyle.Bold), s_iStrongStart, sb.Length(), SpanTypes.ExclusiveExclusive);
 							break;
 						case "i":

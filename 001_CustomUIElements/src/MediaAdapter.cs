@@ -284,6 +284,7 @@ namespace CustomUIElements
 
         private string GetRealPathFromURI(Android.Net.Uri contentUri)
         {
+            ICursor cursor = null;
             try
             {
                 ContentResolver cr;
@@ -296,7 +297,7 @@ namespace CustomUIElements
                     return null;
                 }
 
-                ICursor cursor = cr.Query(contentUri, null, null, null, null);
+                cursor = cr.Query(contentUri, null, null, null, null);
                 if (cursor != null)
                 {
 
@@ -320,8 +321,9 @@ namespace CustomUIElements
                     }
                     cursor.Close();
 
-                    // The lookup always uses the images table, whatever the media type of the id.
-                    cursor = cr.Query(MediaStore.Images.Media.ExternalContentUri, null, "_id = ? ",
+                    // A video's id is looked up in the videos table, any other in the images table.
+                    Android.Net.Uri mediaTable = contentUri.ToString().Contains("video") ? MediaStore.Video.Media.ExternalContentUri : MediaStore.Images.Media.ExternalContentUri;
+                    cursor = cr.Query(mediaTable, null, "_id = ? ",
                                      new string[] { documentOrVideoId }, null);
                     cursor.MoveToFirst();
                     string path = cursor.GetString(cursor.GetColumnIndex(MediaStore.MediaColumns.Data));
@@ -337,6 +339,11 @@ namespace CustomUIElements
             catch (Android.Database.CursorIndexOutOfBoundsException)
             {
                 return contentUri.Path;
+            }
+            finally
+            {
+                // Closes the cursor that a failed read left open
+                cursor?.Close();
             }
 
         }
@@ -396,8 +403,8 @@ namespace CustomUIElements
         }
 
         /// <summary>
-        /// Non-pictures are copied unchanged; pictures are re-encoded as JPEG at quality 90 with
-        /// the longer side at iSize.
+        /// Non-pictures are copied unchanged; pictures are re-encoded as PNG (png files) or JPEG at
+        /// quality 90 with the longer side at iSize.
         /// </summary>
         public async Task<bool> ResizeFileAsync(string sNewPath, int iSize)
         {
@@ -434,7 +441,7 @@ namespace CustomUIElements
                 try
                 {
                     fStream = new FileStream(sNewFilename, FileMode.Create);
-                    bmp.Compress(Bitmap.CompressFormat.Jpeg, 90, fStream);
+                    bmp.Compress(sNewFilename.ToLower().EndsWith(".png") ? Bitmap.CompressFormat.Png : Bitmap.CompressFormat.Jpeg, 90, fStream);
                 }
                 catch // Catch memory exceptions
                 {
@@ -452,16 +459,9 @@ namespace CustomUIElements
                         }
                         else
                         {
-                            // For a bmp target the stored path is the renamed jpg file; otherwise
-                            // it is the requested path.
-                            if (System.IO.Path.GetExtension(sNewPath).ToLower().Equals(".bmp"))
-                            {
-                                m_sPath = sNewFilename;
-                            }
-                            else
-                            {
-                                m_sPath = sNewPath;
-                            }
+                            // The stored path is the file written, whose extension is the source's
+                            // (jpg for a bmp) whatever the requested path's.
+                            m_sPath = sNewFilename;
                         }
                     }
                 }

@@ -52,7 +52,7 @@ namespace CustomUIElements
                 {
                     fScaleTo = m_parent.minScale;
                 }
-                m_parent.DoScaling(fScaleTo, e.RawX, e.RawY);
+                m_parent.DoScaling(fScaleTo, e.GetX(), e.GetY());
                 return true;
             }
 

@@ -93,6 +93,8 @@ namespace Android.Graphics
 		{
 			public static readonly CompressFormat Jpeg = new CompressFormat(SKEncodedImageFormat.Jpeg);
 
+			public static readonly CompressFormat Png = new CompressFormat(SKEncodedImageFormat.Png);
+
 			private CompressFormat(SKEncodedImageFormat format)
 			{
 				Format = format;

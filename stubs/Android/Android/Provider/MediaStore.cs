@@ -18,6 +18,17 @@ namespace Android.Provider
 			}
 		}
 
+		public static class Video
+		{
+			public static class Media
+			{
+				public static Android.Net.Uri ExternalContentUri
+				{
+					get { return Android.Net.Uri.Parse("content://media/external/video/media"); }
+				}
+			}
+		}
+
 		public static class MediaColumns
 		{
 			public const string Data = "_data";
