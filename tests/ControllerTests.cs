@@ -66,7 +66,7 @@ namespace Tests
 			Assert.Equal(Constants.FAILURE, await wrong.End);
 			Assert.Contains(wrong.All, r => (string)r.Data == UserAccountController.USERNOTRECOGNISED);
 
-			// A sync that fails after the login is accepted ends in one FAILURE
+			// A sync that fails after the login is accepted ends in one FAILURE, and the user stays
 			var failing = new Reports();
 			await Accounts.NetworkLoginAsync("assessor", "site-visit-1", (iCode, oData) =>
 			{
@@ -76,17 +76,28 @@ namespace Tests
 			}, false, Phone.Context);
 			Assert.Equal(Constants.FAILURE, await failing.End);
 			Assert.DoesNotContain(failing.All, r => r.Code == Constants.SUCCESS);
+			Assert.Equal("assessor", Accounts.GetUser().Username);
 		}
 
 		[Fact]
 		public async Task AnotherUsersDataIsWipedOnlyWhenTheUserAgrees()
 		{
 			await Phone.StartAsync();
-			Assert.Equal(Constants.SUCCESS, await (await NetworkLoginAsync("surveyor", "site-visit-2")).End);
+			// Forced with no user stored, yes logs in with nothing to wipe
+			Reports first = await NetworkLoginAsync("surveyor", "site-visit-2", true);
+			((AlertDialog)WaitForDialog()).GetButton((int)DialogButtonType.Positive).PerformClick();
+			Assert.Equal(Constants.SUCCESS, await first.End);
 			TaskDetails task = (await Controllers.SymetroTasksController.GetAllRecordsFromTableAsync<TaskDetails>()).First();
 			task.DownloadState = TaskDetails.DownloadStatus.DOWNLOADED;
 			DatabaseInterface.UpdateRecord(task);
 			Assert.True(await Accounts.UserDataExists("assessor", "site-visit-1"));
+			// The same user is the same whatever the case of either name
+			User surveyor = Accounts.GetUser();
+			surveyor.Username = "Surveyor";
+			DatabaseInterface.UpdateRecord(surveyor);
+			Assert.False(await Accounts.UserDataExists("surveyor", "site-visit-2"));
+			surveyor.Username = "surveyor";
+			DatabaseInterface.UpdateRecord(surveyor);
 
 			foreach (bool bAgree in new[] { false, true })
 			{
@@ -236,8 +247,11 @@ namespace Tests
 			var messages = new List<string>();
 			Assert.False(await assessment.CanAddAssessmentFileAsync(media, messages.Add));
 			Assert.NotEmpty(messages);
-			await assessment.UpdatePropertyPhotoAsync(file.FilePath, file.Id);
-			Assert.Equal(file.Id, (await Accounts.GetCurrentAssessmentAsync()).PropertyPhotoId);
+			foreach (AssessmentFile photo in new[] { file, (await assessment.GetAssesmentFilesAsync()).First(f => f.Id > 0) })
+			{
+				await assessment.UpdatePropertyPhotoAsync(photo.FilePath, photo.Id);
+				Assert.Equal(photo.Id, (await Accounts.GetCurrentAssessmentAsync()).PropertyPhotoId);
+			}
 		}
 
 		[Fact]

@@ -547,9 +547,8 @@ namespace DorveMexController
         public async Task UpdatePropertyPhotoAsync(string sFilePath, int iId)
         {
 
-            // Only ids of zero or below are written. Any positive id returns without changing the
-            // assessment.
-            if (iId > 0)
+            // An id of zero is no file, so it returns without changing the assessment.
+            if (iId == 0)
                 return;
 
             Assessment pAssessment   = await Controllers.UserAccountController.GetCurrentAssessmentAsync();

@@ -74,18 +74,26 @@ namespace DorveMexController
         }
 
         /// <summary>
-        /// async void, so exceptions here cannot be caught by the caller of DownloadTask.
+        /// async void, so exceptions here cannot be caught by the caller of DownloadTask; they are
+        /// reported through delDataReturn as a failed download.
         /// </summary>
         async void DownloadTaskAsync(TaskDetails task, Constants.OnDataReturn delDataReturn, bool bVerboseDownload, string selections, bool shouldGetNegObservations)
         {
-            // Delete existing data
-            await DeleteTaskDataAsync(task, null, true);
+            try
+            {
+                // Delete existing data
+                await DeleteTaskDataAsync(task, null, true);
             
             
 
-            // Runs only after the old data and files are gone, so a re-download of a Downloaded
-            // task starts from an empty store.
-            await task.DownloadAsync(delDataReturn, bVerboseDownload, selections, shouldGetNegObservations);
+                // Runs only after the old data and files are gone, so a re-download of a Downloaded
+                // task starts from an empty store.
+                await task.DownloadAsync(delDataReturn, bVerboseDownload, selections, shouldGetNegObservations);
+            }
+            catch (Exception e)
+            {
+                delDataReturn((int)SymetroServerInterface.eOperation.DOWNLOAD_FAILED, e.Message);
+            }
 
             StorageIndicator.UpdateAllProgressBars();
 
@@ -111,9 +119,9 @@ namespace DorveMexController
             }
             catch (IOException e) // when directory has already been deleted
             {
-                // An IOException reports code 3 and returns early, so the storage bars are not
-                // refreshed on that path.
+                // An IOException reports code 3 and returns early, after refreshing the storage bars.
                 delMessages?.Invoke(3, e.Message);
+                StorageIndicator.UpdateAllProgressBars();
                 return;
             }
 

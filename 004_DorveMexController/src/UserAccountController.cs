@@ -60,15 +60,14 @@ namespace DorveMexController
         //This function returns if user data exists in database
         public async Task<bool> UserDataExists(string sUsername, string sPassword)
         {
-            // Lowercased and trailing-trimmed before comparison, while the stored Username is
-            // compared as is.
+            // Both names are lowercased and trailing-trimmed before comparison.
             sUsername = sUsername.ToLower();
             sUsername = sUsername.TrimEnd();
 
             var existingUser = GetUser();
             if (existingUser != null)
             {
-                if (existingUser.Username != sUsername)
+                if (existingUser.Username.ToLower().TrimEnd() != sUsername)
                 {
                     // The result is cast with as, so a non-List result makes list null and Count
                     // throws.
@@ -130,13 +129,13 @@ namespace DorveMexController
                 //Ask user if they want to update the user as well
                 AlertDialog.Builder alert = new AlertDialog.Builder(m_context);
                 var user = Controllers.UserAccountController.GetUser();
-                // GetUser may return null here, and then user.Username throws.
-                var msg = m_context.Resources.GetString(Resource.String.validcredentials) + " Username " + user.Username + " " + m_context.Resources.GetString(Resource.String.newuserwilldelete);
+                // GetUser may return null here, and then no username is named.
+                var msg = m_context.Resources.GetString(Resource.String.validcredentials) + " Username " + user?.Username + " " + m_context.Resources.GetString(Resource.String.newuserwilldelete);
                 alert.SetMessage(msg);
                 alert.SetTitle(Resource.String.warning);
                 // Inside the handler, the stored tables and file root are wiped before the login
                 // request is sent again, so the fresh reply repopulates an empty database. If
-                // UserDataExists is false, nothing happens and the caller gets no callback.
+                // UserDataExists is false, nothing is wiped and the reply logs in as it is.
                 alert.SetPositiveButton(Resource.String.yes, async (s, a) =>
                 {
                     var updateUser = await UserDataExists(m_sLogInUsername, m_sLogInPassword);
@@ -170,6 +169,10 @@ namespace DorveMexController
                             await LogInDataReturnAsync(args, bForce);
                             
                         }
+                    }
+                    else
+                    {
+                        await LogInDataReturnAsync(args, bForce);
                     }
                 });
                 // Code 5 is what the caller receives when the user declines the wipe.
@@ -269,9 +272,6 @@ namespace DorveMexController
                             return;
                         }
 
-                        //The user has logged in - delete all existing user data and create new entry in database
-                        await DatabaseInterface.Database.DeleteAllAsync<User>();
-                        
                         m_delLogInReturn(Constants.MSG, LOGINSUCCESS);
                         m_delLogInReturn(Constants.MSG, DOWNLOADINGDATA);
                         // Only a hash of the password is stored. LocalLogin checks against it with
@@ -289,6 +289,8 @@ namespace DorveMexController
                             return;
                         }
                         m_cancelToken.ThrowIfCancellationRequested();
+                        //The user has logged in - delete all existing user data and create new entry in database
+                        await DatabaseInterface.Database.DeleteAllAsync<User>();
                         DatabaseInterface.InsertRecord(user);
                         await SetupNonWorkingDayStringsAsync();
                         m_delLogInReturn(Constants.SUCCESS, null);
