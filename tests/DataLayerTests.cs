@@ -45,13 +45,15 @@ namespace Tests
 			await Phone.StartAsync();
 			Assert.Equal(8, (await DatabaseInterface.Database.Table<DBVersion>().FirstAsync()).Version);
 
-			// Version 2 rebuilds AssessmentFile and keeps its rows; version 1 rebuilds the report
-			// data without them
+			// Version 2 rebuilds AssessmentFile and keeps its rows, then takes the later steps (3
+			// rebuilds RelatedAssessment); version 1 rebuilds the report data without them
 			DatabaseInterface.InsertRecord(new AssessmentFile { Id = 5, AssessmentId = 1, FilePath = "a.jpg" });
 			DatabaseInterface.InsertRecord(new ReportData { AssessmentId = 1, Field = "f", Value = "v" });
+			DatabaseInterface.InsertRecord(new RelatedAssessment { Id = 3, AssessmentId = 1 });
 			await DatabaseInterface.Database.ExecuteAsync("UPDATE DBVersion SET Version = 2");
 			await DatabaseInterface.InitialiseDatabaseAsync();
 			Assert.Equal(1, await DatabaseInterface.Database.Table<AssessmentFile>().CountAsync());
+			Assert.Equal(0, await DatabaseInterface.Database.Table<RelatedAssessment>().CountAsync());
 
 			await DatabaseInterface.Database.ExecuteAsync("UPDATE DBVersion SET Version = 1");
 			await DatabaseInterface.InitialiseDatabaseAsync();
@@ -157,10 +159,10 @@ namespace Tests
 			DatabaseInterface.InsertRecord(new DataTableNames { TableName = "Rooms", Key = "rooms", AssessmentId = 1 });
 			DatabaseInterface.InsertRecord(new DataTablesFields { FieldId = 1, FieldName = "name", TableName = "Rooms", AssessmentId = 1 });
 			DatabaseInterface.InsertRecord(new DataTablesFields { FieldId = 2, FieldName = "size", TableName = "Rooms", AssessmentId = 1 });
-			// One downloaded row and one added on the device
+			// One downloaded row and one added on the device, their values stored in turn
 			DatabaseInterface.InsertRecord(new DataTablesData { FieldId = 1, Value = "Hall", RowId = 40, RawId = -1, TableName = "Rooms", AssessmentId = 1 });
-			DatabaseInterface.InsertRecord(new DataTablesData { FieldId = 2, Value = "9", RowId = 40, RawId = -1, TableName = "Rooms", AssessmentId = 1 });
 			DatabaseInterface.InsertRecord(new DataTablesData { FieldId = 1, Value = "Loft", RowId = -1, RawId = 3, TableName = "Rooms", AssessmentId = 1 });
+			DatabaseInterface.InsertRecord(new DataTablesData { FieldId = 2, Value = "9", RowId = 40, RawId = -1, TableName = "Rooms", AssessmentId = 1 });
 			DatabaseInterface.InsertRecord(new DataTablesData { FieldId = 2, Value = "4", RowId = -1, RawId = 3, TableName = "Rooms", AssessmentId = 1, isDeleted = true });
 
 			JObject controls = JObject.Parse(await ReportControl.GetJsonStringAllObjectsAsync(db, 1));

@@ -150,6 +150,7 @@ namespace Tests
 			await task.DownloadObservationsAsync(reports.Return, "91,92");
 			Assert.Equal((int)SymetroServerInterface.eOperation.DOWNLOAD_COMPLETE, await reports.End);
 			Assert.True(await CountAsync<PreviousNegativeObservation>() > 0);
+			Assert.Equal(0, (await DatabaseInterface.Database.FindAsync<PreviousNegativeObservation>(811)).Resolved);
 
 			// An assessment with no negative observations is no failure
 			var empty = new Reports();

@@ -128,9 +128,8 @@ namespace CalbeRel
 				return;
 			}
 			var dbVersion = result as DBVersion;
-			// Only the case that matches the stored version runs. Cases do not fall through, so a
-			// database at version 1 gets only the version 1 step before being stamped as 8.
-			// Version 8 needs no changes.
+			// The step of the stored version runs and then each later step, so a database at
+			// version 1 gets every step before being stamped as 8. Version 8 needs no changes.
 			switch (dbVersion.Version)
 			{
 				case 1:
@@ -138,7 +137,7 @@ namespace CalbeRel
 					await Database.CreateTableAsync<ReportData>();
 					await Database.DropTableAsync<ReportField>();
 					await Database.CreateTableAsync<ReportField>();
-					break;
+					goto case 2;
 				case 2:
 					// AssessmentFile rows are read out before the drop and inserted again
 					// afterwards, so file records survive the table rebuild. The other rebuilt
@@ -147,11 +146,11 @@ namespace CalbeRel
 					await Database.DropTableAsync<AssessmentFile>();
 					await Database.CreateTableAsync<AssessmentFile>();
 					toBeRestored.ForEach(file => DatabaseInterface.InsertRecord(file));
-					break;
+					goto case 3;
 				case 3:
 					await Database.DropTableAsync<RelatedAssessment>();
 					await Database.CreateTableAsync<RelatedAssessment>();
-					break;
+					goto case 4;
 				case 4:
 					await Database.DropTableAsync<DataTableNames>();
 					await Database.CreateTableAsync<DataTableNames>();
@@ -159,7 +158,7 @@ namespace CalbeRel
 					await Database.CreateTableAsync<DataTablesData>();
 					await Database.DropTableAsync<DataTablesFields>();
 					await Database.CreateTableAsync<DataTablesFields>();
-					break;
+					goto case 5;
 				case 5:
 					await Database.CreateTableAsync<ReportControl>();
 					await Database.CreateTableAsync<Assessment>();
@@ -169,7 +168,7 @@ namespace CalbeRel
 					await Database.CreateTableAsync<ExcludedStockSentenceField>();
 					await Database.DropTableAsync<SiteInfoStockSentenceMapping>();
 					await Database.CreateTableAsync<SiteInfoStockSentenceMapping>();
-					break;
+					goto case 6;
 				case 6:
 					await Database.DropTableAsync<PreviousNegativeObservation>();
 					await Database.CreateTableAsync<PreviousNegativeObservation>();
@@ -177,7 +176,7 @@ namespace CalbeRel
 					await Database.CreateTableAsync<ObservationMapping>();
 					await Database.CreateTableAsync<Assessment>();
 					await Database.CreateTableAsync<ReportObservation>();
-					break;
+					goto case 7;
 				case 7:
 					await Database.CreateTableAsync<ReportField>();
 					await Database.CreateTableAsync<ReportData>();
@@ -185,7 +184,7 @@ namespace CalbeRel
 					await Database.CreateTableAsync<DynamicObservation>();
 					await Database.DropTableAsync<DynamicObservationMapping>();
 					await Database.CreateTableAsync<DynamicObservationMapping>();
-					break;
+					goto case 8;
 				case 8:
 					break;
 			}
@@ -759,7 +758,7 @@ namespace CalbeRel
 			foreach (var mapping in mappings)
 			{
 				var rc = await Database.FindAsync<ReportControl>(mapping.ReportControlId);
-				if (rc.AssessmentId == iAssessmentId)
+				if (rc != null && rc.AssessmentId == iAssessmentId)
 				{
 					// Hidden controls are returned only when bIncludeHidden is set, matching the
 					// filter in SearchForControlAsync.

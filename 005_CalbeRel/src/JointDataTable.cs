@@ -61,13 +61,12 @@ namespace CalbeRel
                 int fieldsInRow = await dbConnection.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM DataTablesFields " +
                                                                              "WHERE AssessmentId = ? AND TableName = ?", assessmentId, name.TableName);
 
-                // The grouping below assumes each row's fields arrive together and in the same
-                // field order, since the query has no ORDER BY.
+                // The grouping below needs each row's fields together, which the ORDER BY gives.
                 List<DataTablesCompleteData> dataAndFieldsMatched = await dbConnection.QueryAsync<DataTablesCompleteData>("SELECT * FROM DataTablesData AS data INNER JOIN " +
                                                                                                                            "DataTablesFields AS field ON (data.FieldId = field.FieldId) " +
                                                                                                                            "WHERE data.TableName = ? AND " +
                                                                                                                            "data.AssessmentId = ? AND field.TableName = ? AND " +
-                                                                                                                           "field.AssessmentId = ?", name.TableName, assessmentId, name.TableName, assessmentId);
+                                                                                                                           "field.AssessmentId = ? ORDER BY data.RowId, data.RawId", name.TableName, assessmentId, name.TableName, assessmentId);
                 // If fieldsInRow is zero while matches exist, i never advances and the loop does
                 // not end.
                 for (int i = 0; i < dataAndFieldsMatched.Count; i += fieldsInRow)

@@ -72,7 +72,7 @@ namespace CalbeRel
                 Comments = XmlParser.GetFirstItemByTag(node, "comments"),
                 Publish = SafeParseInt(XmlParser.GetFirstItemByTag(node, "publish")),
                 ExecSummary = SafeParseInt(XmlParser.GetFirstItemByTag(node, "exec_summary")),
-                Resolved = SafeParseInt(XmlParser.GetFirstItemByTag(node, "exec_summary")),
+                Resolved = SafeParseInt(XmlParser.GetFirstItemByTag(node, "resolved")),
                 Resolution = XmlParser.GetFirstItemByTag(node, "resolution")
             };
 

@@ -740,8 +740,8 @@ namespace CalbeRel
 
                     string sFieldName = nodeRepData.Name;
                     string sValue = nodeRepData.InnerText;
-                    // rf.Wizard is read without a null check, so every child name must match a
-                    // field from the fields section.
+                    // A child whose name matches no field from the fields section is skipped.
+                    if (rf == null) continue;
                     string sWizard = rf.Wizard; //templates
 
                     ReportData rd = await DatabaseInterface.Database.Table<ReportData>().Where(rdx => 

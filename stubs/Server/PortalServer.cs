@@ -431,7 +431,7 @@ namespace Portal
 				.Element("topic_id", topic.Get("id")).Element("topic", topic.Get("name")).Element("code", control.Get("code")).Element("detail", control.Get("detail"))
 				.Fields(observation, "type", "problem", "solution", "action_priority_id")
 				.Element("action_priority_name", priority.Get("name")).Element("action_priority_color", priority.Get("color"))
-				.Element("action_priority_order", priority.Get("order")).Fields(observation, "action_period", "comments", "publish", "exec_summary", "resolution")
+				.Element("action_priority_order", priority.Get("order")).Fields(observation, "action_period", "comments", "publish", "exec_summary", "resolved", "resolution")
 				.Close("ReportObservationList");
 		}
 
