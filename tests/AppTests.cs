@@ -88,6 +88,12 @@ namespace Tests
 			Assert.Contains(App.Texts(diary), s => s == Phone.Context.GetString(Resource.String.nonworkingday));
 			App.Host.RunOnMainSync(() => task.PerformClick());
 			Assert.Contains("Harbour View", ((AlertDialog)Dialog.Showing.Last()).Message);
+
+			// With no tasks the diary spans four months either side of today
+			await DatabaseInterface.Database.DeleteAllAsync<TaskDetails>();
+			ObservableTable<TaskDetails>.NotifyTableUpdated();
+			App.Until(() => ((CustomUIElements.GridViewLinearLayout)diary).Adapter.Count > 200);
+			Assert.InRange(((CustomUIElements.GridViewLinearLayout)diary).Adapter.Count, 224, 266);
 		}
 
 		[Fact]

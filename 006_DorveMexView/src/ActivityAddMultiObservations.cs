@@ -67,10 +67,9 @@ namespace DorveMexView
                     return true;
                 case Resource.Id.action_save:
                     // The result is set before saving because SaveObservations can return early on
-                    // a failed record, and the Finish call after it then closes the screen.
+                    // a failed record, which leaves the screen open; otherwise it closes it.
                     SetResult(Result.Ok);
                     SaveObservations();
-                    Finish();
                     return true;
                 case Resource.Id.action_cancel:
                     SetResult(Result.Canceled);

@@ -213,7 +213,7 @@ namespace DorveMexView
 
             // Get past comments, problems, actions
             m_lstComments = await AssessmentController.GetAllCommentsAsync();
-            m_lstStockSentences = await UserAccountController.GetAllStockSentencesAsync(m_rcReferringTo.Code, m_bPositive);
+            m_lstStockSentences = await UserAccountController.GetAllStockSentencesAsync(m_rcReferringTo?.Code, m_bPositive);
 
             // Setup editboxes (must be done after getting comments & stock sentences, but before linking assessment files)
             InitialiseEditBox(m_editboxComments, m_layoutComments, Resources.GetString(Resource.String.CommentEnter),
@@ -423,7 +423,7 @@ namespace DorveMexView
                 obsReturn.Resolved = 0;
                 obsReturn.Resolution = negOb.Resolution;
                 m_rcReferringTo = negOb.LinkReportControl;
-                obsReturn.ReportControlId = m_rcReferringTo.Id;
+                obsReturn.ReportControlId = m_rcReferringTo?.Id ?? 0;
                 m_tvPreviousPriority.Text = "Previous Priority: " + negOb.ActionPriorityName;
 
             }

@@ -87,8 +87,11 @@ namespace DorveMexView
             if (bi.Text != null)
                 tvText.Text = bi.Text;
 
-            // Find tag status
-            bi.ivStatus = itemsView.FindViewById(Resource.Id.ivTagStatus) as ImageView;
+            // Find tag status; a recycled row's image no longer belongs to the item it showed
+            ImageView ivStatus = itemsView.FindViewById(Resource.Id.ivTagStatus) as ImageView;
+            for (int i = 0; i < this.Count; ++i)
+                if (GetItem(i).ivStatus == ivStatus) GetItem(i).ivStatus = null;
+            bi.ivStatus = ivStatus;
 
             SetTagImage(bi);
 

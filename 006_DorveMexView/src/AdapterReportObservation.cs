@@ -78,12 +78,16 @@ namespace DorveMexView
             var cbSelectObs = v.FindViewById(Resource.Id.cbSelectObservation) as CheckBox;
             // Set text
             var linkControl = obs.LinkReportControl;
-            // Without a linked control, code and detail keep the text of whatever row this view
-            // was recycled from.
+            // Without a linked control, code and detail are left empty.
             if (!(linkControl is null))
             {
                 txtObservationCode.Text = linkControl.Code;
                 txtAssessment.TextFormatted = HtmlText.FromHtml(linkControl.DetailHtml);
+            }
+            else
+            {
+                txtObservationCode.Text = "";
+                txtAssessment.Text = "";
             }
             // Set styles for positive or negative observations
             if (obs.Type == "Positive")

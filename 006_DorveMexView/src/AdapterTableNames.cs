@@ -23,9 +23,9 @@ namespace DorveMexView
 
         public void UpdateData(List<string> tableNameList)
         {
-            // AddAll appends to what is already shown, so calling this twice lists the names twice
-            // unless the adapter is cleared in between.
+            // The names replace what is already shown.
             mTableNameList = tableNameList;
+            Clear();
             AddAll(mTableNameList);
             NotifyDataSetChanged();
         }

@@ -133,11 +133,12 @@ namespace DorveMexView
 
 
             // Fetches every non-deleted value of this table with its field definition, one item
-            // per field per row.
+            // per field per row, a row's items together: downloaded rows by id, then the rows
+            // added here in the order they were added.
             List<DataTablesCompleteData> dataTablesDataList = await Database.QueryAsync<DataTablesCompleteData>("SELECT * FROM DataTablesData AS data " +
                 "INNER JOIN DataTablesFields AS field ON (data.FieldId = field.FieldId) " +
                 "WHERE data.TableName = ? AND data.AssessmentId = " + assessmentId + " AND field.TableName = ?"
-                + " AND field.AssessmentId = " + assessmentId + " AND data.isDeleted = 0", tableNameValue, tableNameValue);
+                + " AND field.AssessmentId = " + assessmentId + " AND data.isDeleted = 0 ORDER BY data.RowId = -1, data.RowId, data.RawId", tableNameValue, tableNameValue);
 
             // An empty result shows the no-data message. The header and margin rows are still
             // added.

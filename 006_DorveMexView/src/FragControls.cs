@@ -343,6 +343,7 @@ namespace DorveMexView
             // Icons stay hidden until the load finishes, so a recycled row does not show the
             // previous control's state.
             tvControlDescription.Text = "...";
+            tvControlDescription.Tag = rcControl.Id;
             ivIncludeInReport.Visibility = ViewStates.Gone;
             ivVerified.Visibility = ViewStates.Gone;
 
@@ -388,7 +389,8 @@ namespace DorveMexView
                 goToObservations = new OnIconClickListener(this, ivIncludeInReport, ivVerified, tvObservationsCount, control, false);
             }).ContinueWith((t) =>
             {
-                if (t.Status == TaskStatus.RanToCompletion)
+                // A row that has been reused for another control meanwhile is left to that load
+                if (t.Status == TaskStatus.RanToCompletion && (int)tvControlDescription.Tag == control.Id)
                 {
                     if (sd != null)
                     {

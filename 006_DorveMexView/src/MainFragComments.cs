@@ -227,9 +227,9 @@ namespace DorveMexView
             var list = AssessmentController.GetAllCommentsAsync();
             var lstComment = await list;
 
-            // Activity is null once the fragment is detached, so a load finishing after that would
-            // throw here.
-            Activity.RunOnUiThread(() =>
+            // Activity is null once the fragment is detached; a load finishing after that shows
+            // nothing.
+            Activity?.RunOnUiThread(() =>
             {
                 m_adapterComments.Clear();
                 foreach (Comment c in lstComment)

@@ -61,10 +61,10 @@ namespace DorveMexView
 			// Reuse a FragControls that the fragment manager already holds, for example after
 			// recreation, and only create and commit a new one when none is found. A reused
 			// instance has its back-reference to this fragment reset in the else branch.
-			m_fragControls = ParentFragmentManager.FindFragmentById(Resource.Id.frag_controls_list) as FragControls;
+			m_fragControls = ChildFragmentManager.FindFragmentById(Resource.Id.frag_controls_list) as FragControls;
 			if (m_fragControls == null) 
 			{
-				FragmentTransaction trans = ParentFragmentManager.BeginTransaction();
+				FragmentTransaction trans = ChildFragmentManager.BeginTransaction();
 				m_fragControls = new FragControls(this);
 				trans.Replace(Resource.Id.frag_controls_list, m_fragControls);
 				trans.Commit();

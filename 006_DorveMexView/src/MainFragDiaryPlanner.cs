@@ -103,11 +103,11 @@ namespace DorveMexView
 
             // The range is the task span padded by a month each side, capped at four months from
             // now in each direction.
-            if (dtFirstDate < DateTime.Now.AddMonths(-4))
+            if (dtFirstDate < DateTime.Now.AddMonths(-4) || dtFirstDate == DateTime.MaxValue)
                 dtFirstDate = DateTime.Now.AddMonths(-4);
             else
                 dtFirstDate = dtFirstDate.AddMonths(-1);
-            if (dtLastDate > DateTime.Now.AddMonths(4))
+            if (dtLastDate > DateTime.Now.AddMonths(4) || dtLastDate == DateTime.MinValue)
                 dtLastDate = DateTime.Now.AddMonths(4);
             else
                 dtLastDate = dtLastDate.AddMonths(1);

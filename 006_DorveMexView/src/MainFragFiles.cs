@@ -186,22 +186,22 @@ namespace DorveMexView
                             builder.SetTitle(sDelete);
                             string name = System.IO.Path.GetFileName(m_assfileLastClicked.FilePath);
                             builder.SetMessage(sDelete + " " + name + "?");
-                            // The handler reads m_assfileLastClicked after awaits, so it uses
-                            // whatever file was clicked last by then, not necessarily the one
-                            // named in the dialog.
+                            // The handler deletes the file named in the dialog, whatever file is
+                            // clicked while it waits.
+                            AssessmentFile assfileToDelete = m_assfileLastClicked;
                             builder.SetPositiveButton(Resource.String.confirmDelete, async (id, i) =>
                             {
                                 // The record is removed before the physical file, so a failed file
                                 // delete leaves an orphan file rather than a record pointing at
                                 // nothing.
-                                await AssessmentController.DeleteRecordAsync(m_assfileLastClicked);
+                                await AssessmentController.DeleteRecordAsync(assfileToDelete);
 
                                 // If the file was set as the property photo, clear the property photo
                                 Assessment assessment = await UserAccountController.GetCurrentAssessmentAsync();
 
                                 // Clears the property photo reference so the assessment does not
                                 // keep pointing at a deleted file; zero and null mean no photo.
-                                if (assessment.PropertyPhotoId == m_assfileLastClicked.Id)
+                                if (assessment.PropertyPhotoId == assfileToDelete.Id)
                                 {
                                     assessment.PropertyPhotoId = 0;
                                     assessment.PropertyPhotoFilePath = null;
@@ -213,7 +213,7 @@ namespace DorveMexView
                                 {
                                     // Any failure deleting the file on disk is ignored; the record
                                     // is already gone.
-                                    System.IO.File.Delete(m_assfileLastClicked.FilePath);
+                                    System.IO.File.Delete(assfileToDelete.FilePath);
                                 }
                                 catch
                                 {
@@ -462,8 +462,8 @@ namespace DorveMexView
         {
             List<AssessmentFile> lstFiles = await AssessmentController.GetAssesmentFilesAsync();
 
-            // Activity is null if the fragment has detached while the query ran.
-            Activity.RunOnUiThread(() => {
+            // Activity is null if the fragment has detached while the query ran; nothing is shown then.
+            Activity?.RunOnUiThread(() => {
                 UpdateFilesList(lstFiles);
             });
         }

@@ -374,9 +374,10 @@ namespace DorveMexView
                 reportObservation.ControlVerified = true;
 
                 ReportControl control = nob.LinkReportControl;
-                // This overwrites the ReportControlId set above with the linked control's id. It
-                // throws if LinkReportControl is null, which is checked only on the single
-                // selection path.
+                // This overwrites the ReportControlId set above with the linked control's id. A
+                // past observation with no linked control is left out, as the single selection
+                // path refuses it.
+                if (control == null) continue;
                 reportObservation.ReportControlId = control.Id;
 
                 results.Add(reportObservation);
@@ -486,8 +487,8 @@ namespace DorveMexView
         }
 
         /// <summary>
-        /// Callback from the download. It is also passed to UpdateHistoricListAsync, so it can run
-        /// a second time with SUCCESS after the list refresh. CheckAndRemoveProgressView's IsAdded
+        /// Callback from the download. It is also passed to UpdateHistoricListAsync, which calls it
+        /// only with code 3 when the refreshed list is empty. CheckAndRemoveProgressView's IsAdded
         /// check lets that second run pass safely.
         /// </summary>
         public void DownloadComplete(int iCode, object oData)

@@ -94,6 +94,8 @@ namespace DorveMexView
             mSiteCharacteristicFields = new List<ReportField>();
             mDictionaryQuestions = new Dictionary<int, LinearLayout>();
             mDictionaryAnswers = new Dictionary<int, string>();
+            // Shared by the two form builds below, which run at once
+            mDictionaryWizardSteps = new Dictionary<string, LinearLayout>();
             mDictionaryChangedFlag = new Dictionary<int, bool>();
             mDictionaryDynamicObservations = new Dictionary<string, List<DynamicObservation>>();
             mIncludeControlList = new HashSet<int>();
@@ -231,8 +233,6 @@ namespace DorveMexView
             {
                 return;
             }
-
-            mDictionaryWizardSteps = new Dictionary<string, LinearLayout>();
 
             // Create dictionary of option lists used on the wizard pages
             m_dictLists = await AssessmentController.GetSiteInfoOptions();

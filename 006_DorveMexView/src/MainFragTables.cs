@@ -68,8 +68,7 @@ namespace DorveMexView
 		}
 
 		/// <summary>
-		/// Names are appended to mDataTableNames and never cleared, so calling this again repeats
-		/// every entry.
+		/// mDataTableNames is refilled, so calling this again lists each name once.
 		/// </summary>
 		public async void UpdateTableNames()
 		{
@@ -78,6 +77,7 @@ namespace DorveMexView
 
 			//holds records.
 			List<DataTableNames> queried_data = await Database.QueryAsync<DataTableNames>("SELECT * FROM DataTableNames WHERE AssessmentId = ?", mAssessmentId);
+			mDataTableNames.Clear();
 
 			foreach (DataTableNames name in queried_data)
 			{

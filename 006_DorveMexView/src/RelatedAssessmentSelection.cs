@@ -236,6 +236,7 @@ namespace DorveMexView
         private readonly List<AdapterRelatedAssessments.AssessmentAdapterWrapper> mListItemsAdapterWrapper;
         private readonly Context mContext;
         private readonly HashSet<int> mSelectedIds = new HashSet<int>();
+        private readonly Dictionary<CheckBox, EventHandler> mClickHandlers = new Dictionary<CheckBox, EventHandler>();
 
         private bool mIsDownloadObservationsOnly;
 
@@ -423,8 +424,7 @@ namespace DorveMexView
         public override View GetView(int position, View convertView, ViewGroup parent)
         {
             View row = convertView;
-            // Rows are reused without clearing earlier Click handlers, so one checkbox can build
-            // up several handlers.
+            // A reused row's Click handler is replaced, so each checkbox has one for its own row.
             if (row == null)
             {
                 LayoutInflater inflater = mContext.GetSystemService(Context.LayoutInflaterService) as LayoutInflater;
@@ -455,7 +455,7 @@ namespace DorveMexView
             //dont allow this selection if we are downloading observations only
             if (!mIsDownloadObservationsOnly)
             {
-                checkBox.Click += (object o, System.EventArgs e) =>
+                EventHandler onClick = (object o, System.EventArgs e) =>
                 {
                     if (checkBox.Checked)
                     {
@@ -520,6 +520,9 @@ namespace DorveMexView
 
 
                 };
+                if (mClickHandlers.TryGetValue(checkBox, out EventHandler oldClick)) checkBox.Click -= oldClick;
+                mClickHandlers[checkBox] = onClick;
+                checkBox.Click += onClick;
             }
             else
             {
@@ -536,6 +539,8 @@ namespace DorveMexView
             int position = (int)buttonView.Tag;
 
             AssessmentAdapterWrapper item = GetItem(position);
+            // Kept on the item, so a reused row is ticked again when it shows it
+            item.SetSelected(isChecked);
 
             //Toggle selected added assessments
             if (isChecked)
