@@ -60,6 +60,7 @@ namespace DorveMexView
             tvNoTags.Text = Resources.GetString(Resource.String.NoTags);
 
             // The "no tags" text is shown whenever the associated list is empty.
+            ((ViewGroup)m_lvAssociatedTags.Parent).AddView(tvNoTags);
             m_lvAssociatedTags.EmptyView = tvNoTags;
             m_lvAssociatedTags.ItemClick += OnItemClickAssociatedTags;
             m_lvAssociatedTags.Adapter = m_adapAssociatedTags;

@@ -644,11 +644,11 @@ namespace DorveMexView
 
         private void OnClickRiskPriority(object sender, AdapterView.ItemSelectedEventArgs e)
         {
-            // Choosing a priority always replaces the action period with that priority's default
-            // days. This is why restoring and setup have to write the period after the spinner
-            // fires.
+            // Choosing a priority replaces the action period with that priority's default days, or
+            // with the stored period for the observation's own priority, which the spinner also
+            // gives when it fires after setup. Restoring has to write the period after it fires.
             ReportActionPriority rap = m_lstRAP[e.Position];
-            m_etActionPeriod.Text = rap.PeriodDays.ToString();
+            m_etActionPeriod.Text = (rap.Id == m_obsEditing?.ActionPriorityId && m_obsEditing.ActionPeriod != 0 ? m_obsEditing.ActionPeriod : rap.PeriodDays).ToString();
         }
 
         public override void OnBackPressed()

@@ -74,10 +74,10 @@ namespace DorveMexView
             spinner.Tag = position;
             spinner.OnItemSelectedListener = this;
 
-            // If the observation's priority is not in the list, FindIndex gives -1 and that value
-            // is passed on to SetSelection.
+            // If the observation's priority is not in the list, FindIndex gives -1 and the spinner
+            // keeps its first item.
             var index = mActionPriorities.FindIndex(priority => priority.Id == observation.ActionPriorityId);
-            spinner.SetSelection(index);
+            if (index >= 0) spinner.SetSelection(index);
 
             var btnEdit = convertViewHolder.FindViewById(Resource.Id.multi_button_edit) as Button;
             btnEdit.Tag = position;

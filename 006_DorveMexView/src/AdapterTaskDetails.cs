@@ -58,8 +58,8 @@ namespace DorveMexView
             // Set the full details
             if (ShowFullDetails)
             {
-                // Visibility is only cleared in the other branch, so a row recycled from a hidden
-                // state keeps its date hidden.
+                // Shown again, as a row recycled from the other branch has its date hidden.
+                txtDate.Visibility = ViewStates.Visible;
                 txtDate.Text = taskItem.StartDate.ToString("dd/MM/yyyy");
             } 
             else

@@ -468,7 +468,7 @@ namespace DorveMexView
 
         public static string ConvertDateToString(DateTime dateTime)
         {
-            return dateTime.ToString("yyyy-MM-dd HH:mm:ss");
+            return dateTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         }
 
         public static string ConvertDateToDisplayString(DateTime dateTime)

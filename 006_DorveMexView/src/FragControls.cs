@@ -109,9 +109,9 @@ namespace DorveMexView
             lstControls.Sort();
 
             bool bChanged = false;
-            // If fewer results come back than the last visible index, the rows on screen cannot
-            // all still exist.
-            if(lstControls.Count < m_lvControls.LastVisiblePosition)
+            // If no result comes back at the last visible index, the rows on screen cannot all
+            // still exist.
+            if(lstControls.Count <= m_lvControls.LastVisiblePosition)
             {
                 bChanged = true;
             }
@@ -123,10 +123,9 @@ namespace DorveMexView
             {
                 try
                 {
-                    // Only rows on screen are compared, by Id, and LastVisiblePosition itself is
-                    // excluded. Both lists are sorted the same way, so matching indexes can be
-                    // compared directly.
-                    for (int i = m_lvControls.FirstVisiblePosition; i < m_lvControls.LastVisiblePosition; i++)
+                    // Only rows on screen are compared, by Id, up to LastVisiblePosition. Both lists
+                    // are sorted the same way, so matching indexes can be compared directly.
+                    for (int i = m_lvControls.FirstVisiblePosition; i <= m_lvControls.LastVisiblePosition; i++)
 
                     {
                         ReportControl rcAdapter = m_adapter.GetItem(i);

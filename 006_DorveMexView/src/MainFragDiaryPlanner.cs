@@ -126,7 +126,7 @@ namespace DorveMexView
             {
                 // Each day is taken at noon so it falls strictly inside the midnight-to-23:59:59
                 // span of a task day in the test below.
-                for (DateTime dt = new DateTime(dtFirstDate.Year, dtFirstDate.Month, dtFirstDate.Day, 12, 0, 0); dt < dtLastDate; dt = dt.AddDays(1))
+                for (DateTime dt = new DateTime(dtFirstDate.Year, dtFirstDate.Month, dtFirstDate.Day, 12, 0, 0); dt < dtLastDate.Date; dt = dt.AddDays(1))
                 {
                     DiaryDay dd = new DiaryDay(dt);
                     

@@ -170,6 +170,11 @@ namespace DorveMexView
                     {
                         Console.WriteLine(e1.Message);
                     }
+                    catch (ActivityNotFoundException e2)
+                    {
+                        // No app on the phone opens this type
+                        Console.WriteLine(e2.Message);
+                    }
 
                     return;
                 case 2://delete
