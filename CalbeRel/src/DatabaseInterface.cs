@@ -258,7 +258,7 @@ namespace CalbeRel
 
 		public static async Task<bool> SyncStaticTablesAsync(OnMessageReturn delMessages, CancellationTokenSource cancellationTokenSource, int iUserId, bool isRefreshing)
 		{
-			bool returnFlag = false;
+			bool bSynced = false;
 			s_cancellationSource = cancellationTokenSource;
 			s_delMessages = delMessages;
 			// A response served as HTML counts as no connection, which produces the "Network
@@ -274,14 +274,14 @@ namespace CalbeRel
 				// check has passed, so an offline device keeps its current tasks and reference
 				// data.
 				await DeleteExistingData();
-				returnFlag = await DownloadDataAsync(iUserId, isRefreshing);
+				bSynced = await DownloadDataAsync(iUserId, isRefreshing);
 			}
 			else
 			{
 				s_delMessages("Couldn't connect. Please Network Login or Check your Internet Connection.");
 			}
 			s_delMessages("End of Refresh");
-			return returnFlag;
+			return bSynced;
 		}
 
 		static async Task<bool> CheckForWebService(string sURL)

@@ -689,16 +689,16 @@ namespace CalbeRel
                     {
                         List<SiteInfoOption> sio = new List<SiteInfoOption>();
                         int nId = 0;
-                        foreach (XmlNode list2 in node.ChildNodes)
+                        foreach (XmlNode entry in node.ChildNodes)
                         {
-                            if (list2.Name == "id")
+                            if (entry.Name == "id")
                             {
                                 // A non-numeric id parses to 0, so its value is dropped unless the
                                 // list is Boolean.
-                                int.TryParse(list2.InnerText, out nId);
+                                int.TryParse(entry.InnerText, out nId);
                             }
 
-                            else if (list2.Name == "value")
+                            else if (entry.Name == "value")
                             {
                                 // For example, id 0 then value "No" is kept only in the Boolean
                                 // list. In any other list an option with id 0 is skipped.
@@ -707,7 +707,7 @@ namespace CalbeRel
                                     SiteInfoOption so = new SiteInfoOption();
                                     so.Id = nId;
                                     so.AssessmentId = m_task.AssessmentId;
-                                    so.Value = list2.InnerText;
+                                    so.Value = entry.InnerText;
                                     so.ParentListName = node.Name;
                                     sio.Add(so);
                                     nId = 0;
