@@ -59,14 +59,14 @@ namespace CalbeRel
         {
             // Each parsed node becomes a new row, so loading the same XML twice inserts duplicate
             // links.
-            ControlMapping objective = new ControlMapping();
+            ControlMapping mapping = new ControlMapping();
 
             // Element names are the other classes' XML tags; int.Parse throws if either one is
             // missing or not numeric.
-            objective.ReportControlId = int.Parse(DatabaseUtility.XmlParser.GetFirstItemByTag(node, "ReportControl"));
-            objective.ControlTagId = int.Parse(DatabaseUtility.XmlParser.GetFirstItemByTag(node, "ControlTag"));
+            mapping.ReportControlId = int.Parse(DatabaseUtility.XmlParser.GetFirstItemByTag(node, "ReportControl"));
+            mapping.ControlTagId = int.Parse(DatabaseUtility.XmlParser.GetFirstItemByTag(node, "ControlTag"));
 
-            return objective;
+            return mapping;
         }
 
         /// <summary>
@@ -95,14 +95,14 @@ namespace CalbeRel
             JsonObject jsonObjectMappings = new JsonObject();
             JsonObject jsonObjectControls = new JsonObject();
 
-            foreach (var rc in lstMappingsUpdated)
+            foreach (var mapping in lstMappingsUpdated)
             {
                 JsonObject jsonObjectControl = new JsonObject();
-                jsonObjectControl.Add("report_control_id", rc.ReportControlId);
-                jsonObjectControl.Add("control_tag_id", rc.ControlTagId);
+                jsonObjectControl.Add("report_control_id", mapping.ReportControlId);
+                jsonObjectControl.Add("control_tag_id", mapping.ControlTagId);
                 // Keyed by the local mapping Id, which means nothing on the server; the ids that
                 // matter are the two values inside each entry.
-                jsonObjectControls.Add(rc.Id.ToString(), jsonObjectControl);
+                jsonObjectControls.Add(mapping.Id.ToString(), jsonObjectControl);
             }
             jsonObjectMappings.Add("ControlMapping", jsonObjectControls);
             return jsonObjectMappings.ToString();

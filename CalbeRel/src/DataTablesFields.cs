@@ -46,11 +46,11 @@ namespace CalbeRel
                 record.Options = optionNode.OuterXml;
             }
 
-            var temp = XmlParser.GetFirstItemByTag(node, "max_length");
+            var maxLength = XmlParser.GetFirstItemByTag(node, "max_length");
             // A missing max_length element is stored as -1; present but unparsable text becomes 0.
-            if (temp != null)
+            if (maxLength != null)
             {
-                record.MaxLength = SafeIntParse(temp);
+                record.MaxLength = SafeIntParse(maxLength);
             } else
             {
                 record.MaxLength = -1;

@@ -72,7 +72,7 @@ namespace CalbeRel
                 for (int i = 0; i < dataAndFieldsMatched.Count; i += fieldsInRow)
                 {
                     long dataUniqueId = 0;
-                    JsonObject JsonRowData = new JsonObject();
+                    JsonObject jsonRowData = new JsonObject();
                     for (int j = 0; j < fieldsInRow; j++)
                     {
                         // The row key comes from the first field in the block only.
@@ -92,14 +92,14 @@ namespace CalbeRel
                         }
 
                         // Populates json rows
-                        JsonRowData.Add(dataAndFieldsMatched[i + j].FieldName, dataAndFieldsMatched[i + j].Value);
+                        jsonRowData.Add(dataAndFieldsMatched[i + j].FieldName, dataAndFieldsMatched[i + j].Value);
 
                         
                     }                  
 						// The deleted flag is taken from the first field of the block and sent as
 						// 1 or 0.
-						JsonRowData.Add("deleted", dataAndFieldsMatched[i].isDeleted ? 1 : 0);
-                    jsonDataTable.Add(dataUniqueId.ToString(), JsonRowData);
+						jsonRowData.Add("deleted", dataAndFieldsMatched[i].isDeleted ? 1 : 0);
+                    jsonDataTable.Add(dataUniqueId.ToString(), jsonRowData);
                 }
 
                 // JsonObject.Add throws if two table names share the same Key.

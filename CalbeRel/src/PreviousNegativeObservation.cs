@@ -49,7 +49,7 @@ namespace CalbeRel
         /// </summary>
         public static object CreateRecord(XmlNode node, int assessmentId)
         {
-            var nO = new PreviousNegativeObservation
+            var observation = new PreviousNegativeObservation
             {
                 Id = SafeParseInt(XmlParser.GetFirstItemByTag(node, "id")),
                 Reference = XmlParser.GetFirstItemByTag(node, "reference"),
@@ -77,8 +77,8 @@ namespace CalbeRel
             };
 
             // Inserts the mapping right away, before the observation is saved.
-            ObservationMapping.CreateRecord(nO.Id, assessmentId);
-            return nO;
+            ObservationMapping.CreateRecord(observation.Id, assessmentId);
+            return observation;
         }
 
         public ReportControl LinkReportControl
