@@ -121,13 +121,12 @@ namespace CalbeRel
 
 		static async Task CheckDBVersionAsync()
 		{
-			var result = await Database.Table<DBVersion>().FirstOrDefaultAsync();
-			if (result == null)
+			var dbVersion = await Database.Table<DBVersion>().FirstOrDefaultAsync();
+			if (dbVersion == null)
 			{
 				await SetDBVersion();
 				return;
 			}
-			var dbVersion = result as DBVersion;
 			// The step of the stored version runs and then each later step, so a database at
 			// version 1 gets every step before being stamped as 8. Version 8 needs no changes.
 			switch (dbVersion.Version)
@@ -501,14 +500,9 @@ namespace CalbeRel
 		{
 			try
 			{
-				User user = null;
 				// Returns the first stored user. Any failure, including a missing table, yields
 				// null.
-				user = Database.Table<User>().FirstOrDefaultAsync().Result;
-				if (user != null)
-					return user;
-				else
-					return null;
+				return Database.Table<User>().FirstOrDefaultAsync().Result;
 			}
 			catch
 			{
@@ -730,8 +724,7 @@ namespace CalbeRel
 
 		public static async Task<List<T>> GetAllRecordsAsync<T>() where T : new()
 		{
-				var item = await Database.Table<T>().ToListAsync();
-				return item;
+				return await Database.Table<T>().ToListAsync();
 		}
 
 		public static async Task<List<ReportControl>> SearchForControlAsync(string sTextToFind, int iAssessmentId, bool bIncludeHidden, CancellationTokenSource source)

@@ -47,8 +47,7 @@ namespace CalbeRel
                 // comes next.
                 m_cancellationTokenSource = new CancellationTokenSource();
 
-                string s = URLConsts.ASSESSMENT_DETAILS + m_task.AssessmentId.ToString() + "/" + m_relatedAssessmentSelection;
-                System.Console.WriteLine(s);
+                System.Console.WriteLine(URLConsts.ASSESSMENT_DETAILS + m_task.AssessmentId.ToString() + "/" + m_relatedAssessmentSelection);
                 XmlToDatabaseDownloader downloader = new XmlToDatabaseDownloader(
                  URLConsts.ASSESSMENT_DETAILS + m_task.AssessmentId.ToString() + "/" + m_relatedAssessmentSelection ,
                     MessageReturn, new Constants.CreateRecord(Assessment.CreateRecord),
