@@ -4,7 +4,6 @@ using System.Xml;
 using DatabaseUtility;
 using SQLite;
 using Android.Content;
-using DatabaseUtility;
 
 namespace CalbeRel
 {
