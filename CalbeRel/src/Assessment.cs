@@ -75,21 +75,21 @@ namespace CalbeRel
             string sRWId =  XmlParser.GetFirstItemByTag(clientCompanyNode, "riskwise_id");
             asm.RiskWiseId = string.IsNullOrEmpty(sRWId) ? 0 : int.Parse(sRWId);
 
-            XmlElement QuoteContactNode = XmlParser.GetFirstElementByTag(node, "QuoteContact");
+            XmlElement quoteContactNode = XmlParser.GetFirstElementByTag(node, "QuoteContact");
 
-            asm.FirstName = XmlParser.GetFirstItemByTag(QuoteContactNode, "f_name");
-            asm.LastName = XmlParser.GetFirstItemByTag(QuoteContactNode, "l_name");
-            asm.JobTitle = XmlParser.GetFirstItemByTag(QuoteContactNode, "job_title");
-            asm.Email = XmlParser.GetFirstItemByTag(QuoteContactNode, "email");
-            asm.Telephone = XmlParser.GetFirstItemByTag(QuoteContactNode, "telephone");
-            asm.MobilePhone = XmlParser.GetFirstItemByTag(QuoteContactNode, "phone_mobile");
+            asm.FirstName = XmlParser.GetFirstItemByTag(quoteContactNode, "f_name");
+            asm.LastName = XmlParser.GetFirstItemByTag(quoteContactNode, "l_name");
+            asm.JobTitle = XmlParser.GetFirstItemByTag(quoteContactNode, "job_title");
+            asm.Email = XmlParser.GetFirstItemByTag(quoteContactNode, "email");
+            asm.Telephone = XmlParser.GetFirstItemByTag(quoteContactNode, "telephone");
+            asm.MobilePhone = XmlParser.GetFirstItemByTag(quoteContactNode, "phone_mobile");
 
             // File paths always start null. Only the photo and logo ids come from the XML.
             asm.PropertyPhotoFilePath = null;
             asm.CompanyLogoFilePath = null;
 
-            XmlElement HistoricNegativeObservationNode = XmlParser.GetFirstElementByTag(node, "HistoricNegativeObservation");
-            string idList = XmlParser.GetFirstItemByTag(HistoricNegativeObservationNode, "ids");
+            XmlElement historicNegativeObservationNode = XmlParser.GetFirstElementByTag(node, "HistoricNegativeObservation");
+            string idList = XmlParser.GetFirstItemByTag(historicNegativeObservationNode, "ids");
             // A single trailing comma is removed, so "3,7,9," becomes "3,7,9".
             string obsList = CheckList(idList);
             asm.ObservationRelatedList = obsList;
@@ -105,8 +105,8 @@ namespace CalbeRel
         {
             if (!string.IsNullOrEmpty(list))
             {
-                string checkList = list.Substring(list.Length - 1);
-                if (checkList.Equals(","))
+                string lastChar = list.Substring(list.Length - 1);
+                if (lastChar.Equals(","))
                 {
                     list = list.Substring(0, list.Length - 1);
                 }

@@ -121,14 +121,14 @@ namespace CalbeRel
         {
             // Matching is exact and case-sensitive, so "Property" and "property" produce separate
             // rows.
-            ControlTagCategory data = DatabaseInterface.Database.Table<ControlTagCategory>().Where(cat => cat.Category == sCategoryName).FirstOrDefaultAsync().Result;
-            if (data == null)
+            ControlTagCategory category = DatabaseInterface.Database.Table<ControlTagCategory>().Where(cat => cat.Category == sCategoryName).FirstOrDefaultAsync().Result;
+            if (category == null)
             {
-                data = new ControlTagCategory();
-                data.Category = sCategoryName;
-                DatabaseInterface.InsertRecord(data);
+                category = new ControlTagCategory();
+                category.Category = sCategoryName;
+                DatabaseInterface.InsertRecord(category);
             }
-            return data.Id;
+            return category.Id;
         }
     }
 }
