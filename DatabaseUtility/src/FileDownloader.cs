@@ -56,7 +56,7 @@ namespace DatabaseUtility
                         using (Stream oStream = oResponse.GetResponseStream())
                         {
                             string sDisposition = oResponse.Headers["content-disposition"];
-                            string fileName = string.Empty;
+                            string sRawFilename = string.Empty;
 
                             if (!string.IsNullOrEmpty(sDisposition))
                             {
@@ -66,16 +66,16 @@ namespace DatabaseUtility
                                 // Takes everything after "filename=", including any later
                                 // parameters. Only the quote characters are removed below.
                                 if (i >= 0)
-                                    fileName = sDisposition.Substring(i + sFilenameText.Length);
+                                    sRawFilename = sDisposition.Substring(i + sFilenameText.Length);
                             }
 
-                            if (fileName.Length > 0)
+                            if (sRawFilename.Length > 0)
                             {
-                                for (int i = 0; i < fileName.Length; i++)
+                                for (int i = 0; i < sRawFilename.Length; i++)
                                 {
-                                    if (fileName[i] != '"')
+                                    if (sRawFilename[i] != '"')
                                     {
-                                        sFilename += fileName[i];
+                                        sFilename += sRawFilename[i];
                                     }
                                 }
 
@@ -90,7 +90,7 @@ namespace DatabaseUtility
                                 }
 
                                 byte[] buffer = new byte[1024];
-                                int bytesLastRead = 0;
+                                int totalBytesRead = 0;
                                 // The trailing slash matters because the file path is built by
                                 // plain concatenation.
                                 if(!m_sDestinationFolder.EndsWith("/"))
@@ -117,13 +117,13 @@ namespace DatabaseUtility
                                         // changes nothing.
                                         iRead = oStream.Read(buffer, 0, 1024);
                                         oSWriter.BaseStream.Write(buffer, 0, iRead);
-                                        bytesLastRead = bytesLastRead + iRead;
+                                        totalBytesRead = totalBytesRead + iRead;
                                     } while (iRead > 0);
 
                                     oSWriter.Close();
                                 }
 
-                                if (bytesLastRead == 0)
+                                if (totalBytesRead == 0)
                                 {
                                     return null;
                                 }
