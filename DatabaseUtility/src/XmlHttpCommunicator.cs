@@ -184,7 +184,7 @@ namespace DatabaseUtility
 				}
 
 				// Only a server certificate that checks out is accepted, and only for this request
-				httpWebReqest.ServerCertificateValidationCallback = ( p1, p2, p3, p4 ) => { return p4 == SslPolicyErrors.None; };
+				httpWebReqest.ServerCertificateValidationCallback = ( sender, certificate, chain, sslPolicyErrors ) => { return sslPolicyErrors == SslPolicyErrors.None; };
 
 				// Lock is needed here - for some reason gets stack overflow if this is called too much
 				// Most likely in GetResponse - only happened when our ion sql queries occupied too many threads
