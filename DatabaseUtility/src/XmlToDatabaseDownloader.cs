@@ -516,8 +516,8 @@ namespace DatabaseUtility
                     object dbObject = m_delCreateRecord(childNode);
                     if (dbObject != null)
                     {
-                        int i = await m_dbConnASync.InsertAsync(dbObject);
-                        if (i == 1)
+                        int rowsInserted = await m_dbConnASync.InsertAsync(dbObject);
+                        if (rowsInserted == 1)
                         {
                             count++;
                         }
