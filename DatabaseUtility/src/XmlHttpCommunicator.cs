@@ -90,16 +90,16 @@ namespace DatabaseUtility
 			
 			return await Task.Run( () =>
 			{
-				int iErrorCode = 0;
+				int iErrorCode = Constants.SUCCESS;
 				XmlDocument xmlDoc = null;
 				while( m_iTriesRemaining > 0 )
 				{
 					iErrorCode = GetXmlDocument(source, out xmlDoc );
 					source.Token.ThrowIfCancellationRequested();
 
-					if( iErrorCode == 4 && m_bLoggingIn ) // Invalid Login
+					if( iErrorCode == Constants.INVALID_CREDENTIALS && m_bLoggingIn ) // Invalid Login
 					{
-						iErrorCode = 0;
+						iErrorCode = Constants.SUCCESS;
 					}
 
 					if( xmlDoc != null )
@@ -108,7 +108,7 @@ namespace DatabaseUtility
 					}
 
 					m_iTriesRemaining--;
-					if( iErrorCode == 1 || iErrorCode == 4 ) // 1 means there is no internet connection - 4 means invalid login
+					if( iErrorCode == Constants.NETWORK_DOWN || iErrorCode == Constants.INVALID_CREDENTIALS ) // 1 means there is no internet connection - 4 means invalid login
 					{
 						// No point in sending a retry message - end immediately
 						return new XmlHttpCommunicatorReturnArgs( iErrorCode, XmlErrorMessage, null );
@@ -130,7 +130,7 @@ namespace DatabaseUtility
 
 				if( m_iTriesRemaining == 0 )
 				{
-					return new XmlHttpCommunicatorReturnArgs( 1, AndroidContext.Instance.GetString( Resource.String.dbu_couldntgetxmldocument ) + " " + m_sURL, null );
+					return new XmlHttpCommunicatorReturnArgs( Constants.FAILURE, AndroidContext.Instance.GetString( Resource.String.dbu_couldntgetxmldocument ) + " " + m_sURL, null );
 				}
 
 				if( XmlErrorMessage == null )
@@ -212,7 +212,7 @@ namespace DatabaseUtility
 					resp.Close();
 					XmlErrorMessage = AndroidContext.Instance.GetString( Resource.String.dbu_urlnotfound ) + " - " + m_sURL;
 					xmlDoc = null;
-					return 1;
+					return Constants.NETWORK_DOWN;
 				}
 				#region parse Cookies
 				if( cookContainer != null )
@@ -240,7 +240,7 @@ namespace DatabaseUtility
 				{
 					XmlErrorMessage = AndroidContext.Instance.GetString( Resource.String.dbu_noresponsefrom ) + m_sURL;
 					xmlDoc = null;
-					return 1;
+					return Constants.NETWORK_DOWN;
 				}
 
 				using( sr = new StreamReader( resp.GetResponseStream() ) )
@@ -259,11 +259,11 @@ namespace DatabaseUtility
 
 						if (sValidSession == "1")
 						{
-							return 0;
+							return Constants.SUCCESS;
 						}
 						else
 						{
-							return 4;
+							return Constants.INVALID_CREDENTIALS;
 						}
 					}
 					else
@@ -281,19 +281,19 @@ namespace DatabaseUtility
 					// the Web site is down or unavailable.
 					XmlErrorMessage = AndroidContext.Instance.GetString( Resource.String.dbu_connectionfailure );
 					xmlDoc = null;
-					return 1;
+					return Constants.NETWORK_DOWN;
 				}
 				if( e.Status == WebExceptionStatus.NameResolutionFailure )
 				{
 					// no internet connection.
 					XmlErrorMessage = AndroidContext.Instance.GetString( Resource.String.dbu_couldntresolvewebaddress ) + m_sURL;
 					xmlDoc = null;
-					return 1;
+					return Constants.NETWORK_DOWN;
 				}
 
 				XmlErrorMessage = e.Message;
 				xmlDoc = null;
-				return 2;
+				return Constants.BAD_RESULT;
 			}
 			catch ( XmlException )
 			{
@@ -303,17 +303,17 @@ namespace DatabaseUtility
 				string sMessage = AndroidContext.Instance.GetString( Resource.String.dbu_invalidxmlreceived ) + " " + m_sURL;
 				XmlErrorMessage = sMessage;
 				xmlDoc = null;
-				return 2;
+				return Constants.BAD_RESULT;
 			}
 			catch ( Exception e )
 			{
 				CloseStreams( sr, resp );
 				XmlErrorMessage = e.Message;
 				xmlDoc = null;
-				return 2;
+				return Constants.BAD_RESULT;
 			}
 
-			return 1;
+			return Constants.NETWORK_DOWN;
 		}
 
 		private void CloseStreams( StreamReader sr, WebResponse resp )

@@ -165,14 +165,14 @@ namespace DatabaseUtility
             var result = await oCommunicator.StartAsync(m_cancellationTokenSource, "Data Table DB Tables");
             CheckCancellationToken();
 
-            if (result.Code != 0)
+            if (result.Code != SUCCESS)
             {
                 return result;
             }
 
             if (result.XmlDocumentRead == null)
             {
-                return new XmlHttpCommunicatorReturnArgs(1, AndroidContext.Instance.GetString(Resource.String.dbu_couldntgetxmldocument) + " " + m_sURL, null);
+                return new XmlHttpCommunicatorReturnArgs(FAILURE, AndroidContext.Instance.GetString(Resource.String.dbu_couldntgetxmldocument) + " " + m_sURL, null);
             }
 
             // A mobile_error element means the server rejected the request, so nothing is
@@ -182,7 +182,7 @@ namespace DatabaseUtility
             {
                 m_delMessages(sMobileError);
                 Logger.Warning(sMobileError);
-                return new XmlHttpCommunicatorReturnArgs(1, sMobileError, null);
+                return new XmlHttpCommunicatorReturnArgs(FAILURE, sMobileError, null);
             }
 
             // A local counter keeps m_iTriesRemaining unchanged, so each table and row can start
@@ -335,14 +335,14 @@ namespace DatabaseUtility
 
 
 
-            return new XmlHttpCommunicatorReturnArgs(0, null, result.XmlDocumentRead);
+            return new XmlHttpCommunicatorReturnArgs(SUCCESS, null, result.XmlDocumentRead);
         }
 
         // Tells that sWhat could not be inserted, giving up, and returns the failure
         private XmlHttpCommunicatorReturnArgs GiveUpInserting(string sWhat)
         {
             m_delMessages(AndroidContext.Instance.GetString(Resource.String.dbu_couldntinsertrecords) + " " + sWhat + ", " + AndroidContext.Instance.GetString(Resource.String.dbu_givingup) + ".");
-            return new XmlHttpCommunicatorReturnArgs(1, AndroidContext.Instance.GetString(Resource.String.dbu_couldntinsertrecords) + " " + sWhat, null);
+            return new XmlHttpCommunicatorReturnArgs(FAILURE, AndroidContext.Instance.GetString(Resource.String.dbu_couldntinsertrecords) + " " + sWhat, null);
         }
 
        /// <summary>
@@ -365,14 +365,14 @@ namespace DatabaseUtility
             var result = await oCommunicator.StartAsync(m_cancellationTokenSource, m_sTag);
             CheckCancellationToken();
 
-            if (result.Code != 0)
+            if (result.Code != SUCCESS)
             {
                 return result;
             }
 
             if (result.XmlDocumentRead == null)
             {
-                return new XmlHttpCommunicatorReturnArgs(1, AndroidContext.Instance.GetString(Resource.String.dbu_couldntgetxmldocument) + " " + m_sURL, null);
+                return new XmlHttpCommunicatorReturnArgs(FAILURE, AndroidContext.Instance.GetString(Resource.String.dbu_couldntgetxmldocument) + " " + m_sURL, null);
             }
 
             string sMobileError = XmlParser.GetFirstItemByTag(result.XmlDocumentRead, "mobile_error");
@@ -380,11 +380,11 @@ namespace DatabaseUtility
             {
                 m_delMessages(sMobileError);
                 Logger.Warning(sMobileError);
-                return new XmlHttpCommunicatorReturnArgs(1, sMobileError, null);
+                return new XmlHttpCommunicatorReturnArgs(FAILURE, sMobileError, null);
             }
 
             if (isCheck)
-                return new XmlHttpCommunicatorReturnArgs(0, null, result.XmlDocumentRead);
+                return new XmlHttpCommunicatorReturnArgs(SUCCESS, null, result.XmlDocumentRead);
 
             // Retry code
             while (m_iTriesRemaining > 0)
@@ -427,7 +427,7 @@ namespace DatabaseUtility
                 m_delMessages(AndroidContext.Instance.GetString(Resource.String.dbu_finisheddownloading) + ": " + m_sTag);
             }
 
-            return new XmlHttpCommunicatorReturnArgs(0, null, result.XmlDocumentRead);
+            return new XmlHttpCommunicatorReturnArgs(SUCCESS, null, result.XmlDocumentRead);
         }
 
 
