@@ -37,7 +37,7 @@ namespace DatabaseUtility
                 return null;
             }
 
-            string sFilePath = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 string sFilename = string.Empty;
                 // Makes up to 4 attempts, two seconds apart. Decrementing before the request means
@@ -176,8 +176,6 @@ namespace DatabaseUtility
 
                 return sFilename == string.Empty ? null : m_sDestinationFolder + sFilename;
             });
-
-            return sFilePath;
         }
 
         /// <summary>

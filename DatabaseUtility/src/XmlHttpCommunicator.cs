@@ -168,8 +168,7 @@ namespace DatabaseUtility
 				else
 				{
 					// Not a new login - send login information so server connects to this session
-					string sCookie = GetCookie();
-					httpWebReqest.Headers.Add( HttpRequestHeader.Cookie, sCookie );
+					httpWebReqest.Headers.Add( HttpRequestHeader.Cookie, GetCookie() );
 				}
 
 				byte[] btPost = null;
@@ -300,8 +299,7 @@ namespace DatabaseUtility
 				// This usually happens with the server goes down and still gives an XML doc - will complain about the doc being incomplete, like the stream
 				// was empty. Handle this more gracefully by assuming the server isn't running.
 				CloseStreams( sr, resp );
-				string sMessage = AndroidContext.Instance.GetString( Resource.String.dbu_invalidxmlreceived ) + " " + m_sURL;
-				XmlErrorMessage = sMessage;
+				XmlErrorMessage = AndroidContext.Instance.GetString( Resource.String.dbu_invalidxmlreceived ) + " " + m_sURL;
 				xmlDoc = null;
 				return Constants.BAD_RESULT;
 			}

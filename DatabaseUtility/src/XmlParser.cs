@@ -7,8 +7,7 @@ namespace DatabaseUtility
 		// The text of the first element named sTag below node; null when there is none
 		public static string GetFirstItemByTag(XmlNode node, string sTag)
 		{
-			XmlElement element = GetFirstElementByTag(node, sTag);
-			return element?.InnerText;
+			return GetFirstElementByTag(node, sTag)?.InnerText;
 		}
 
 		public static XmlElement GetFirstElementByTag(XmlNode node, string sTag)
