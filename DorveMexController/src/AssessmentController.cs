@@ -199,9 +199,9 @@ namespace DorveMexController
             foreach(ControlTag tag in lstControlTags)
             {
                 // One query per tag, so the cost grows with the number of tags in the group.
-                List<ReportControl> lstMaps = await searcher.FilterByControlTagAsync(tag.Name, true, tag.Id);
+                List<ReportControl> lstControls = await searcher.FilterByControlTagAsync(tag.Name, true, tag.Id);
 
-                if (lstMaps.Count > 0)
+                if (lstControls.Count > 0)
                 {
                     lstTagNamesReturn.Add(tag.Name);
                 }
@@ -513,9 +513,9 @@ namespace DorveMexController
         /// transaction before the new ones are inserted. The inserts run outside that transaction,
         /// so a failure partway leaves only some of the new tags mapped.
         /// </summary>
-        public async Task CreateMappingsAsync(ReportControl m_rcEditing, List<string> lstTags)
+        public async Task CreateMappingsAsync(ReportControl rc, List<string> lstTags)
         {
-            List<ControlMapping> lstExistingMappings    = await DatabaseInterface.Database.Table<ControlMapping>().Where(mapping => mapping.ReportControlId == m_rcEditing.Id).ToListAsync();
+            List<ControlMapping> lstExistingMappings    = await DatabaseInterface.Database.Table<ControlMapping>().Where(mapping => mapping.ReportControlId == rc.Id).ToListAsync();
 
             await DatabaseInterface.Database.RunInTransactionAsync((SQLiteConnection dbconn) => 
             {
@@ -535,7 +535,7 @@ namespace DorveMexController
                 {
                     ControlMapping cmNew       = new ControlMapping();
                     cmNew.ControlTagId         = ctFromTag.Id;
-                    cmNew.ReportControlId      = m_rcEditing.Id;
+                    cmNew.ReportControlId      = rc.Id;
                     UpdateOrCreateRecord<ControlMapping>(cmNew);
                 }
             }
@@ -651,21 +651,20 @@ namespace DorveMexController
             foreach(string tag in lstTagNames)
             {
                 List<ReportControl> lstControls = await searcher.FilterByControlTagAsync(tag, true);
-                // Despite its name, this flag is true only when no control under the tag is
-                // included, which matches the bAllExcluded parameter of the delegate. A tag with
-                // no controls reports true.
-                bool bAllIncluded               = true;
+                // True only when no control under the tag is included. A tag with no controls
+                // reports true.
+                bool bAllExcluded               = true;
                 foreach(ReportControl rc in lstControls)
                 {
                     if (rc.Included == true)
                     {
-                        bAllIncluded = false;
+                        bAllExcluded = false;
                         break;
                     }
                 }
                 // The callback fires once per tag name, in list order, after that tag's controls
                 // have been loaded.
-                delReturnStatus(tag, bAllIncluded);
+                delReturnStatus(tag, bAllExcluded);
             }
         }
 
