@@ -432,7 +432,7 @@ namespace DorveMexController
             return lstControlTagsForCurrentTaskType;
         }
 
-        public async Task<List<ReportControl>> GetPropertyControlTagByStructureHook(string sHook)
+        public async Task<List<ReportControl>> GetPropertyControlsByStructureHook(string sHook)
         {
 
             // The assessment filter uses the current task's AssessmentId, not the current
