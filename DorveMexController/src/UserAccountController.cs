@@ -69,9 +69,7 @@ namespace DorveMexController
             {
                 if (existingUser.Username.ToLower().TrimEnd() != sUsername)
                 {
-                    // The result is cast with as, so a non-List result makes list null and Count
-                    // throws.
-                    List<TaskDetails> list = (await Controllers.SymetroTasksController.GetAllDownloadTasksAsync()) as List<TaskDetails>;
+                    List<TaskDetails> list = await Controllers.SymetroTasksController.GetAllDownloadTasksAsync();
                     if (list.Count > 0)
                     {
                         return true;
