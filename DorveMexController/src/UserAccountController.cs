@@ -69,8 +69,8 @@ namespace DorveMexController
             {
                 if (existingUser.Username.ToLower().TrimEnd() != sUsername)
                 {
-                    List<TaskDetails> list = await Controllers.SymetroTasksController.GetAllDownloadTasksAsync();
-                    if (list.Count > 0)
+                    List<TaskDetails> downloadedTasks = await Controllers.SymetroTasksController.GetAllDownloadTasksAsync();
+                    if (downloadedTasks.Count > 0)
                     {
                         return true;
                     }
