@@ -126,7 +126,7 @@ namespace DorveMexController
             }
 
             // If we made it to this point, directory deletion was successful.
-            delMessages?.Invoke(0, null);
+            delMessages?.Invoke(Constants.SUCCESS, null);
 
 
             StorageIndicator.UpdateAllProgressBars();

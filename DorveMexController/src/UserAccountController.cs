@@ -173,8 +173,8 @@ namespace DorveMexController
                         await LogInDataReturnAsync(args, bForce);
                     }
                 });
-                // Code 5 is what the caller receives when the user declines the wipe.
-                alert.SetNegativeButton(Resource.String.no, (s, a) => { m_delLogInReturn(5, null); });
+                // The caller receives CANCELLED when the user declines the wipe.
+                alert.SetNegativeButton(Resource.String.no, (s, a) => { m_delLogInReturn(Constants.CANCELLED, null); });
                 alert.Show();
             }
             else
