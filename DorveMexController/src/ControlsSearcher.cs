@@ -59,8 +59,7 @@ namespace DorveMexController
             {
                 m_sText = sTextToFind;
                 m_eLastSearch = LastSearchType.Text;
-                List<ReportControl> searchResults = await DatabaseInterface.SearchForControlAsync(sTextToFind, iAssessmentId, bIncludeHidden, m_cancelTokenSourceSearchControls);
-                return searchResults;
+                return await DatabaseInterface.SearchForControlAsync(sTextToFind, iAssessmentId, bIncludeHidden, m_cancelTokenSourceSearchControls);
             }
             return null;
         }
@@ -81,8 +80,7 @@ namespace DorveMexController
             m_sTag = sTag;
             m_eLastSearch = LastSearchType.Tag;
 
-            List<ReportControl> searchResults = await DatabaseInterface.SearchForControlTagAsync(iAssessmentId, controlTag.Id, bIncludeHidden, m_cancelTokenSourceSearchControls);
-            return searchResults;
+            return await DatabaseInterface.SearchForControlTagAsync(iAssessmentId, controlTag.Id, bIncludeHidden, m_cancelTokenSourceSearchControls);
         }
 
         public async Task<List<ReportControl>> GetUnverifiedControlsAsync(bool bIncludeHidden)
@@ -150,8 +148,7 @@ namespace DorveMexController
             if (iAssessmentId != 0)
             {
                 m_eLastSearch = LastSearchType.All;
-                List<ReportControl> allControls = await DatabaseInterface.SearchForControlAsync("", iAssessmentId, bIncludeHidden, m_cancelTokenSourceSearchControls);
-                return allControls;
+                return await DatabaseInterface.SearchForControlAsync("", iAssessmentId, bIncludeHidden, m_cancelTokenSourceSearchControls);
             }
             return null;
         }
