@@ -162,14 +162,12 @@ namespace DorveMexController
         #region Control Tags
         public async Task<List<ControlTagCategory>> GetControlTagCategoriesAsync()
         {
-            List<ControlTagCategory> lstControlTagCategories = await DatabaseInterface.Database.Table<ControlTagCategory>().ToListAsync();
-            return lstControlTagCategories;
+            return await DatabaseInterface.Database.Table<ControlTagCategory>().ToListAsync();
         }
 
         public async Task<List<ControlTagGroup>> GetControlTagGroupsAsync(ControlTagCategory cat)
         {
-            List<ControlTagGroup> lstControlTagGroups = await DatabaseInterface.Database.Table<ControlTagGroup>().Where(ctg => ctg.ControlCategoryId == cat.Id).ToListAsync();
-            return lstControlTagGroups;
+            return await DatabaseInterface.Database.Table<ControlTagGroup>().Where(ctg => ctg.ControlCategoryId == cat.Id).ToListAsync();
         }
 
         public async Task<List<ControlTag>> GetControlTagsAsync(string sGroupName)
@@ -179,8 +177,7 @@ namespace DorveMexController
             ControlTagGroup group = await DatabaseInterface.Database.Table<ControlTagGroup>().Where(ctg => ctg.Group == sGroupName).FirstOrDefaultAsync();
             if (group == null)
                 return null;
-            List<ControlTag> lstControlTags = await DatabaseInterface.Database.Table<ControlTag>().Where(ct => ct.ControlGroupId == group.Id).ToListAsync();
-            return lstControlTags;
+            return await DatabaseInterface.Database.Table<ControlTag>().Where(ct => ct.ControlGroupId == group.Id).ToListAsync();
         }
 
         /// <summary>
@@ -359,8 +356,7 @@ namespace DorveMexController
 
         public async Task<List<ReportControl>> RepeatLastSearchAsync(bool bIncludeHidden)
         {
-            List<ReportControl> lstReturn = await m_searcher.RepeatLastSearchAsync(bIncludeHidden);
-            return lstReturn;
+            return await m_searcher.RepeatLastSearchAsync(bIncludeHidden);
         }
 
         #endregion
@@ -386,8 +382,7 @@ namespace DorveMexController
             if (iAssessmentId == 0)
                 return null;
 
-            List<Comment> lstComments = await DatabaseInterface.Database.Table<Comment>().Where(c => c.AssessmentId == iAssessmentId).ToListAsync();
-            return lstComments;
+            return await DatabaseInterface.Database.Table<Comment>().Where(c => c.AssessmentId == iAssessmentId).ToListAsync();
         }
 
         #endregion
@@ -565,9 +560,7 @@ namespace DorveMexController
 			string sFileName = Path.GetFileName(imageAdapter.GetFilePath());
 			string sNewPath  = GetFileRoot() + sFileName;
 
-			bool bRes        = await imageAdapter.ResizeFileAsync(sNewPath, iSize);
-
-			return bRes;
+			return await imageAdapter.ResizeFileAsync(sNewPath, iSize);
         }
 
         #endregion
@@ -696,8 +689,7 @@ namespace DorveMexController
 
         public async Task<List<ReportControl>> RepeatLastTagSearchAsync(bool bIncludeHidden)
         {
-            List<ReportControl> lstReturn = await m_searcher.RepeatLastTagSearchAsync(bIncludeHidden);
-            return lstReturn;
+            return await m_searcher.RepeatLastTagSearchAsync(bIncludeHidden);
         }
 
         #region Priorities
@@ -797,8 +789,7 @@ namespace DorveMexController
 				assessmentId = Controllers.UserAccountController.GetCurrentAssessmentId();
 				if (assessmentId == 0)
 					return null;
-				DynamicObservationMapping dynObsMapping = await DatabaseInterface.Database.Table<DynamicObservationMapping>().Where(obsmapping => obsmapping.AssessmentId == assessmentId && obsmapping.DynamicObservationId == observation.Id).FirstOrDefaultAsync();
-				return dynObsMapping;
+				return await DatabaseInterface.Database.Table<DynamicObservationMapping>().Where(obsmapping => obsmapping.AssessmentId == assessmentId && obsmapping.DynamicObservationId == observation.Id).FirstOrDefaultAsync();
 			}
 			catch (NullReferenceException)
 			{
@@ -814,8 +805,7 @@ namespace DorveMexController
                 assessmentId = Controllers.UserAccountController.GetCurrentAssessmentId();
 				if (assessmentId == 0)
 					return null;
-				DynamicObservationMapping dynObsMapping = await DatabaseInterface.Database.Table<DynamicObservationMapping>().Where(obsmapping => obsmapping.AssessmentId == assessmentId && obsmapping.AddedObservationId == observation.Id).FirstOrDefaultAsync();
-				return dynObsMapping;
+				return await DatabaseInterface.Database.Table<DynamicObservationMapping>().Where(obsmapping => obsmapping.AssessmentId == assessmentId && obsmapping.AddedObservationId == observation.Id).FirstOrDefaultAsync();
 			}
 			catch (NullReferenceException)
 			{
@@ -831,8 +821,7 @@ namespace DorveMexController
                 assessmentId = Controllers.UserAccountController.GetCurrentAssessmentId();
 				if (assessmentId == 0)
 					return null;
-				ReportObservation positiveObservation = await DatabaseInterface.Database.Table<ReportObservation>().Where(posobservation => posobservation.AssessmentId == assessmentId && posobservation.Id == observationId).FirstOrDefaultAsync();
-				return positiveObservation;
+				return await DatabaseInterface.Database.Table<ReportObservation>().Where(posobservation => posobservation.AssessmentId == assessmentId && posobservation.Id == observationId).FirstOrDefaultAsync();
 			}
 			catch (NullReferenceException)
 			{
@@ -847,8 +836,7 @@ namespace DorveMexController
             if (iAssessmentId == 0)
                 return null;
 
-            ReportData retrievedData   = await DatabaseInterface.Database.Table<ReportData>().Where(rd => rd.AssessmentId == iAssessmentId && rd.Field == field.Field).FirstOrDefaultAsync();
-            return retrievedData;
+            return await DatabaseInterface.Database.Table<ReportData>().Where(rd => rd.AssessmentId == iAssessmentId && rd.Field == field.Field).FirstOrDefaultAsync();
         }
 
         public async Task<Dictionary<string, List<SiteInfoOption>>> GetSiteInfoOptions()
