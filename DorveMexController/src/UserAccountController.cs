@@ -440,8 +440,7 @@ namespace DorveMexController
             {
                 return null;
             }
-            var assessment = await DatabaseInterface.Database.FindAsync<Assessment>(taskDetails.AssessmentId);
-            return assessment;
+            return await DatabaseInterface.Database.FindAsync<Assessment>(taskDetails.AssessmentId);
            
         }
 
@@ -479,11 +478,9 @@ namespace DorveMexController
 
             // Returns sentences for the given control code or "All", and for this client or every
             // client (ClientId 0), with the requested polarity.
-            List<StockSentence> list = await DatabaseInterface
+            return await DatabaseInterface
                 .Database.Table<StockSentence>()
                 .Where(ss => (ss.ControlCode == code || ss.ControlCode == "All") && (ss.ClientId == 0 || ss.ClientId == companyId) && ss.IsPositive == bPositive).ToListAsync();
-
-            return list;
         }
 
         public bool isLocalLogin()
