@@ -273,8 +273,8 @@ namespace CustomUIElements
 				{
 					//on Screen rotation or image re-size
 					matrix.GetValues(m);
-					float x = m [2];
-					float y = m [5];
+					float x = m [Android.Graphics.Matrix.MtransX];
+					float y = m [Android.Graphics.Matrix.MtransY];
 					if(fScale < 1) 
 					{
 						if(System.Math.Round((origWidth * fSaveScale)) < width) 
@@ -298,8 +298,8 @@ namespace CustomUIElements
 			{
 				matrix.PostScale(fScale, fScale, fFocusX, fFocusY);
 				matrix.GetValues(m);
-				float x = m [2];
-				float y = m [5];
+				float x = m [Android.Graphics.Matrix.MtransX];
+				float y = m [Android.Graphics.Matrix.MtransY];
 				// Only zooming out can push the image past its edges, so clamping is done only
 				// then.
 				if(fScale < 1)
