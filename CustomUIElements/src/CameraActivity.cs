@@ -170,8 +170,7 @@ namespace CustomUIElements
 
                 if (mediaAdapter == null)
                 {
-                    // 0 is the value of Canceled.
-                    SetResult(0, null);
+                    SetResult(Result.Canceled, null);
                 }
                 else
                 {
