@@ -421,7 +421,7 @@ namespace CustomUIElements
             IEditable ieEditable = m_etText.EditableText;
             // A bullet prefix is "\t•\t", three chars starting at iPtr; the length check keeps
             // iPtr + 2 inside the text.
-            if (iPtr < ieEditable.Length() - 2 && ieEditable.CharAt(iPtr) == '\t' && ieEditable.CharAt(iPtr + 1) == (ushort)'•' && ieEditable.CharAt(iPtr + 2) == '\t')
+            if (iPtr < ieEditable.Length() - 2 && ieEditable.CharAt(iPtr) == '\t' && ieEditable.CharAt(iPtr + 1) == '•' && ieEditable.CharAt(iPtr + 2) == '\t')
             {
                 return HtmlTextBuilder.BulletingType.Bullet;
             }
@@ -905,7 +905,7 @@ namespace CustomUIElements
             // same text after the removals.
             for (int i = iSelectionStartCopy; i < iSelectionEndCopy; i++)
             {
-                if (i < ieEditable.Length() - 2 && ieEditable.CharAt(i) == '\t' && ieEditable.CharAt(i + 1) == (ushort)'•' && ieEditable.CharAt(i + 2) == '\t')
+                if (i < ieEditable.Length() - 2 && ieEditable.CharAt(i) == '\t' && ieEditable.CharAt(i + 1) == '•' && ieEditable.CharAt(i + 2) == '\t')
                 {
                     RemoveBullet(ieEditable, i, 3, ref iSelectionEndCopy, ref bRemoved);
                 }

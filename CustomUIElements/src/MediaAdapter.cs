@@ -149,11 +149,11 @@ namespace CustomUIElements
                 // full size.
                 if (iOutWidth > (int)fThumbnailSize && iOutHeight > (int)fThumbnailSize)
                 {
-                    return ScaleSampledBitmap(iOutWidth, iOutHeight, (int)iOrientation, fThumbnailSize);
+                    return ScaleSampledBitmap(iOutWidth, iOutHeight, iOrientation, fThumbnailSize);
                 }
                 else
                 {
-                    return ScaleFullSizeBitmap((int)iOrientation, fThumbnailSize);
+                    return ScaleFullSizeBitmap(iOrientation, fThumbnailSize);
                 }
             }
         }

@@ -329,18 +329,18 @@ namespace CustomUIElements
 			height = Android.Views.View.MeasureSpec.GetSize(heightMeasureSpec);
 			/** Calculate the scaling we need to fit the image onto the screen but keep its original 
 				aspect ratio (larger size not clipped) **/ 
-			float fScaleX = (float)width / (float)bmWidth;
-			float fScaleY = (float)height / (float)bmHeight;
+			float fScaleX = width / bmWidth;
+			float fScaleY = height / bmHeight;
             // Fit whole image: view 1080 by 1920 with image 2000 by 1000 gives 0.54 and leaves 690
             // pixels split above and below.
             m_fScale = System.Math.Min(fScaleX, fScaleY);
                         
             // This will neatly lock the picture in the middle of the screen, i.e. looking very 'stretched' on a larger device
             fSaveScale = 1f; // Reset image to original scale, this may have changed from last time the image was loaded
-			redundantYSpace = (float)height - (m_fScale * (float)bmHeight);
-			redundantXSpace = (float)width - (m_fScale * (float)bmWidth);
-			redundantYSpace /= (float)2;
-			redundantXSpace /= (float)2;
+			redundantYSpace = height - (m_fScale * bmHeight);
+			redundantXSpace = width - (m_fScale * bmWidth);
+			redundantYSpace /= 2;
+			redundantXSpace /= 2;
 
             CenterImage();
         }
