@@ -119,8 +119,7 @@ namespace CustomUIElements
             // Videos, text and HTML never reach the EXIF read, which only applies to pictures.
             if (type == MediaType.VIDEO)
             {
-                Bitmap bmp = ThumbnailUtils.CreateVideoThumbnail(m_sPath, ThumbnailKind.MicroKind);
-                return bmp;
+                return ThumbnailUtils.CreateVideoThumbnail(m_sPath, ThumbnailKind.MicroKind);
             }
             else if (type == MediaType.TEXT)
             {

@@ -44,8 +44,7 @@ namespace CustomUIElements
         {
             Drawable drawable = AndroidX.Core.Content.Resources.ResourcesCompat.GetDrawable(Resources, Resource.Drawable.progressbarstates, null);
             ProgressDrawable = drawable;
-            Color color = Color.DarkGray;
-            m_color = color;
+            m_color = Color.DarkGray;
         }
 
         /// <summary>
