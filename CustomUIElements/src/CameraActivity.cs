@@ -82,12 +82,12 @@ namespace CustomUIElements
 
                     Intent intent = new Intent(Android.Provider.MediaStore.ActionImageCapture);
 
-                    Java.IO.File _file = CreateImageFile();
+                    Java.IO.File imageFile = CreateImageFile();
 
                     // Must match a FileProvider authority declared in the manifest. GetUriForFile
                     // throws for files outside its configured paths.
                     string authority = PackageName + ".fileprovider";
-                    Android.Net.Uri imageUri = FileProvider.GetUriForFile(this, authority, _file);
+                    Android.Net.Uri imageUri = FileProvider.GetUriForFile(this, authority, imageFile);
 
                     intent.PutExtra(Android.Provider.MediaStore.ExtraOutput, imageUri);
 
@@ -99,10 +99,10 @@ namespace CustomUIElements
         Java.IO.File CreateImageFile()
         {
 
-            DateTime _date = System.DateTime.Now;
+            DateTime now = System.DateTime.Now;
 
             // Names are precise to the second, so two captures in the same second share a file.
-            string imageFileName = _date.ToString("yyyyMMdd_HHmmss");
+            string imageFileName = now.ToString("yyyyMMdd_HHmmss");
             Java.IO.File image = new Java.IO.File(m_storageDir.Path + Java.IO.File.Separator +
                         imageFileName + ".jpg");
 
@@ -140,12 +140,12 @@ namespace CustomUIElements
                     }
                     else
                     {
-                        FileStream out1 = null;
+                        FileStream outStream = null;
                         try
                         {
                             // Replaces the full-size capture with the shrunk JPEG at quality 90.
-                            out1 = new FileStream(m_sPhotoPath, FileMode.Create);
-                            bitmap.Compress(Bitmap.CompressFormat.Jpeg, 90, out1);
+                            outStream = new FileStream(m_sPhotoPath, FileMode.Create);
+                            bitmap.Compress(Bitmap.CompressFormat.Jpeg, 90, outStream);
 
                         }
                         catch (System.Exception e)
@@ -160,9 +160,9 @@ namespace CustomUIElements
                         }
                         finally
                         {
-                            if (out1 != null)
+                            if (outStream != null)
                             {
-                                out1.Close();
+                                outStream.Close();
                             }
                         }
                     }
@@ -174,9 +174,9 @@ namespace CustomUIElements
                 }
                 else
                 {
-                    Java.IO.File nfile = new Java.IO.File(m_sPhotoPath);
+                    Java.IO.File photoFile = new Java.IO.File(m_sPhotoPath);
 
-                    var contentUri = Android.Net.Uri.FromFile(nfile);
+                    var contentUri = Android.Net.Uri.FromFile(photoFile);
                     GalleryAddPic(contentUri);
 
                     Intent intent = new Intent();
