@@ -40,16 +40,16 @@ namespace CustomUIElements
 				return;
 			}
 			// Row index. For example, position 7 with 3 columns is row 2.
-			var myad = Position / ParentGridView.NumColumns;
-			var myh = MeasuredHeight;
-			if (myh > ParentGridView.MaxRowHeight[myad])
+			var row = Position / ParentGridView.NumColumns;
+			var height = MeasuredHeight;
+			if (height > ParentGridView.MaxRowHeight[row])
 			{
-				ParentGridView.MaxRowHeight[myad] = myh;
+				ParentGridView.MaxRowHeight[row] = height;
 			}
 
 			// Items measured before a taller neighbour keep their shorter height until the next
 			// measure pass.
-			SetMeasuredDimension(MeasuredWidth, ParentGridView.MaxRowHeight[myad]);
+			SetMeasuredDimension(MeasuredWidth, ParentGridView.MaxRowHeight[row]);
 
 		}
 	}
