@@ -160,17 +160,17 @@ namespace CustomUIElements
         private Bitmap ScaleSampledBitmap(int iImageWidth, int iImageHeight, int iOrientation, float fThumbnailSize)
         {
             // Use InSampleSize doesn't take up as much memory
-            BitmapFactory.Options opts2 = new BitmapFactory.Options();
+            BitmapFactory.Options opts = new BitmapFactory.Options();
             // Example: 4000 by 3000 with target 220 gives 18 and 14; the smaller, 14, is used so
             // the decoded image stays at least near the target.
             int sampleHeight = (int)Math.Round(((double)iImageHeight) / ((double)fThumbnailSize));
             int sampleWidth = (int)Math.Round(((double)iImageWidth) / ((double)fThumbnailSize));
 
             // Choose the smaller out of height or width, as we dont want the bitmap to be too small 
-            opts2.InSampleSize = sampleHeight < sampleWidth ? sampleHeight : sampleWidth;
+            opts.InSampleSize = sampleHeight < sampleWidth ? sampleHeight : sampleWidth;
             try
             {
-                using (Bitmap bmTemp = BitmapFactory.DecodeFile(m_sPath, opts2))
+                using (Bitmap bmTemp = BitmapFactory.DecodeFile(m_sPath, opts))
                 {
                     return ScaleBitmap(bmTemp, iOrientation, fThumbnailSize);
                 }
