@@ -251,13 +251,13 @@ namespace CustomUIElements
             SpannableStringBuilder spb = new SpannableStringBuilder(spanned);
             // Spans copied by the builder constructor are dropped and replaced by fresh clones, so
             // the inserted text does not share span objects with the stored sentence list.
-            foreach (Java.Lang.Object obj in spb.GetSpans(0, spb.Length(), Java.Lang.Class.FromType(typeof(CharacterStyle))))
+            foreach (Java.Lang.Object span in spb.GetSpans(0, spb.Length(), Java.Lang.Class.FromType(typeof(CharacterStyle))))
             {
-                spb.RemoveSpan(obj);
+                spb.RemoveSpan(span);
             }
-            foreach (Java.Lang.Object obj in spanned.GetSpans(0, spb.Length(), Java.Lang.Class.FromType(typeof(CharacterStyle))))
+            foreach (Java.Lang.Object span in spanned.GetSpans(0, spb.Length(), Java.Lang.Class.FromType(typeof(CharacterStyle))))
             {
-                CharacterStyle charStyle = obj as CharacterStyle;
+                CharacterStyle charStyle = span as CharacterStyle;
                 // Start and end are taken from the stored sentence. Offsets match because spb
                 // holds the same characters.
                 spb.SetSpan(CloneSpan(charStyle), spanned.GetSpanStart(charStyle), spanned.GetSpanEnd(charStyle), SpanTypes.ExclusiveExclusive);
@@ -661,14 +661,14 @@ namespace CustomUIElements
             // A ListItemSpan whose start no longer begins with a full prefix marks a prefix that
             // editing broke. The leftover prefix chars it covers are deleted too.
             Java.Lang.Object[] aListItemSpans = ieEditable.GetSpans(0, ieEditable.Length(), Java.Lang.Class.FromType(typeof(ListItemSpan)));
-            foreach (Java.Lang.Object obj in aListItemSpans)
+            foreach (Java.Lang.Object span in aListItemSpans)
             {
-                int iSpanStart = ieEditable.GetSpanStart(obj);
+                int iSpanStart = ieEditable.GetSpanStart(span);
                 HtmlTextBuilder.BulletingType bulletingType = GetBulletingTypeAtPos(iSpanStart);
                 if (bulletingType == HtmlTextBuilder.BulletingType.None)
                 {
-                    int iSpanEnd = ieEditable.GetSpanEnd(obj);
-                    ieEditable.RemoveSpan(obj);
+                    int iSpanEnd = ieEditable.GetSpanEnd(span);
+                    ieEditable.RemoveSpan(span);
                     ieEditable.Replace(iSpanStart, iSpanEnd, "");
                 }
             }
@@ -896,9 +896,9 @@ namespace CustomUIElements
             int iSelectionStartCopy = iSelectionStart;
             int iSelectionEndCopy = iSelectionEnd;
             Java.Lang.Object[] aListSpans = ieEditable.GetSpans(iSelectionStartCopy, iSelectionEndCopy, Java.Lang.Class.FromType(typeof(ListItemSpan)));
-            foreach (Java.Lang.Object obj in aListSpans)
+            foreach (Java.Lang.Object span in aListSpans)
             {
-                ieEditable.RemoveSpan(obj);
+                ieEditable.RemoveSpan(span);
             }
             bool bRemoved = false;
             // iSelectionEndCopy shrinks as prefixes are deleted, so the scan still ends at the

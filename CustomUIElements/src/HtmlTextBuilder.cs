@@ -58,9 +58,9 @@ namespace CustomUIElements
                 bTagNowItalic = false;
                 bTagNowSuperscript = false;
                 bTagNowSubscript = false;
-                foreach (Java.Lang.Object obj in charObjs)
+                foreach (Java.Lang.Object span in charObjs)
                 {
-                    CharacterStyle cs = obj as CharacterStyle;
+                    CharacterStyle cs = span as CharacterStyle;
                     if (cs != null)
                     {
                         StyleSpan ss = cs as StyleSpan;
