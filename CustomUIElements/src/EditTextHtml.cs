@@ -362,12 +362,12 @@ namespace CustomUIElements
             }
 
             // updating the state of the list buttons
-            HtmlTextBuilder.BulletingType iBulType = GetStartOfLineBullet(iSelectionStart);
-            if (iBulType == HtmlTextBuilder.BulletingType.Bullet)
+            HtmlTextBuilder.BulletingType bulletingType = GetStartOfLineBullet(iSelectionStart);
+            if (bulletingType == HtmlTextBuilder.BulletingType.Bullet)
             {
                 m_btnBulletList.Checked = true;
             }
-            else if (iBulType == HtmlTextBuilder.BulletingType.Number)
+            else if (bulletingType == HtmlTextBuilder.BulletingType.Number)
             {
                 m_btnNumberedList.Checked = true;
             }

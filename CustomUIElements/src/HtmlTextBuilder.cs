@@ -223,9 +223,9 @@ namespace CustomUIElements
 
         private static void TabFound(ref int i, ref string sHtml, IEditable str, ref bool bBullet, ref bool bNumber)
         {
-            BulletingType iSpanType = GetBulletingTypeAtCurrentPos(str, i);
+            BulletingType bulletingType = GetBulletingTypeAtCurrentPos(str, i);
 
-            if (iSpanType == BulletingType.Bullet)
+            if (bulletingType == BulletingType.Bullet)
             {
                 // Skips the tab, bullet and tab. The loop's own increment then moves past the
                 // newline-free marker.
@@ -245,7 +245,7 @@ namespace CustomUIElements
                     bBullet = true;
                 }
             }
-            else if (iSpanType == BulletingType.Number)
+            else if (bulletingType == BulletingType.Number)
             {
                 // Moves past tab, digits, dot and tab. For two digits that is 2 + 3 = 5.
                 StartNumbering(ref i, ref sHtml, ref bBullet, ref bNumber, m_iGetBulletingTypeNumberDigits + 3);
