@@ -433,10 +433,10 @@ namespace CustomUIElements
                 m_iGetBulletingTypeNumberDigits = 1;
                 return HtmlTextBuilder.BulletingType.Number;
             }
-            int iBulletPos;
-            // A two-digit number prefix is "\t12.\t", five chars. iBulletPos is assigned inside
+            int iDotPos;
+            // A two-digit number prefix is "\t12.\t", five chars. iDotPos is assigned inside
             // the condition and points at the dot.
-            if (iPtr < ieEditable.Length() - 4 && ieEditable.CharAt(iPtr) == '\t' && ieEditable.CharAt(iBulletPos = iPtr + 3) == '.' && ieEditable.CharAt(iBulletPos + 1) == '\t')
+            if (iPtr < ieEditable.Length() - 4 && ieEditable.CharAt(iPtr) == '\t' && ieEditable.CharAt(iDotPos = iPtr + 3) == '.' && ieEditable.CharAt(iDotPos + 1) == '\t')
             {
                 m_iGetBulletingTypeNumberDigits = 2;
                 return HtmlTextBuilder.BulletingType.Number;
@@ -759,8 +759,8 @@ namespace CustomUIElements
 
                         if (styleSpan != null)
                         {
-                            StyleSpan styleSpan2 = style as StyleSpan;
-                            if (styleSpan2 != null && styleSpan.Style == styleSpan2.Style)
+                            StyleSpan requestedStyleSpan = style as StyleSpan;
+                            if (requestedStyleSpan != null && styleSpan.Style == requestedStyleSpan.Style)
                             {
                                 remove = true;
                                 removingStyle = true;
