@@ -48,10 +48,10 @@ namespace CustomUIElements
 		{
 			int expandSpec;
 
-			// The value -2 is WrapContent. Measuring with an AtMost spec of MaxValue >> 2 lets the
+			// For WrapContent, measuring with an AtMost spec of MaxValue >> 2 lets the
 			// grid take the full height of its content, for use inside scrolling parents. The
 			// shift keeps the size within the bits the spec allows.
-			if (LayoutParameters.Height == -2)
+			if (LayoutParameters.Height == ViewGroup.LayoutParams.WrapContent)
 			{
 				expandSpec = MeasureSpec.MakeMeasureSpec(int.MaxValue >> 2, MeasureSpecMode.AtMost);
 			}
