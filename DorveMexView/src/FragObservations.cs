@@ -332,8 +332,8 @@ namespace DorveMexView
         /// <param name="data">Intent data</param>
         public override void OnActivityResult(int requestCode, int resultCode, Intent data)
         {
-            // -1 is the Android result code for OK; cancelled edits change nothing.
-            if (resultCode == -1)
+            // Cancelled edits change nothing.
+            if (resultCode == (int)Android.App.Result.Ok)
             {
                 switch (requestCode)
                 {

@@ -329,8 +329,8 @@ namespace DorveMexView
         {
             base.OnActivityResult(requestCode, resultCode, data);
 
-            // -1 is Activity.RESULT_OK; cancelled or empty results are ignored.
-            if (resultCode != -1 || data == null)
+            // Cancelled or empty results are ignored.
+            if (resultCode != (int)Result.Ok || data == null)
                 return;
 
             switch (requestCode)

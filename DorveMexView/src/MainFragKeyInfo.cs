@@ -46,8 +46,8 @@ namespace DorveMexView
 			// Initialise the imageview with a Resource File to begin with
 
 			m_ivPhoto = new StretchedImageView(Activity);
-			// Width is 0 and height is match parent (-1).
-			m_ivPhoto.LayoutParameters = new ViewGroup.LayoutParams(0, -1);
+			// Width is 0 and height is match parent.
+			m_ivPhoto.LayoutParameters = new ViewGroup.LayoutParams(0, ViewGroup.LayoutParams.MatchParent);
 			m_frameBuildingPhoto.AddView(m_ivPhoto);
 
 			m_tvAddress = v.FindViewById(Resource.Id.tvKeyInfoAddress) as TextView;
@@ -250,7 +250,7 @@ namespace DorveMexView
 			base.OnActivityResult(requestCode, resultCode, data);
 
 			// if the intent was empty from the CameraActivity or we didnt take a photo
-			if (resultCode != -1 || data == null) return;
+			if (resultCode != (int)Result.Ok || data == null) return;
 
 			if (requestCode == REQ_CODE_PICK_MEDIA)
 			{
