@@ -105,11 +105,11 @@ namespace DorveMexView
                 // the wrong heading.
                 m_adapAvailableTags =
                     new SimpleExpandableListAdapter(
-                        this, (IList<IDictionary<string, object>>)await CreateGroupListAsync(),
+                        this, await CreateGroupListAsync(),
                         Android.Resource.Layout.SimpleExpandableListItem1,
                         new string[] { "Group Item" },
                         new int[] { Android.Resource.Id.Text1 },
-                        (IList<IList<IDictionary<string, object>>>)await CreateChildListAsync(),
+                        await CreateChildListAsync(),
                         Android.Resource.Layout.SimpleExpandableListItem2,
                         new string[] { "Sub Item" },
                         new int[] { Android.Resource.Id.Text1 });

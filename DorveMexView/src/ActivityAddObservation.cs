@@ -675,7 +675,7 @@ namespace DorveMexView
             }
             base.OnActivityResult(requestCode, resultCode, data);
             //check if camera is clicked
-            if ((int)resultCode == (int)Result.Ok)
+            if (resultCode == Result.Ok)
             {
                 if (requestCode == PHOTOACTIVITYREQUESTCODE)
                 {

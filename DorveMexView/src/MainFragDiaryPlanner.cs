@@ -44,7 +44,7 @@ namespace DorveMexView
             m_svDiary = rootView.FindViewById<ScrollViewWithEvents>(Resource.Id.svDiaryPlanner);
             m_gvDiary = rootView.FindViewById<GridViewLinearLayout>(Resource.Id.gvDiaryPlanner);
             m_adapDiaryDay = new AdapterDiaryDay(Activity);
-            var display = ((Activity)Activity).WindowManager.DefaultDisplay;
+            var display = Activity.WindowManager.DefaultDisplay;
             Point size = new Point();
             display.GetSize(size);
             // Tiles share the screen width across the columns, falling back to 7 days a week; e.g.
@@ -184,7 +184,7 @@ namespace DorveMexView
                 // an Activity.
                 if (Activity != null)
                 {
-                    display = ((Activity)Activity).WindowManager.DefaultDisplay;
+                    display = Activity.WindowManager.DefaultDisplay;
                 }
 
                 if(display == null)
@@ -208,12 +208,12 @@ namespace DorveMexView
 
         private void UpdateMonthsText()
         {
-            var display = ((Activity)Activity).WindowManager.DefaultDisplay;
+            var display = Activity.WindowManager.DefaultDisplay;
             Point size = new Point();
             display.GetSize(size);
             // Finds which dates lie under the top edge (below the action bar and the scroll view's
             // top) and the bottom edge of the screen.
-            m_adapDiaryDay.GetFirstLastVisibleDate(((Activity)Activity).ActionBar.Height + m_svDiary.Top, size.Y, out DateTime first, out DateTime last);
+            m_adapDiaryDay.GetFirstLastVisibleDate(Activity.ActionBar.Height + m_svDiary.Top, size.Y, out DateTime first, out DateTime last);
             if (first.Month == last.Month)
                 m_tvMonths.Text = first.ToString("MMMM yyyy");
             else if (first.Year == last.Year)
