@@ -121,7 +121,7 @@ namespace DorveMexView
             {
             }
 
-            List<DiaryDay> lstDD = new List<DiaryDay>(); ;
+            List<DiaryDay> lstDD = new List<DiaryDay>();
             await Task.Run(() =>
             {
                 // Each day is taken at noon so it falls strictly inside the midnight-to-23:59:59

@@ -111,7 +111,7 @@ namespace DorveMexView
 									 GetEmailAddress(assessment.Email);
 
 			// LinkMovementMethod makes the mailto link tappable.
-			m_tvContactDetails.TextFormatted = Html.FromHtml(sContactDetails, FromHtmlOptions.ModeLegacy); ;
+			m_tvContactDetails.TextFormatted = Html.FromHtml(sContactDetails, FromHtmlOptions.ModeLegacy);
 			m_tvContactDetails.MovementMethod = LinkMovementMethod.Instance;
 
 			//If a company logo has been set then display that on the assessment picker
