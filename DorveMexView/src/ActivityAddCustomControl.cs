@@ -306,7 +306,7 @@ namespace DorveMexView
                 case Resource.Id.itemSave:
                     // The save is not awaited here. SaveReportControlAsync sets the result and
                     // finishes the activity itself once the mappings are written.
-                    Task t = SaveReportControlAsync();
+                    _ = SaveReportControlAsync();
                     return true;
 
                 case Resource.Id.itemCross:

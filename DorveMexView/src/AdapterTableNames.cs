@@ -42,8 +42,7 @@ namespace DorveMexView
             }
 
             var tableName = convertViewHolder.FindViewById(Resource.Id.listitem_tablename) as TextView;
-            var tableNameString = GetItem(position);
-            tableName.Text = tableNameString;
+            tableName.Text = GetItem(position);
             return convertViewHolder;
         }
     }

@@ -60,7 +60,7 @@ namespace DorveMexView
             
             // Not awaited, so the view is returned before the search finishes and the list fills
             // in asynchronously.
-            Task t = RepeatLastSearchAsync();
+            _ = RepeatLastSearchAsync();
 
             return v;
         }

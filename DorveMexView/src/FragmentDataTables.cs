@@ -98,7 +98,7 @@ namespace DorveMexView
             {
                 // UpdateTable only appends, so the layout must be cleared before each redraw.
                 DynamicDataTable.ClearTable(Activity.Window.Context, mTableLayout);
-                bool updateSuccess = await DynamicDataTable.UpdateTable(Activity.Window.Context, mAssessmentId, mQueryTableName, mTableLayout, mNoMessageTextView, mDeleteMode, AddRowIdToList);
+                await DynamicDataTable.UpdateTable(Activity.Window.Context, mAssessmentId, mQueryTableName, mTableLayout, mNoMessageTextView, mDeleteMode, AddRowIdToList);
             }
 
             mAddRowButton.Clickable = true;
@@ -107,7 +107,7 @@ namespace DorveMexView
 
         private async void ToggleDeleteMode(object sender, EventArgs eventArgs)
         {
-            bool isComplete = await SetDeleteMode(!mDeleteMode);
+            await SetDeleteMode(!mDeleteMode);
         }
 
         /// <summary>
@@ -126,7 +126,7 @@ namespace DorveMexView
 
 
             DynamicDataTable.ClearTable(Activity.Window.Context, mTableLayout);
-            bool isComplete = await DynamicDataTable.UpdateTable(Activity.Window.Context, mAssessmentId, mQueryTableName, mTableLayout, mNoMessageTextView, mDeleteMode, AddRowIdToList);
+            await DynamicDataTable.UpdateTable(Activity.Window.Context, mAssessmentId, mQueryTableName, mTableLayout, mNoMessageTextView, mDeleteMode, AddRowIdToList);
 
 
             if (mDeleteMode)
@@ -181,7 +181,7 @@ namespace DorveMexView
 
             mDeleteSubmitButton.Clickable = true;
 
-            bool isComplete = await SetDeleteMode(false);
+            await SetDeleteMode(false);
         }
 
         /// <summary>

@@ -224,8 +224,7 @@ namespace DorveMexView
         {
             // The adapter is cleared and refilled as a whole on the UI thread, because the await
             // may resume off it.
-            var list = AssessmentController.GetAllCommentsAsync();
-            var lstComment = await list;
+            var lstComment = await AssessmentController.GetAllCommentsAsync();
 
             // Activity is null once the fragment is detached; a load finishing after that shows
             // nothing.

@@ -82,8 +82,7 @@ namespace DorveMexView
             m_adapDiaryDay.Clear();
 
             // Get all the task details for every task connected to the current User.
-            var connected = SymetroTasksController.GetAllRecordsFromTableAsync<TaskDetails>();
-            var currentUserTasks = await connected;
+            var currentUserTasks = await SymetroTasksController.GetAllRecordsFromTableAsync<TaskDetails>();
 
             // Start from opposite extremes so the first task sets both bounds; with no tasks they
             // stay at Max/Min and the clamps below fix the range at four months either side of

@@ -93,8 +93,7 @@ namespace DorveMexView
             {
                 // The current assessment stays null if no user is found. SaveRelatedAssessmentList
                 // then fails, and the download path dereferences it.
-                Assessment assessment = AssessmentController.GetRecordById<Assessment>(user.ActiveAssessmentID);
-                m_currentAssessment = assessment;
+                m_currentAssessment = AssessmentController.GetRecordById<Assessment>(user.ActiveAssessmentID);
             }
 
             UpdateVisibleLayout();
@@ -408,8 +407,7 @@ namespace DorveMexView
                 intent.PutExtra(IntentParameters.Type, "Type_new");
                 intent.PutExtra(IntentParameters.IsOutstanding, true);
                 intent.PutExtra(IntentParameters.IsObservationDownload, true);
-                int request = ActivityTask.REQUEST_SELECT_RELATED_ASSESSMENT;
-                StartActivityForResult(intent, request);
+                StartActivityForResult(intent, ActivityTask.REQUEST_SELECT_RELATED_ASSESSMENT);
                 ViewUtility.SetTransitionAnimation(ViewUtility.TransitionDirection.TRANS_UP, Activity);
             }
         }
