@@ -39,11 +39,11 @@ namespace DorveMexView
             // The adapter shares these same observation objects, so row edits to priority, publish
             // and verify change this list directly without any copy-back.
             mListAddedObservations = JsonConvert.DeserializeObject<List<ReportObservation>>(jsonStringList);
-            UpdateListAsync();
+            UpdateList();
             Console.WriteLine("Break");
         }
 
-        private void UpdateListAsync()
+        private void UpdateList()
         {
             // Clearing first keeps rows from being added twice when the list is refreshed after an
             // edit.
@@ -108,7 +108,7 @@ namespace DorveMexView
                         // rather than edited in place.
                         mCurrentObservationEdited = JsonConvert.DeserializeObject<ReportObservation>(jsonString);
                         UpdateObservationList();
-                        UpdateListAsync();
+                        UpdateList();
                         break;
                 }
             }

@@ -357,9 +357,8 @@ namespace DorveMexView
             // just before this call.
             if (tvControlDescription.Text != "...") return;
 
-            // Despite the local name, this reads the same preference the fragment uses to include
-            // excluded controls in the search.
-            ViewUtility.GetUserPreference("pref_excludedcontrols", Context, out bool bShowIncluded);
+            // The same preference the fragment uses to include excluded controls in the search.
+            ViewUtility.GetUserPreference("pref_excludedcontrols", Context, out bool bShowExcluded);
             ViewUtility.GetUserPreference("app_pref_showobservationcount", Context, out bool bShowObservationsCount);
 
             string countText = control.PositiveCount + "/" + control.NegativeCount;
@@ -396,7 +395,7 @@ namespace DorveMexView
                         tvControlDescription.TextFormatted = sd;
                     }
 
-                    if (bShowIncluded && ShowButtons)
+                    if (bShowExcluded && ShowButtons)
                     {
                         ivIncludeInReport.Visibility = ViewStates.Visible;
                         SetIncludedInReportImage(control.Included, ivIncludeInReport, ivVerified);

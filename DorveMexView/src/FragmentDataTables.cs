@@ -168,9 +168,9 @@ namespace DorveMexView
             // Locally created rows are removed from the database outright, matched by RawId.
             if (mNewRowsToDelete.Count > 0)
             {
-                string commaSeparatedWebIds = GenerateCommaSeparatedString(mNewRowsToDelete);
+                string commaSeparatedNewIds = GenerateCommaSeparatedString(mNewRowsToDelete);
 
-                var dataTablesDataList = await Database.QueryAsync<DataTablesData>("SELECT * FROM DataTablesData WHERE TableName = ? AND RawId IN " + commaSeparatedWebIds, mQueryTableName.Trim('\''));
+                var dataTablesDataList = await Database.QueryAsync<DataTablesData>("SELECT * FROM DataTablesData WHERE TableName = ? AND RawId IN " + commaSeparatedNewIds, mQueryTableName.Trim('\''));
 
                 foreach (DataTablesData dataItem in dataTablesDataList)
                 {

@@ -1090,8 +1090,8 @@ namespace DorveMexView
                                 + " AND Id IN " + excludeControlIdStringList;
                 List<object> args = new List<object> { m_taskDetails.AssessmentId };
                 args.AddRange(newExcludeList.Cast<object>());
-                int returnArgs = await Database.ExecuteAsync(updateSQL, args.ToArray());
-                if (returnArgs > 0)
+                int rowsUpdated = await Database.ExecuteAsync(updateSQL, args.ToArray());
+                if (rowsUpdated > 0)
                 {
                     ObservableTable<ReportControl>.NotifyTableUpdated();
                 }
@@ -1105,8 +1105,8 @@ namespace DorveMexView
                                 + " AND Id IN " + includeControlIdStringList;
                 List<object> args = new List<object> { m_taskDetails.AssessmentId };
                 args.AddRange(includeList.Cast<object>());
-                int returnArgs = await Database.ExecuteAsync(updateSQL, args.ToArray());
-                if (returnArgs > 0)
+                int rowsUpdated = await Database.ExecuteAsync(updateSQL, args.ToArray());
+                if (rowsUpdated > 0)
                 {
                     ObservableTable<ReportControl>.NotifyTableUpdated();
                 }

@@ -372,7 +372,7 @@ namespace DorveMexView
             //add in each Assessment
             foreach (var assessment in relatedAssessments)
             {
-                string dateFormat = assessment.SiteVisitDate.ToString("dd/MM/yyyy");
+                string visitDate = assessment.SiteVisitDate.ToString("dd/MM/yyyy");
 
                 // The id is the reference with its first three characters dropped; for example
                 // "ABC123" gives 123. A shorter or non-numeric reference throws.
@@ -400,7 +400,7 @@ namespace DorveMexView
                 }
                 
                 mListItemsAdapterWrapper.Add(new AssessmentAdapterWrapper(
-                        assessmentId, assessment.ReferenceNumber, "- " + assessment.TaskTypeName + " - " + assessment.MainConsultantName, dateFormat, previouslySelected));
+                        assessmentId, assessment.ReferenceNumber, "- " + assessment.TaskTypeName + " - " + assessment.MainConsultantName, visitDate, previouslySelected));
             }
 
            // The in-progress row is only added last, and the click logic finds it at index Count -
