@@ -81,7 +81,7 @@ namespace DorveMexView
                 InitialiseAsync();
 
             ImageView ivOpenHelpDialog = FindViewById(Resource.Id.ivHelpButton) as ImageView;
-            ivOpenHelpDialog.Click += (e, i) =>
+            ivOpenHelpDialog.Click += (sender, e) =>
             {
                 HelpManager.ShowDialog(this, HelpManager.HelpDialog.ADDCONTROL);
             };

@@ -432,8 +432,8 @@ namespace DorveMexView
 
         private void OnClickPhoto()
         {
-            Intent i = new Intent(this, typeof(CameraActivity));
-            StartActivityForResult(i, PHOTOACTIVITYREQUESTCODE);
+            Intent intent = new Intent(this, typeof(CameraActivity));
+            StartActivityForResult(intent, PHOTOACTIVITYREQUESTCODE);
             ViewUtility.SetTransitionAnimation(ViewUtility.TransitionDirection.TRANS_UP, this);
         }
 

@@ -369,7 +369,7 @@ namespace DorveMexView
             spannableCount.SetSpan(new Android.Text.Style.ForegroundColorSpan(new Android.Graphics.Color(23, 158, 23)), 0, control.PositiveCount.ToString().Length, SpanTypes.ExclusiveExclusive);
             spannableCount.SetSpan(new Android.Text.Style.ForegroundColorSpan(new Android.Graphics.Color(255, 38, 38)), control.PositiveCount.ToString().Length + 1, countText.Length, SpanTypes.ExclusiveExclusive);
 
-            ISpanned sd = null;
+            ISpanned detailText = null;
             OnIconClickListener includelistener = null;
             OnIconClickListener verifylistener = null;
             OnIconClickListener goToObservations = null;
@@ -377,7 +377,7 @@ namespace DorveMexView
             // HtmlText keeps static parse state, so the HTML is parsed here on the UI thread; the
             // listeners are built off it. The lambda has no await, so all three locals are
             // assigned before the continuation runs.
-            sd = HtmlText.FromHtml(control.DetailHtml);
+            detailText = HtmlText.FromHtml(control.DetailHtml);
             Task.Factory.StartNew(async () =>
             {
                 includelistener = new OnIconClickListener(this, ivIncludeInReport, ivVerified, tvObservationsCount, control, true);
@@ -390,9 +390,9 @@ namespace DorveMexView
                 // A row that has been reused for another control meanwhile is left to that load
                 if (t.Status == TaskStatus.RanToCompletion && (int)tvControlDescription.Tag == control.Id)
                 {
-                    if (sd != null)
+                    if (detailText != null)
                     {
-                        tvControlDescription.TextFormatted = sd;
+                        tvControlDescription.TextFormatted = detailText;
                     }
 
                     if (bShowExcluded && ShowButtons)

@@ -62,7 +62,7 @@ namespace DorveMexView
             ivAdd.Click += OnAddClicked;
 
             ImageView ivHelp = rootView.FindViewById(Resource.Id.imageViewHelp) as ImageView;
-            ivHelp.Click += (e, i) =>
+            ivHelp.Click += (sender, e) =>
             {
                 HelpManager.ShowDialog(Activity, HelpManager.HelpDialog.COMMENTS);
             };
@@ -171,8 +171,8 @@ namespace DorveMexView
         private async void OnClickAddOK(string sTextHtml)
         {
             // The number of created records decides whether the list reloads.
-            int i = await AssessmentController.CreateComment(sTextHtml);
-            await UpdateListAsync(i);
+            int iCreated = await AssessmentController.CreateComment(sTextHtml);
+            await UpdateListAsync(iCreated);
         }
 
         /// <summary>
@@ -205,12 +205,12 @@ namespace DorveMexView
         /// <summary>
         /// Updates the comments list if any record was changed.
         /// </summary>
-        /// <param name="i">The number of changed records.</param>
+        /// <param name="iChanged">The number of changed records.</param>
 
-        private async Task UpdateListAsync(int i)
+        private async Task UpdateListAsync(int iChanged)
         {
             // Zero changed records means nothing to show, so the database read is skipped.
-            if (i != 0)
+            if (iChanged != 0)
                 await UpdateListAsync();
 
         }

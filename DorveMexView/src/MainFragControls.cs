@@ -105,7 +105,7 @@ namespace DorveMexView
 
 			// Help?
 			ImageView ivHelp = layout.FindViewById(Resource.Id.ivHelp) as ImageView;
-			ivHelp.Click += (object e, EventArgs i) => { HelpManager.ShowDialog(Activity, HelpManager.HelpDialog.CONTROLS); };
+			ivHelp.Click += (object sender, EventArgs e) => { HelpManager.ShowDialog(Activity, HelpManager.HelpDialog.CONTROLS); };
 
 			// This handler is attached after the search box setup, so assigning Text in
 			// OnSearchClickedAsync also runs a search.
@@ -483,9 +483,9 @@ namespace DorveMexView
 		// Notify observers that the filter has changed
 		public void ObsFilterChanged()
 		{
-			foreach (IFilteredObservationObserver i in m_lstFilteredObservationObservers)
+			foreach (IFilteredObservationObserver observer in m_lstFilteredObservationObservers)
 			{
-				i.FilterChanged();
+				observer.FilterChanged();
 			}
 		}
 

@@ -58,7 +58,7 @@ namespace DorveMexView
             m_svDiary.ScrollChanged += OnScrollViewDrag;
 
             ImageView ivHelp = rootView.FindViewById(Resource.Id.imageViewHelp) as ImageView;
-            ivHelp.Click += (e, i) =>
+            ivHelp.Click += (sender, e) =>
             {
                 HelpManager.ShowDialog(Activity, HelpManager.HelpDialog.DIARYPLANNER);
             };
@@ -306,7 +306,7 @@ namespace DorveMexView
 
                 // Tentative tasks get the hatched background rather than a solid colour.
                 TextView tv = CreateTextView(sDisplayText, Color.ParseColor(task.TaskColour), task.IsTentative);              
-                tv.Click += (object e, EventArgs i) =>
+                tv.Click += (object sender, EventArgs e) =>
                 {
                     AlertDialog.Builder dlg = new AlertDialog.Builder(m_context);
                     ISpanned msg;

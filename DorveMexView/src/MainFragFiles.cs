@@ -68,7 +68,7 @@ namespace DorveMexView
             // Setup help
             ImageView ivHelp = view.FindViewById<ImageView>(Resource.Id.FilesHelp);
 
-            ivHelp.Click += (object e, EventArgs i) =>
+            ivHelp.Click += (object sender, EventArgs e) =>
             {
                 HelpManager.ShowDialog(Activity, HelpManager.HelpDialog.FILES);
             };
@@ -266,7 +266,7 @@ namespace DorveMexView
             dialog = new AlertDialog.Builder(this.Activity)
                 .SetTitle(Resources.GetString(Resource.String.CannotDeleteFile))
                 .SetMessage(Resources.GetString(Resource.String.CannotDeleteFile_Extended, System.IO.Path.GetFileName(assesmentFile.FilePath), errorMessage))
-                .SetPositiveButton(Resource.String.OK, async (e, i) =>
+                .SetPositiveButton(Resource.String.OK, async (sender, e) =>
                 {                    
                     dialog.Hide();
 

@@ -147,12 +147,12 @@ namespace DorveMexView
             ImageView ivHelpImage = v.FindViewById(Resource.Id.imgHelpImageReportObservation) as ImageView;
             ImageView ivHistoricalHelpImage = v.FindViewById(Resource.Id.imgHelpImageHistoricalObservation) as ImageView;
 
-            ivHelpImage.Click += (object e, EventArgs i) =>
+            ivHelpImage.Click += (object sender, EventArgs e) =>
             {
                 HelpManager.ShowDialog(Activity, HelpManager.HelpDialog.OBSERVATIONS);
             };
 
-            ivHistoricalHelpImage.Click += (object e, EventArgs i) =>
+            ivHistoricalHelpImage.Click += (object sender, EventArgs e) =>
             {
                 HelpManager.ShowDialog(Activity, HelpManager.HelpDialog.HISTORICAL_OBSERVATIONS);
             };

@@ -665,7 +665,7 @@ namespace DorveMexView
                     {
                         singleCheckbox.Checked = true;
                     }
-                    singleCheckbox.Click += async delegate (object e, EventArgs i)
+                    singleCheckbox.Click += async delegate (object sender, EventArgs e)
                     {
                         if (singleCheckbox.Checked)
                         {
@@ -1040,7 +1040,7 @@ namespace DorveMexView
                     }
                     builderUpdate.SetMessage(message);
                     builderUpdate.SetTitle(Resource.String.site_info_observations_return);
-                    builderUpdate.SetNeutralButton(Resource.String.positive, (e, i) => { /* Do nothing */ });
+                    builderUpdate.SetNeutralButton(Resource.String.positive, (sender, e) => { /* Do nothing */ });
                     builderUpdate.Show();
                 }
             }
@@ -1323,13 +1323,13 @@ namespace DorveMexView
                 return false;
             }
 
-            FieldToJavaAdapter ws = v.Tag as FieldToJavaAdapter;
-            if (ws == null || ws.ReportField == null)
+            FieldToJavaAdapter fieldAdapter = v.Tag as FieldToJavaAdapter;
+            if (fieldAdapter == null || fieldAdapter.ReportField == null)
             {
                 return false;
             }
 
-            rf = ws.ReportField;
+            rf = fieldAdapter.ReportField;
             return true;
         }
 
