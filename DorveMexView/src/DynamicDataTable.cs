@@ -43,7 +43,7 @@ namespace DorveMexView
             {
                 Console.WriteLine(tableName);
             }
-            var Database = DatabaseInterface.CreateDBConnection();
+            var database = DatabaseInterface.CreateDBConnection();
 
             var user = DatabaseInterface.GetUser();
             if (user == null)
@@ -52,7 +52,7 @@ namespace DorveMexView
             }
             // Queries use the unquoted name, e.g. "'Previous Fires'" becomes "Previous Fires".
             string tableNameValue = tableName.Trim('\'');
-            var dataTablesFieldsList = await Database.QueryAsync<DataTablesFields>("SELECT * FROM DataTablesFields WHERE AssessmentId = " + assessmentId + " AND TableName = ?", tableNameValue);
+            var dataTablesFieldsList = await database.QueryAsync<DataTablesFields>("SELECT * FROM DataTablesFields WHERE AssessmentId = " + assessmentId + " AND TableName = ?", tableNameValue);
 
             // Every field, shown or not, counts toward the width of a stored row, and this width
             // is used below to slice the data list.
@@ -135,7 +135,7 @@ namespace DorveMexView
             // Fetches every non-deleted value of this table with its field definition, one item
             // per field per row, a row's items together: downloaded rows by id, then the rows
             // added here in the order they were added.
-            List<DataTablesCompleteData> dataTablesDataList = await Database.QueryAsync<DataTablesCompleteData>("SELECT * FROM DataTablesData AS data " +
+            List<DataTablesCompleteData> dataTablesDataList = await database.QueryAsync<DataTablesCompleteData>("SELECT * FROM DataTablesData AS data " +
                 "INNER JOIN DataTablesFields AS field ON (data.FieldId = field.FieldId) " +
                 "WHERE data.TableName = ? AND data.AssessmentId = " + assessmentId + " AND field.TableName = ?"
                 + " AND field.AssessmentId = " + assessmentId + " AND data.isDeleted = 0 ORDER BY data.RowId = -1, data.RowId, data.RawId", tableNameValue, tableNameValue);
@@ -204,13 +204,13 @@ namespace DorveMexView
         /// </summary>
         public static async Task<bool> CreateNewDataRow(Context context, int assessmentId, string tableName, TableLayout tableLayout)
         {
-            var Database = DatabaseInterface.CreateDBConnection();
+            var database = DatabaseInterface.CreateDBConnection();
 
             var newDataTableRowList = new List<DataTablesData>();
 
             User user = DatabaseInterface.GetUser();
 
-            var dataTablesFieldsList = await Database.QueryAsync<DataTablesFields>("SELECT * FROM DataTablesFields WHERE AssessmentId = " + assessmentId + " AND TableName = ?", tableName.Trim('\''));
+            var dataTablesFieldsList = await database.QueryAsync<DataTablesFields>("SELECT * FROM DataTablesFields WHERE AssessmentId = " + assessmentId + " AND TableName = ?", tableName.Trim('\''));
 
             int increment = 0;
             // RawId stays 0 until the first field is inserted, then takes that item's UniqueId.
@@ -319,7 +319,7 @@ namespace DorveMexView
                         break;
                 }
 
-                int result = await Database.InsertAsync(newDataItem);
+                int result = await database.InsertAsync(newDataItem);
                 if (result == 0)
                 {
                     Toast.MakeText(context, "Could not insert into table DataTablesData", ToastLength.Short).Show();
@@ -359,7 +359,7 @@ namespace DorveMexView
         {
             string modifiedDate = ConvertDateToString(DateTime.Now);
 
-            var Database = DatabaseInterface.CreateDBConnection();
+            var database = DatabaseInterface.CreateDBConnection();
 
             foreach (DataTablesCompleteData completeDataField in dataList)
             {
@@ -368,7 +368,7 @@ namespace DorveMexView
                 // and is not overwritten by the stamp.
                 if (completeDataField._id == uniqueId)
                 {
-                    var dataField = await Database.QueryAsync<DataTablesData>("SELECT * FROM DataTablesData WHERE _id = " + uniqueId);
+                    var dataField = await database.QueryAsync<DataTablesData>("SELECT * FROM DataTablesData WHERE _id = " + uniqueId);
 
                     if (dataField.Count == 1)
                     {
@@ -388,7 +388,7 @@ namespace DorveMexView
                 }
                 else if (completeDataField.FieldName.Equals("modified_by_id"))
                 {
-                    var dataField = await Database.QueryAsync<DataTablesData>("SELECT * FROM DataTablesData WHERE _id = " + completeDataField._id);
+                    var dataField = await database.QueryAsync<DataTablesData>("SELECT * FROM DataTablesData WHERE _id = " + completeDataField._id);
 
                     if (dataField.Count == 1)
                     {
@@ -404,7 +404,7 @@ namespace DorveMexView
                 }
                 else if (completeDataField.FieldName.Equals("modified_by_name"))
                 {
-                    var dataField = await Database.QueryAsync<DataTablesData>("SELECT * FROM DataTablesData WHERE _id = " + completeDataField._id);
+                    var dataField = await database.QueryAsync<DataTablesData>("SELECT * FROM DataTablesData WHERE _id = " + completeDataField._id);
 
                     if (dataField.Count == 1)
                     {
@@ -424,7 +424,7 @@ namespace DorveMexView
                 }
                 else if (completeDataField.FieldName.Equals("modified_date"))
                 {
-                    var dataField = await Database.QueryAsync<DataTablesData>("SELECT * FROM DataTablesData WHERE _id = " + completeDataField._id);
+                    var dataField = await database.QueryAsync<DataTablesData>("SELECT * FROM DataTablesData WHERE _id = " + completeDataField._id);
 
                     if (dataField.Count == 1)
                     {

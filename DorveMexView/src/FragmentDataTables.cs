@@ -149,14 +149,14 @@ namespace DorveMexView
         {
             mDeleteSubmitButton.Clickable = false;
 
-            var Database = DatabaseInterface.CreateDBConnection();
+            var database = DatabaseInterface.CreateDBConnection();
 
             // Web rows are only flagged isDeleted and kept in the database.
             if (mWebRowsToDelete.Count > 0)
             {
                 string commaSeparatedWebIds = GenerateCommaSeparatedString(mWebRowsToDelete);
 
-                var dataTablesDataList = await Database.QueryAsync<DataTablesData>("SELECT * FROM DataTablesData WHERE TableName = ? AND RowId IN " + commaSeparatedWebIds, mQueryTableName.Trim('\''));
+                var dataTablesDataList = await database.QueryAsync<DataTablesData>("SELECT * FROM DataTablesData WHERE TableName = ? AND RowId IN " + commaSeparatedWebIds, mQueryTableName.Trim('\''));
 
                 foreach (DataTablesData dataItem in dataTablesDataList)
                 {
@@ -170,7 +170,7 @@ namespace DorveMexView
             {
                 string commaSeparatedNewIds = GenerateCommaSeparatedString(mNewRowsToDelete);
 
-                var dataTablesDataList = await Database.QueryAsync<DataTablesData>("SELECT * FROM DataTablesData WHERE TableName = ? AND RawId IN " + commaSeparatedNewIds, mQueryTableName.Trim('\''));
+                var dataTablesDataList = await database.QueryAsync<DataTablesData>("SELECT * FROM DataTablesData WHERE TableName = ? AND RawId IN " + commaSeparatedNewIds, mQueryTableName.Trim('\''));
 
                 foreach (DataTablesData dataItem in dataTablesDataList)
                 {

@@ -1078,7 +1078,7 @@ namespace DorveMexView
             // Reconstruct the exclude list so that it doesn't include controls in both lists
             List<int> newExcludeList = mExcludeControlList.Except(mIncludeControlList).ToList();
 
-            SQLiteAsyncConnection Database = DatabaseInterface.CreateDBConnection();
+            SQLiteAsyncConnection database = DatabaseInterface.CreateDBConnection();
 
             // Call a method that will take the mappings and write it to the database to update the Has Photos field
             if (newExcludeList.Count > 0)
@@ -1090,7 +1090,7 @@ namespace DorveMexView
                                 + " AND Id IN " + excludeControlIdStringList;
                 List<object> args = new List<object> { m_taskDetails.AssessmentId };
                 args.AddRange(newExcludeList.Cast<object>());
-                int rowsUpdated = await Database.ExecuteAsync(updateSQL, args.ToArray());
+                int rowsUpdated = await database.ExecuteAsync(updateSQL, args.ToArray());
                 if (rowsUpdated > 0)
                 {
                     ObservableTable<ReportControl>.NotifyTableUpdated();
@@ -1105,7 +1105,7 @@ namespace DorveMexView
                                 + " AND Id IN " + includeControlIdStringList;
                 List<object> args = new List<object> { m_taskDetails.AssessmentId };
                 args.AddRange(includeList.Cast<object>());
-                int rowsUpdated = await Database.ExecuteAsync(updateSQL, args.ToArray());
+                int rowsUpdated = await database.ExecuteAsync(updateSQL, args.ToArray());
                 if (rowsUpdated > 0)
                 {
                     ObservableTable<ReportControl>.NotifyTableUpdated();

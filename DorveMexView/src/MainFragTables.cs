@@ -73,10 +73,10 @@ namespace DorveMexView
 		public async void UpdateTableNames()
 		{
 			//create a database connection
-			SQLiteAsyncConnection Database = DatabaseInterface.CreateDBConnection();
+			SQLiteAsyncConnection database = DatabaseInterface.CreateDBConnection();
 
 			//holds records.
-			List<DataTableNames> queried_data = await Database.QueryAsync<DataTableNames>("SELECT * FROM DataTableNames WHERE AssessmentId = ?", mAssessmentId);
+			List<DataTableNames> queried_data = await database.QueryAsync<DataTableNames>("SELECT * FROM DataTableNames WHERE AssessmentId = ?", mAssessmentId);
 			mDataTableNames.Clear();
 
 			foreach (DataTableNames name in queried_data)

@@ -131,10 +131,10 @@ namespace DorveMexView
             }
 
             //create a database connection
-            SQLiteAsyncConnection Database = DatabaseInterface.CreateDBConnection();
+            SQLiteAsyncConnection database = DatabaseInterface.CreateDBConnection();
 
             // Newest visits come first, so the list order follows SiteVisitDate descending.
-            relatedAssessmentRecords = await Database.QueryAsync<RelatedAssessment>("SELECT * FROM RelatedAssessment WHERE AssessmentParentId = ? ORDER BY SiteVisitDate DESC", mParentId);
+            relatedAssessmentRecords = await database.QueryAsync<RelatedAssessment>("SELECT * FROM RelatedAssessment WHERE AssessmentParentId = ? ORDER BY SiteVisitDate DESC", mParentId);
             
             //add in the extra wrappers to the list
             mAdapter.Clear();
