@@ -279,8 +279,8 @@ namespace DorveMexView
             }
             m_dictViews[item.Date] = llView;
 
-            TextView Number = llView.FindViewById<TextView>(Resource.Id.textViewListItem);
-            Number.Text = (item.Date.Day == 1 ? item.Date.ToString("d MMM") : item.Date.Day.ToString());
+            TextView tvDayNumber = llView.FindViewById<TextView>(Resource.Id.textViewListItem);
+            tvDayNumber.Text = (item.Date.Day == 1 ? item.Date.ToString("d MMM") : item.Date.Day.ToString());
 
             if (item.NonWorkingDay != null)
             {
@@ -526,7 +526,7 @@ namespace DorveMexView
 
         }
 
-        public delegate void ScrollChangedDelegate(int left, int Top);
+        public delegate void ScrollChangedDelegate(int left, int top);
         public event ScrollChangedDelegate ScrollChanged;
 
         protected override void OnScrollChanged(int l, int t, int oldl, int oldt)

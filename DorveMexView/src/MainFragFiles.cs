@@ -154,9 +154,9 @@ namespace DorveMexView
                     otherApp.SetFlags(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask);
 
                     // Specify authority and build URI through file provider
-                    string m_sFileProviderAuthority = Activity.PackageName + ".fileprovider"; // package name + fileprovider
+                    string sFileProviderAuthority = Activity.PackageName + ".fileprovider"; // package name + fileprovider
                     var imageFile = new Java.IO.File(m_assfileLastClicked.FilePath);
-                    Android.Net.Uri uriImage = FileProvider.GetUriForFile(Activity, m_sFileProviderAuthority, imageFile);
+                    Android.Net.Uri uriImage = FileProvider.GetUriForFile(Activity, sFileProviderAuthority, imageFile);
 
                     // Allow read-only access with appropriate MIME type
                     otherApp.SetDataAndType(uriImage, sFileType);

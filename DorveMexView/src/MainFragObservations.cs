@@ -435,8 +435,8 @@ namespace DorveMexView
                             m_fragHistoricNegativeObs.ResetView(false);
                             // The selections are saved even if the download later fails. If saving
                             // fails, only a message is shown, and the download still goes ahead.
-                            string related_selections = data.GetStringExtra(IntentParameters.AssessmentSelections);
-                            if (!SaveRelatedAssessmentList(related_selections))
+                            string relatedSelections = data.GetStringExtra(IntentParameters.AssessmentSelections);
+                            if (!SaveRelatedAssessmentList(relatedSelections))
                             {
                                 Toast.MakeText(Activity, Resource.String.error_can_not_find_assessment, ToastLength.Short).Show();
                             }
@@ -449,7 +449,7 @@ namespace DorveMexView
                             SymetroTasksController.DownloadObservationsAsync(
                                 td,
                                DownloadComplete,
-                               related_selections
+                               relatedSelections
                                 );
                         }
                         break;

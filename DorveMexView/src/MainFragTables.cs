@@ -76,10 +76,10 @@ namespace DorveMexView
 			SQLiteAsyncConnection database = DatabaseInterface.CreateDBConnection();
 
 			//holds records.
-			List<DataTableNames> queried_data = await database.QueryAsync<DataTableNames>("SELECT * FROM DataTableNames WHERE AssessmentId = ?", mAssessmentId);
+			List<DataTableNames> queriedData = await database.QueryAsync<DataTableNames>("SELECT * FROM DataTableNames WHERE AssessmentId = ?", mAssessmentId);
 			mDataTableNames.Clear();
 
-			foreach (DataTableNames name in queried_data)
+			foreach (DataTableNames name in queriedData)
 			{
 				mDataTableNames.Add(name.TableName);
 

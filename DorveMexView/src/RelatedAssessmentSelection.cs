@@ -69,7 +69,7 @@ namespace DorveMexView
             ActionBar.SetDisplayHomeAsUpEnabled(true);
 
             // Throws if the caller supplies no INTENT_TYPE extra.
-            bool IsDownloaded = Intent.GetStringExtra(INTENT_TYPE).Equals(TYPE_DOWNLOADED);
+            bool isDownloaded = Intent.GetStringExtra(INTENT_TYPE).Equals(TYPE_DOWNLOADED);
             mIsObservationDownload = Intent.GetBooleanExtra(IS_OBSERVATION_DOWNLOAD, false);
             // -1 means no parent, and LoadAssessmentsAsync then loads nothing.
             mParentId = Intent.GetIntExtra(PARENT_ID, -1);
@@ -84,7 +84,7 @@ namespace DorveMexView
             }
 
             //Warning message is always hidden, unless we are downloading
-            if (!IsDownloaded)
+            if (!isDownloaded)
             {
                 mWarningMessageSection.Visibility = ViewStates.Gone;
             }
