@@ -715,17 +715,17 @@ namespace DorveMexView
 
         private void EnableAllFields(bool isSiteInfoFields)
         {
-            List<ReportField> mFieldList;
+            List<ReportField> fieldList;
             if (isSiteInfoFields)
             {
-                mFieldList = mSiteInformationFields;
+                fieldList = mSiteInformationFields;
             }
             else
             {
-                mFieldList = mSiteCharacteristicFields;
+                fieldList = mSiteCharacteristicFields;
             }
 
-            foreach (ReportField field in mFieldList)
+            foreach (ReportField field in fieldList)
             {
                 // Uses the wizard-step container to find the control by its id. The Enabled flags
                 // set at build time are lifted here.
@@ -817,20 +817,20 @@ namespace DorveMexView
 
         private void ConditionalLogicRunOnInit(bool isSiteInfoFields)
         {
-            List<ReportField> mFieldList;
+            List<ReportField> fieldList;
             if (isSiteInfoFields)
             {
-                mFieldList = mSiteInformationFields;
+                fieldList = mSiteInformationFields;
             }
             else
             {
-                mFieldList = mSiteCharacteristicFields;
+                fieldList = mSiteCharacteristicFields;
             }
 
             // Wait for Questions to populate
             Thread.Sleep(750);
 
-            foreach (ReportField field in mFieldList)
+            foreach (ReportField field in fieldList)
             {
                 ConditionalLogicOnChange(field, isSiteInfoFields);
             }
@@ -838,17 +838,17 @@ namespace DorveMexView
 
         private void ConditionalLogicOnChange(ReportField parentField, bool isSiteInfoFields)
         {
-            List<ReportField> mFieldList;
+            List<ReportField> fieldList;
             if (isSiteInfoFields)
             {
-                mFieldList = mSiteInformationFields;
+                fieldList = mSiteInformationFields;
             }
             else
             {
-                mFieldList = mSiteCharacteristicFields;
+                fieldList = mSiteCharacteristicFields;
             }
 
-            foreach (ReportField field in mFieldList)
+            foreach (ReportField field in fieldList)
             {
                 // Only direct children of the changed field are checked here. Grandchildren are
                 // handled by the recursive call once a child becomes visible.
@@ -889,17 +889,17 @@ namespace DorveMexView
 
         private void HideAnyChildFields(ReportField parent, bool isSiteInfoFields)
         {
-            List<ReportField> mFieldList;
+            List<ReportField> fieldList;
             if (isSiteInfoFields)
             {
-                mFieldList = mSiteInformationFields;
+                fieldList = mSiteInformationFields;
             }
             else
             {
-                mFieldList = mSiteCharacteristicFields;
+                fieldList = mSiteCharacteristicFields;
             }
 
-            foreach (ReportField field in mFieldList)
+            foreach (ReportField field in fieldList)
             {
                 if (field.ParentId == parent.Id)
                 {
@@ -926,18 +926,18 @@ namespace DorveMexView
 
         private void CheckToHideSectionHeader(string wizardStep, bool isSiteInfoFields)
         {
-            List<ReportField> mFieldList;
+            List<ReportField> fieldList;
             if (isSiteInfoFields)
             {
-                mFieldList = mSiteInformationFields;
+                fieldList = mSiteInformationFields;
             }
             else
             {
-                mFieldList = mSiteCharacteristicFields;
+                fieldList = mSiteCharacteristicFields;
             }
 
             bool hideHeader = true;
-            foreach (ReportField field in mFieldList)
+            foreach (ReportField field in fieldList)
             {
                 // The section stays visible while any field in the same wizard step is not hidden.
                 // Every field here must have a non-null WizardStep, or Equals throws.
