@@ -33,27 +33,27 @@ namespace DorveMexView
         private int m_iNumUpdateCalls;
         private IParcelable listViewState;
         public const int EDIT_EXISTING = 1;
-        public bool m_isPositiveObservations { private get; set; }
+        public bool IsPositiveObservations { private get; set; }
 
-        public bool m_shouldFilterObservations { private get; set; }
+        public bool ShouldFilterObservations { private get; set; }
 
-        public bool m_isHistoricObservations { private get; set; }
+        public bool IsHistoricObservations { private get; set; }
 
         /// <summary>Default constructor. When used particpant obervations are handled</summary>
         public FragObservations()
         {
-            m_isPositiveObservations = true;
-            m_isHistoricObservations = false;
-            m_shouldFilterObservations = false;
+            IsPositiveObservations = true;
+            IsHistoricObservations = false;
+            ShouldFilterObservations = false;
         }
         /// <summary>When a positive observation is being handled</summary>
         /// <param name="bPositiveObservations">true if it is a positive observation, false if Negative</param>
         /// <param name="bIsHistoricObservations">true if historic observations are shown</param>
         public FragObservations(bool bPositiveObservations, bool bIsHistoricObservations)
         {
-            m_isPositiveObservations = bPositiveObservations;
-            m_isHistoricObservations = bIsHistoricObservations;
-            m_shouldFilterObservations = false;
+            IsPositiveObservations = bPositiveObservations;
+            IsHistoricObservations = bIsHistoricObservations;
+            ShouldFilterObservations = false;
         }
 
         /// <summary>Create view for the fragment</summary>
@@ -69,10 +69,10 @@ namespace DorveMexView
             // Only one of the two adapters is created, so the other stays null and its update
             // method returns early; ResetView and GetSelectedObservation need the historic adapter
             // and are only usable in historic mode.
-            if (!m_isHistoricObservations)
+            if (!IsHistoricObservations)
             {
                 // Create and set the adapter
-                m_adapObservations = new AdapterReportObservation(Activity, m_isHistoricObservations);
+                m_adapObservations = new AdapterReportObservation(Activity, IsHistoricObservations);
                 m_lvObservations.Adapter = m_adapObservations;
                 // Item clicks (edit/delete popup) are wired only for report observations; historic
                 // rows have no click handler here.
@@ -85,14 +85,14 @@ namespace DorveMexView
             }
             // Set header visibilities
             LinearLayout lyHeader = (ret.FindViewById(Resource.Id.lyHeader) as LinearLayout);
-            if (m_isHistoricObservations)
+            if (IsHistoricObservations)
             {
                 var txtPositiveProblems = (lyHeader.FindViewById(Resource.Id.tvColProblemHeader) as TextView);
                 txtPositiveProblems.Visibility = ViewStates.Gone;
             }
             else
             {
-                if (m_isPositiveObservations)
+                if (IsPositiveObservations)
                 {
                     var txtNegativeProblem = lyHeader.FindViewById(Resource.Id.tvColPositiveProblemHeader) as TextView;
                     txtNegativeProblem.Visibility = ViewStates.Gone;
@@ -113,7 +113,7 @@ namespace DorveMexView
             // drops its result, so only the last request fills the list.
             m_iNumUpdateCalls = 0;
             // Set the list first
-            if (m_isHistoricObservations)
+            if (IsHistoricObservations)
             {
                 UpdateHistoricListAsync(null);
             }
@@ -163,7 +163,7 @@ namespace DorveMexView
             // Show the loading screen
             m_pbLoading.Visibility = ViewStates.Visible;
             // Get the list asynchronously
-            List<ReportObservation> lstObs = await AssessmentController.GetReportObservationsAsync(m_isPositiveObservations, m_shouldFilterObservations);
+            List<ReportObservation> lstObs = await AssessmentController.GetReportObservationsAsync(IsPositiveObservations, ShouldFilterObservations);
             // If only 1 is being called, not busy switching the observation bank
             if (m_iNumUpdateCalls == 1)
             {

@@ -121,8 +121,8 @@ namespace DorveMexView
 
                 // The restored fragments get their positive or negative role set again here, since
                 // it is set only in the constructor for new ones.
-                m_fragNegativeObs.m_isPositiveObservations = false;
-                m_fragPositiveObs.m_isPositiveObservations = true;
+                m_fragNegativeObs.IsPositiveObservations = false;
+                m_fragPositiveObs.IsPositiveObservations = true;
             }
 
             m_fragHistoricNegativeObs = (FragObservations)ParentFragmentManager.FindFragmentById(
@@ -540,8 +540,8 @@ namespace DorveMexView
             {
                 m_llFilter.Visibility = ViewStates.Visible;
 
-                m_fragNegativeObs.m_shouldFilterObservations = true;
-                m_fragPositiveObs.m_shouldFilterObservations = true;
+                m_fragNegativeObs.ShouldFilterObservations = true;
+                m_fragPositiveObs.ShouldFilterObservations = true;
 
                 m_fragNegativeObs.UpdateListAsync();
                 m_fragPositiveObs.UpdateListAsync();
@@ -560,8 +560,8 @@ namespace DorveMexView
         {
             m_llFilter.Visibility = ViewStates.Gone;
 
-            m_fragNegativeObs.m_shouldFilterObservations = false;
-            m_fragPositiveObs.m_shouldFilterObservations = false;
+            m_fragNegativeObs.ShouldFilterObservations = false;
+            m_fragPositiveObs.ShouldFilterObservations = false;
 
             AssessmentController.ReportControlFilterBy = null;
 
