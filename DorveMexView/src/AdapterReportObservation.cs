@@ -105,8 +105,8 @@ namespace DorveMexView
 
                 // The row background copies the colour set on this text view in the layout, so
                 // that background must be a ColorDrawable.
-                var black = txtOtherContributingFactor.Background as ColorDrawable;
-                v.SetBackgroundColor(black.Color);
+                var otherBackground = txtOtherContributingFactor.Background as ColorDrawable;
+                v.SetBackgroundColor(otherBackground.Color);
 
                 txtOtherContributingFactor.TextFormatted = HtmlText.FromHtml(obs.Comments);
             }
@@ -120,8 +120,8 @@ namespace DorveMexView
                 txtOtherContributingFactor.Visibility = ViewStates.Gone;
                 llNSeparatorOther.Visibility = ViewStates.Gone;
 
-                var white = txtPositiveProblem.Background as ColorDrawable;
-                v.SetBackgroundColor(white.Color);
+                var problemBackground = txtPositiveProblem.Background as ColorDrawable;
+                v.SetBackgroundColor(problemBackground.Color);
 
                 txtPositiveProblem.TextFormatted = HtmlText.FromHtml(obs.Problem);
                 txtPositiveSolution.TextFormatted = HtmlText.FromHtml(obs.Solution);

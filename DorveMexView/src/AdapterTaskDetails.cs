@@ -85,9 +85,9 @@ namespace DorveMexView
                 txtTaskType.Text = ttType.Name;
                 // The colour resource is resolved to a packed colour int before building the
                 // Color.
-                Color tType = new(ContextCompat.GetColor(Context, GetTaskTypeColour(ttType.Id)));
+                Color typeColour = new(ContextCompat.GetColor(Context, GetTaskTypeColour(ttType.Id)));
                 // Set the text colour to be the same as the rest of the colours
-                txtTaskType.SetTextColor(tType);
+                txtTaskType.SetTextColor(typeColour);
             }
             else
             {
@@ -102,9 +102,9 @@ namespace DorveMexView
             {
                 // Out-of-date and on-site rows take the background colour of the status view,
                 // which must be a ColorDrawable in the layout.
-                var light = v.FindViewById(Resource.Id.llStatusView);
-                var black = light.Background as ColorDrawable;
-                v.SetBackgroundColor(black.Color);
+                var statusView = v.FindViewById(Resource.Id.llStatusView);
+                var statusBackground = statusView.Background as ColorDrawable;
+                v.SetBackgroundColor(statusBackground.Color);
             }
             else
             {
